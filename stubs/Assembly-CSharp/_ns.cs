@@ -1,0 +1,1 @@
+namespace __AssemblyCSharp { internal class __Placeholder {} }

@@ -1,0 +1,2 @@
+namespace Steamworks { internal class __Placeholder {} }
+namespace Steamworks.Data { internal class __Placeholder {} }

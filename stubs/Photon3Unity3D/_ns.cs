@@ -1,0 +1,1 @@
+namespace ExitGames.Client.Photon { internal class __Placeholder {} }

@@ -1,0 +1,1 @@
+namespace Photon.Realtime { internal class __Placeholder {} }

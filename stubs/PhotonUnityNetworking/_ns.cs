@@ -1,0 +1,1 @@
+namespace Photon.Pun { internal class __Placeholder {} }

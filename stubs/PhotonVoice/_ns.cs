@@ -1,0 +1,1 @@
+namespace Photon.Voice.Unity { internal class __Placeholder {} }

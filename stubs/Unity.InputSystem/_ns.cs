@@ -1,0 +1,1 @@
+namespace UnityEngine.InputSystem.UI { internal class __Placeholder {} }

@@ -1,0 +1,2 @@
+namespace UnityEngine.Localization { internal class __Placeholder {} }
+namespace UnityEngine.Localization.Settings { internal class __Placeholder {} }

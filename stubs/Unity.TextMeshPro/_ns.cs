@@ -1,0 +1,1 @@
+namespace TMPro { internal class __Placeholder {} }
