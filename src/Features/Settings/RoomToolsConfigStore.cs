@@ -44,6 +44,9 @@ internal static class RoomToolsConfigStore
         // When nothing differs, no save is attempted and the call still succeeds with zero
         // restored.
         if (changed.Length == 0) return true;
+        // Each assignment would otherwise save on its own (SaveOnConfigSet), outside the rollback.
+        var saveOnSet = config.SaveOnConfigSet;
+        config.SaveOnConfigSet = false;
         try
         {
             foreach (var (entry, _) in changed) entry.BoxedValue = entry.DefaultValue;
@@ -65,6 +68,10 @@ internal static class RoomToolsConfigStore
             // back.
             restored = 0;
             return false;
+        }
+        finally
+        {
+            config.SaveOnConfigSet = saveOnSet;
         }
     }
 

@@ -26,6 +26,13 @@ namespace System.Runtime.CompilerServices
 
         public NullableContextAttribute(byte b) => Flag = b;
     }
+
+    /// <summary>
+    /// Marks init-only setters, such as those of a positional record struct.
+    /// </summary>
+    internal static class IsExternalInit
+    {
+    }
 }
 
 namespace Microsoft.CodeAnalysis
