@@ -57,7 +57,8 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        private static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        // No proxy: every request goes to this machine.
+        private static readonly HttpClient Client = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
         private CancellationTokenSource cancel;
         internal Task<(Result Result, string Body)> Sending;
 
