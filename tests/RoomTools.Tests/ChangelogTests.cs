@@ -1,9 +1,7 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using RoomTools.Features.Changelog;
 using UnityEngine;
