@@ -1,2 +1,0 @@
-namespace Steamworks { internal class __Placeholder {} }
-namespace Steamworks.Data { internal class __Placeholder {} }

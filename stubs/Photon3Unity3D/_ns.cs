@@ -1,1 +1,0 @@
-namespace ExitGames.Client.Photon { internal class __Placeholder {} }

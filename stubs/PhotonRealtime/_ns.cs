@@ -1,1 +1,0 @@
-namespace Photon.Realtime { internal class __Placeholder {} }

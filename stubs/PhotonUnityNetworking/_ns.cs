@@ -1,1 +1,0 @@
-namespace Photon.Pun { internal class __Placeholder {} }

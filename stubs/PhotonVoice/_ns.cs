@@ -1,1 +1,0 @@
-namespace Photon.Voice.Unity { internal class __Placeholder {} }
