@@ -17,7 +17,7 @@ namespace Photon.Realtime
 
         public int ActorNumber { get; internal set; }
 
-        public bool IsLocal { get; }
+        public readonly bool IsLocal;
 
         public string NickName { get; set; }
 
@@ -39,7 +39,7 @@ namespace Photon.Realtime
             if (propertiesToSet == null || !Room.Matches(CustomProperties, expectedValues)) return false;
             Hashtable changed = Room.Merge(CustomProperties, propertiesToSet);
             LoadBalancingClient client = RoomReference?.Client;
-            if (client != null && changed.Count > 0)
+            if (client?.CurrentRoom == RoomReference && changed.Count > 0)
                 client.Dispatch<IInRoomCallbacks>(target => target.OnPlayerPropertiesUpdate(this, changed));
             return true;
         }

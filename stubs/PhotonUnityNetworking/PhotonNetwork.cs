@@ -30,7 +30,7 @@ namespace Photon.Pun
             StandInPlayer.ResetHooks += PhotonStandIn.Reset;
         }
 
-        public static LoadBalancingClient NetworkingClient { get; internal set; } = new LoadBalancingClient();
+        public static LoadBalancingClient NetworkingClient = new LoadBalancingClient();
 
         public static IPunPrefabPool PrefabPool { get; set; } = new DefaultPool();
 
