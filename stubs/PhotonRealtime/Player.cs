@@ -38,9 +38,8 @@ namespace Photon.Realtime
         {
             if (propertiesToSet == null || !Room.Matches(CustomProperties, expectedValues)) return false;
             Hashtable changed = Room.Merge(CustomProperties, propertiesToSet);
-            LoadBalancingClient client = RoomReference?.Client;
-            if (client?.CurrentRoom == RoomReference && changed.Count > 0)
-                client.Dispatch<IInRoomCallbacks>(target => target.OnPlayerPropertiesUpdate(this, changed));
+            if (RoomReference != null && RoomReference.Client.CurrentRoom == RoomReference && changed.Count > 0)
+                RoomReference.Client.Dispatch<IInRoomCallbacks>(target => target.OnPlayerPropertiesUpdate(this, changed));
             return true;
         }
 
