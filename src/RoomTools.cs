@@ -18,7 +18,7 @@ namespace RoomTools
 
         private void Awake()
         {
-            runtime = Plugin.RoomToolsRuntime.Start(Config, Logger, transform, PluginId);
+            runtime = Plugin.RoomToolsRuntime.Start(Config, Logger, transform, PluginId, Info.Metadata.Version.ToString());
             SceneManager.activeSceneChanged += OnSceneChanged;
         }
 
@@ -161,7 +161,7 @@ namespace RoomTools.UI.Styling
             return row;
         }
 
-        internal static void Truncate(TextElement element)
+        internal static void Truncate(this TextElement element)
         {
             // Without minWidth 0 a flex item will not shrink below its text width, and the
             // ellipsis would never appear.
@@ -171,7 +171,7 @@ namespace RoomTools.UI.Styling
             element.style.textOverflow = TextOverflow.Ellipsis;
         }
 
-        internal static void SetControlEnabled(VisualElement control, bool enabled)
+        internal static void SetControlEnabled(this VisualElement control, bool enabled)
         {
             control.SetEnabled(enabled);
             // Lower opacity makes the disabled state visible as well as blocking input.
@@ -202,13 +202,18 @@ namespace RoomTools.UI.Styling
         internal static VisualElement MakeCard()
         {
             var card = new VisualElement();
+            StyleCard(card);
+            return card;
+        }
+
+        internal static void StyleCard(VisualElement card)
+        {
             card.style.backgroundColor = Surface;
             card.style.paddingLeft = card.style.paddingRight = 12f;
             card.style.paddingTop = card.style.paddingBottom = 10f;
             card.style.marginBottom = 8f;
             Round(card, ControlRadius);
             Outline(card);
-            return card;
         }
 
         internal static void Round(VisualElement element, int radius)

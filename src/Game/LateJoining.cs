@@ -414,7 +414,7 @@ internal sealed class LateJoining
                 Lobby? lobby = CanConfigure(current) ? RoomControls.GetSteamLobby(current) : null;
                 if (lobby is not { } steamLobby)
                 {
-                    if (managesAccess && current.IsOpen) PhotonNetwork.SetRoomOpen(false);
+                    if (managesAccess && current.IsOpen) PhotonNetwork.CurrentRoom.IsOpen = false;
                     state = "roomSteamUnavailable";
                     if (state != lastAccessError && state != null)
                         logger.LogWarning($"Late joining access update failed: open={openScene != null}, state={state}.");
@@ -440,13 +440,13 @@ internal sealed class LateJoining
                 admissionScene = openScene;
                 // Visibility is only toggled for rooms that have a public name.
                 if (!string.IsNullOrWhiteSpace(RoomControls.PublicRoomName(current))) current.IsVisible = true;
-                if (!current.IsOpen) PhotonNetwork.SetRoomOpen(true);
+                if (!current.IsOpen) PhotonNetwork.CurrentRoom.IsOpen = true;
             }
             else
             {
                 // When closing, the Photon room is closed before Steam. If making the Steam lobby
                 // unjoinable fails, managesAccess stays true, so the next refresh tries again.
-                if (current.IsOpen) PhotonNetwork.SetRoomOpen(false);
+                if (current.IsOpen) PhotonNetwork.CurrentRoom.IsOpen = false;
                 if (!string.IsNullOrWhiteSpace(RoomControls.PublicRoomName(current)))
                     current.IsVisible = false;
                 if (CanConfigure(current) && RoomControls.GetSteamLobby(current) is { } steamLobby
@@ -501,7 +501,7 @@ internal sealed class LateJoining
                 {
                     if (RoomControls.GetSteamLobby(current) is { } steamLobby)
                         RoomControls.SetSteamJoinable(current, steamLobby, true);
-                    PhotonNetwork.SetRoomOpen(true);
+                    PhotonNetwork.CurrentRoom.IsOpen = true;
                 }
                 catch (Exception exception)
                 {
@@ -643,7 +643,7 @@ internal sealed class LateJoining
     {
         RefreshRoom();
         if (room == null) return;
-        if (room.IsOpen && PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient) PhotonNetwork.SetRoomOpen(false);
+        if (room.IsOpen && PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient) PhotonNetwork.CurrentRoom.IsOpen = false;
         PrepareSceneCache();
         RefreshAccess(Time.unscaledTime, true);
     }

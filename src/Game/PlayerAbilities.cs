@@ -85,7 +85,7 @@ internal sealed class PlayerAbilities {
     /// Remote rows resolve only on the host, for a peer with a fresh report. Otherwise the result
     /// is null.
     /// </summary>
-    internal (bool unlimitedStamina, bool invincible)? Read(PlayerSummary selected) {
+    internal (bool Stamina, bool Invincible)? Read(PlayerSummary selected) {
         if (!IsLocal(selected)) return sync.Read(selected);
         return (HasUnlimitedStamina, HasInvincibility);
     }

@@ -4,10 +4,7 @@
  * for ReviveResult.
  */
 using BepInEx.Logging;
-using RoomTools.Core;
 using RoomTools.Features.Rooms;
-using RoomTools.Logging;
-using RoomTools.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

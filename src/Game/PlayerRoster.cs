@@ -658,7 +658,7 @@ internal static class PlayerRoster
         var revivalLife = Math.Max(1,
             (int)(((long)maxHealth * healthPercent + 50) / 100));
         var destination = FindRevivalDestination(avatar, location);
-        if (location != RevivalLocation.OriginalSpawn && destination is null)
+        if (location != RevivalLocation.DeathHead && destination is null)
             return ReviveResult.RevivalLocationUnavailable;
 
         avatar.Revive(false);
@@ -678,7 +678,7 @@ internal static class PlayerRoster
     }
 
     /// <summary>
-    /// Returns null for OriginalSpawn, meaning "do not move". Truck uses the arrival truck spot
+    /// Returns null for DeathHead, meaning "do not move". Truck uses the arrival truck spot
     /// only. A failed ExtractionPoint falls through to the spawn-point search, leaving out the
     /// teammate step. Teammate tries spots around living teammates, nearest first.
     /// </summary>
@@ -686,7 +686,7 @@ internal static class PlayerRoster
         PlayerAvatar avatar,
         RevivalLocation location)
     {
-        if (location == RevivalLocation.OriginalSpawn)
+        if (location == RevivalLocation.DeathHead)
             return null;
         if (location == RevivalLocation.Truck)
             return FindArrivalTruckSpawn(avatar);

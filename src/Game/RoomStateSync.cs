@@ -22,7 +22,7 @@ namespace RoomTools.Game
         private static readonly HashSet<string> SharedSections = new HashSet<string>(System.StringComparer.Ordinal)
         {
             "LateJoining", "Revival", "Round", "Shop", "ShopDraw", "Enemies", "Items", "ChargingStation",
-            "Vehicles", "CartShrink", "TeamUpgrades"
+            "Vehicles", "CartShrink", "TeamUpgrades", "CrouchHeal"
         };
         private static readonly HashSet<string> MigrationSections = new HashSet<string>(System.StringComparer.Ordinal)
         {

@@ -47,7 +47,7 @@ internal sealed class UiText {
         return UiLanguage.Resolve(preference, code);
     }
 
-    internal string ShortcutCaption(KeyboardShortcut shortcut, bool eitherAlt) {
+    internal string ShortcutCaption(KeyboardShortcut shortcut, bool eitherAlt = false) {
         if (shortcut.MainKey == KeyCode.None) {
             return this["notSet"];
         }

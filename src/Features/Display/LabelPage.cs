@@ -48,7 +48,7 @@ internal sealed class LabelPage : VisualElement
 		{
 			var shortcutPair = AddLabeledControl(row, text["labelsScanShortcut"]);
 			shortcutPair.style.marginRight = 16;
-			shortcutPair.Add(shortcuts.CreateFixedField(text["labelsScanShortcut"], settings.ScanShortcut, shared: false));
+			shortcutPair.Add(shortcuts.CreateFixedField(text["labelsScanShortcut"], settings.ScanShortcut));
 			// The 1 to 15 slider range matches the range the Duration entry accepts.
 			AddLabeledControl(row, text["labelsDuration"]).AddSliderWithReadout(settings.ScanDuration.Value, 1, 15,
 				value => text.Format("labelsSeconds", value), value => settings.ScanDuration.Value = value, DistanceWidth);

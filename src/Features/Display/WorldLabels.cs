@@ -468,7 +468,7 @@ internal sealed class WorldLabels : VisualElement
                 // also tints them with the danger colour.
                 targets.Add(new Target(player, anchor, height, Kind.Teammate,
                     string.IsNullOrWhiteSpace(name) ? text["unnamed"] : name,
-                    life is PlayerLife.Standing or PlayerLife.Spectating ? text["labelsDown"] : null,
+                    life is PlayerLife.Dying or PlayerLife.Dead ? text["labelsDown"] : null,
                     inTruck: false, inCart: false, life: life));
             }
         }
@@ -600,7 +600,7 @@ internal sealed class WorldLabels : VisualElement
             if (detailLabel.text != detail) detailLabel.text = detail;
             // The Scan tint wins whenever the target was scanned, even if Always also matched.
             Mode mode = scanning ? settings.Scan : settings.Always;
-            Color color = target.Kind == Kind.Teammate && target.Life is PlayerLife.Standing or PlayerLife.Spectating
+            Color color = target.Kind == Kind.Teammate && target.Life is PlayerLife.Dying or PlayerLife.Dead
                 ? UiStyle.Danger
                 : mode.Categories[(int)target.Kind].Tint;
             nameLabel.style.color = detailLabel.style.color = color;

@@ -323,7 +323,7 @@ internal sealed class EnemiesPage : VisualElement
                 .Select(entry => EnemyViewId(entry.Target, entry.TargetBody))
                 .Where(id => id > 0).ToArray();
             string result = admin_actions.SendWorldBatch(
-                ids, freeze ? RoomAdmins.WorldAction.EnemyFreeze : RoomAdmins.WorldAction.EnemyUnfreeze);
+                ids, freeze ? RoomAdmins.WorldAction.EnemyFreezeOn : RoomAdmins.WorldAction.EnemyFreezeOff);
             // SendWorldBatch returns a text key, and only "adminRequestSent" counts as success.
             notify(text[result], result == "adminRequestSent");
             return;

@@ -7,6 +7,7 @@
 using System;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using RoomTools.UI.Pages;
 using UnityEngine.UIElements;
 
 namespace RoomTools.Features.Items;
@@ -33,7 +34,7 @@ internal sealed class ItemsPage : VisualElement {
         SceneList = new SceneObjectsList(text, logger, notify, protection, categoryConfig, kindConfig);
         Protection = ItemRulesPage.Protection(text, protection);
         Spawn = new Spawning.SpawnPage(text,
-            previous != null ? previous.Spawn.Kind : Game.SpawnCatalog.Kind.Item, logger, notify);
+            previous != null ? previous.Spawn.Kind : Game.SpawnCatalog.Kind.Equipment, logger, notify);
         Tabs = new UI.Controls.PageTabs(text["items"], (text["sceneItems"], SceneList),
             (text["spawnItems"], Spawn), (text["itemProtection"], Protection));
         // On a first build there is no previous page, so the first tab (scene items) opens.

@@ -175,7 +175,7 @@ sealed class ModsPage : VisualElement
         if (entry.SettingType == typeof(string) || entry.SettingType == typeof(int) ||
             entry.SettingType == typeof(float) || entry.SettingType == typeof(double))
         {
-            var field = TextFields.MakeTextField(180);
+            var field = TextFields.MakeTextField(180, TextAnchor.MiddleLeft);
             field.value = Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture) ?? string.Empty;
             // Text values are committed when focus is lost or Return is pressed, not on each
             // keystroke.

@@ -92,12 +92,12 @@ internal sealed class BansPage : VisualElement
     int visible = 0;
     // Ordering by the Permanent flag puts room bans (false) before permanent bans (true), then
     // sorts each group by player name.
-    var roomRows = bans.ReadBans().OrderBy(entry => entry.Permanent).ThenBy(entry => entry.Player).ToArray();
+    var roomRows = bans.ReadBans().OrderBy(entry => entry.Permanent).ThenBy(entry => entry.Name).ToArray();
     foreach (var ban in roomRows)
     {
-      if (AddEntry(banRows, ban.Player, ban.AccountId,
+      if (AddEntry(banRows, ban.Name, ban.Account,
         text[ban.Permanent ? "banPermanent" : "banRoom"], text["banRemove"], text["banConfirmRemove"],
-        bans.CanUnban(ban.Permanent), () => bans.Unban(ban.AccountId, ban.Permanent), ban.Permanent, query)) visible++;
+        bans.CanUnban(ban.Permanent), () => bans.Unban(ban.Account, ban.Permanent), ban.Permanent, query)) visible++;
     }
     // The empty label appears when no ban passed the search, not only when the list is empty.
     if (visible == 0) banRows.Add(UiStyle.MakeLabel(text["banEmpty"], 12, UiStyle.Muted));

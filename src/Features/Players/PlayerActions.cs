@@ -236,7 +236,7 @@ internal sealed class PlayerActions(
         if (RoomControls.CurrentRoom != observedRoom()) return null;
         try
         {
-            var result = PlayerOutfit.TryCopy(player);
+            (bool Changed, int Equipped, int Skipped)? result = PlayerOutfit.TryCopy(player);
             logger.LogInfo(result is { } copied
                 ? $"Copy outfit actor={player.ActorNumber}, changed={copied.Changed}, equipped={copied.Equipped}, skipped={copied.Skipped}."
                 : $"Copy outfit actor={player.ActorNumber}: could not confirm local outfit.");

@@ -138,7 +138,7 @@ internal sealed class PlayersPage : VisualElement
         var workspaceSplit = new SplitWorkspace();
         workspace.AddContent(workspaceSplit);
         workspaceSplit.ListPane.Add(rosterPane);
-        var rosterHeader = UiStyle.MakeControlRow(rosterPane, text["playerRoster"], heading: true);
+        var rosterHeader = UiStyle.MakeControlRow(rosterPane, text["playerRoster"], first: true);
         rosterHeader.style.minHeight = 33;
         rosterHeader.style.flexShrink = 0;
         rosterHeader.style.marginBottom = 3;
@@ -149,7 +149,7 @@ internal sealed class PlayersPage : VisualElement
         // A zero flex basis on the scroll view and on its viewport's parent lets it take the
         // leftover height instead of growing with its content, so a long roster scrolls inside the
         // pane.
-        var scroll = ListControls.MakeScrollView(horizontal: false);
+        var scroll = ListControls.MakeScrollView(false);
         scroll.style.flexGrow = 1;
         scroll.style.flexBasis = 0;
         scroll.contentViewport.parent.style.flexBasis = 0;
@@ -162,7 +162,7 @@ internal sealed class PlayersPage : VisualElement
 
         var infoPane = new DetailPanel();
         workspaceSplit.DetailPane.Add(infoPane);
-        detailScroll = ListControls.MakeScrollView(horizontal: false);
+        detailScroll = ListControls.MakeScrollView(false);
         detailScroll.style.flexGrow = 1;
         detailScroll.style.flexBasis = 0;
         detailScroll.style.minWidth = 0;
@@ -208,15 +208,15 @@ internal sealed class PlayersPage : VisualElement
         var voiceActions = MakeGroup("playerVoiceGroup", out _);
         // Voice volume runs from 0 to 200 starting at 100; the label is hidden and the readout
         // beside it shows the value instead.
-        volume = SliderFields.MakeNumberControl("", 100, 0, 200,
-            extraClasses: "roomtools-servertab__volume");
+        volume = SliderFields.MakeNumberControl("", 100, 0, 200);
+        volume.AddToClassList("roomtools-servertab__volume");
         volume.style.width = 112;
         volume.style.maxWidth = Length.Percent(100);
         volume.style.marginTop = 0;
         volume.labelElement.style.display = DisplayStyle.None;
         volume.tooltip = text["playerVoiceVolume"];
         voiceActions.Add(volume);
-        volumeValue = UiStyle.MakeLabel("—", 12);
+        volumeValue = UiStyle.MakeLabel("—", 12, UiStyle.Ink);
         volumeValue.style.minWidth = 40;
         volumeValue.style.marginLeft = 6;
         volumeValue.style.marginRight = 8;
@@ -460,7 +460,7 @@ internal sealed class PlayersPage : VisualElement
             var lineMeta = PlayerLineMeta(player);
             // Dead or incapacitated players get the danger colour on their status line.
             var detail = UiStyle.MakeLabel(lineMeta, 11,
-                player.Life is PlayerLife.Dead or PlayerLife.Incapacitated
+                player.Life is PlayerLife.Dead or PlayerLife.Dying
                     ? UiStyle.Danger : UiStyle.Muted);
             detail.style.marginLeft = 8;
             detail.style.flexGrow = 1;
@@ -518,7 +518,7 @@ internal sealed class PlayersPage : VisualElement
     /// Shows current over maximum, such as "35/100", or a dash when health is unknown.
     /// </summary>
     string HealthText(PlayerSummary player) => player.Health is { } health
-        ? $"{health.Current}/{health.Max}" : "—";
+        ? $"{health.Health}/{health.MaxHealth}" : "—";
 
     /// <summary>
     /// The detail pane uses this localized format, while the rows use the fixed "42 ms" form below.
@@ -666,7 +666,7 @@ internal sealed class PlayersPage : VisualElement
         ConfirmationOverlay.Dismiss(returnToTruck);
         if (admins.CanRequest)
         {
-            SendTeam(reviveDead ? RoomAdmins.Action.ReviveTeam : RoomAdmins.Action.HealTeam);
+            SendTeam(reviveDead ? RoomAdmins.Action.TeamRevive : RoomAdmins.Action.TeamHeal);
             return;
         }
         var processed = 0;

@@ -42,7 +42,7 @@ internal sealed class ActivityPage : VisualElement
         logBar.AddCompactSwitch(text["loadPerformanceLog"], loadingPerformanceLog.Value, enabled => loadingPerformanceLog.Value = enabled).tooltip = text["loadPerformanceLogHint"];
         logBar.AddCompactSwitch(text["loadPanelLog"], loadingPanelLog.Value, enabled => loadingPanelLog.Value = enabled).tooltip = text["loadPanelLogHint"];
         logBar.AddCompactSwitch(text["lateJoinLog"], lateJoinLog.Value, enabled => lateJoinLog.Value = enabled).tooltip = text["lateJoinLogHint"];
-        search = TextFields.MakeTextField(maxLength: 250);
+        search = TextFields.MakeTextField(250, TextAnchor.MiddleLeft);
         search.style.maxWidth = Length.Percent(100); search.textEdition.placeholder = text["activitySearch"]; search.style.marginBottom = 8;
         list.AddContent(search); rows = ListControls.MakeScrollView(false); list.AddContent(rows);
         search.RegisterValueChangedCallback(_ => { Render(); rows.scrollOffset = Vector2.zero; });

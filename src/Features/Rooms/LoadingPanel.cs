@@ -221,10 +221,10 @@ internal sealed class LoadingPanel : VisualElement
                 var player = members[i];
                 // Players with no matching late-join entry, or an entry without a stage, show the
                 // connected stage and no wait time.
-                var progress = lateJoining.Progress.Find(progress => progress.player == player);
+                var progress = lateJoining.Progress.Find(progress => progress.Player == player);
                 UpdateRow(i, player, player.NickName,
-                    progress.stage ?? "loadConnected",
-                    progress.player == null ? null : progress.age);
+                    progress.Stage ?? "loadConnected",
+                    progress.Player == null ? null : progress.Seconds);
             }
         }
         else

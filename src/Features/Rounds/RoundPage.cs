@@ -128,7 +128,7 @@ internal sealed class RoundPage : VisualElement
         mapActions.style.marginLeft = new StyleLength(StyleKeyword.Auto);
         mapRow.Add(mapActions);
         // Placeholder choice until Refresh fills in the level list.
-        mapPicker = DropdownFields.MakeDropdown(new List<string> { text["noMaps"] }, width: 194);
+        mapPicker = DropdownFields.MakeDropdown(new List<string> { text["noMaps"] }, 0, 194);
         mapPicker.style.marginRight = 6;
         mapPicker.style.marginBottom = 4;
         mapActions.Add(mapPicker);
@@ -435,7 +435,7 @@ internal sealed class RoundPage : VisualElement
                 destinationLevel = RunManager.instance.levelCurrent;
             activity.AddRoundAction(action, accepted, destinationLevel, destination);
             Refresh();
-        }, prompt, danger: true);
+        }, prompt);
     }
 
     private void AskForMap()
@@ -576,7 +576,7 @@ internal sealed class RoundPage : VisualElement
                 Button finish = Buttons.MakeButton(text["finishExtraction"], null, Buttons.ButtonTone.Caution);
                 finish.clicked += () => ConfirmationOverlay.Show(finish, text["confirmFinishExtraction"],
                     () => ApplyExtraction("finishExtraction", () => RoundControls.TryFinishExtraction(point), "finishExtractionRequested", number, point),
-                    text.Format("finishExtractionPrompt", name), danger: true);
+                    text.Format("finishExtractionPrompt", name));
                 // Admins can press finish even when the point reports it cannot complete, since
                 // their click becomes a request.
                 UiStyle.SetControlEnabled(finish, canComplete || RoomAdmins.CanAdminRequest);

@@ -154,7 +154,7 @@ internal sealed class SettingsPage : VisualElement
         // from that overlay.
         resetDefaults.clicked += () => ConfirmationOverlay.Show(resetDefaults,
             text["settingsRestoreDefaultsConfirm"], restoreDefaults,
-            text["settingsRestoreDefaultsHint"], destructive: true);
+            text["settingsRestoreDefaultsHint"]);
         configs.AddContent(resetDefaults);
         var restoreScope = UiStyle.MakeLabel(text["settingsRestoreDefaultsScope"], 11, UiStyle.Muted);
         restoreScope.style.whiteSpace = WhiteSpace.Normal;

@@ -138,7 +138,7 @@ internal sealed class SpawnPage : VisualElement
         var toolbar = new ActionToolbar();
         card.AddContent(toolbar);
         (search, category) = SearchFilters.AddSearchAndCategory(
-            toolbar, text["spawnSearch"], text["spawnCategory"], new List<string> { text["spawnAll"] });
+            toolbar, text["spawnSearch"], text["spawnCategory"], new List<string> { text["spawnAll"] }, 0);
         count = UiStyle.MakeLabel(string.Empty, 11, UiStyle.Muted);
         count.style.marginBottom = 5;
         UiStyle.Truncate(count);

@@ -605,7 +605,7 @@ internal sealed class UpgradesPage : VisualElement
     private void RefreshTemporaryList()
     {
         (string PlayerId, int Attribute, int Level)[] entries =
-            [.. upgrades.TemporaryEntries.OrderBy(entry => entry.PlayerId, StringComparer.Ordinal)
+            [.. upgrades.TemporaryEntries.OrderBy(entry => entry.Id, StringComparer.Ordinal)
                 .ThenBy(entry => entry.Attribute)];
         bool editable = upgrades.CanEdit;
         // Skips the rebuild when entries, edit permission and roster are unchanged; the

@@ -56,8 +56,7 @@ internal static class VehicleSettingsPages
             {
                 if (cargoRules.CanConfigure)
                     cargoRules.CargoRangeMultiplier.Value = multiplier;
-            },
-            watch: true);
+            });
         // The readout shows the room's value from RoomStateSync rather than the local entry, so a
         // player who may not configure still sees the shared setting.
         Watch(range, () =>

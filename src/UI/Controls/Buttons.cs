@@ -81,7 +81,7 @@ namespace RoomTools.UI.Controls
         /// button goes transparent and a selected one takes the surface colour. The repaint makes
         /// the shadow appear or vanish right away.
         /// </summary>
-        internal static void SetButtonSelected(Button button, bool selected, Color? idle = null, Color? active = null)
+        internal static void SetButtonSelected(this Button button, bool selected, Color? idle = null, Color? active = null)
         {
             button.EnableInClassList(SelectedClass, selected);
             button.style.backgroundColor = selected ? (active ?? RoomTools.UI.Styling.UiStyle.Surface) : (idle ?? Color.clear);

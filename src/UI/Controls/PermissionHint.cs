@@ -2,6 +2,8 @@
  * A small, wrapping hint label, muted by default, that SetMessage shows or hides.
  */
 namespace RoomTools.UI.Controls;
+using UnityEngine;
+using UnityEngine.UIElements;
 using static RoomTools.UI.Styling.UiStyle;
 
 internal sealed class PermissionHint : Label

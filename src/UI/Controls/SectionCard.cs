@@ -5,6 +5,7 @@
  * should stretch.
  */
 namespace RoomTools.UI.Controls;
+using UnityEngine.UIElements;
 using static RoomTools.UI.Styling.UiStyle;
 
 internal class SectionCard : VisualElement

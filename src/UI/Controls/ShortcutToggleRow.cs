@@ -3,6 +3,8 @@
  * right; SetControlsEnabled enables or disables both together.
  */
 namespace RoomTools.UI.Controls;
+using System;
+using UnityEngine.UIElements;
 using static RoomTools.UI.Styling.UiStyle;
 
 internal sealed class ShortcutToggleRow : VisualElement
@@ -42,7 +44,7 @@ internal sealed class ShortcutToggleRow : VisualElement
 
     internal void SetControlsEnabled(bool enabled)
     {
-        SetControlEnabled(Toggle, enabled);
-        SetControlEnabled(ShortcutField, enabled);
+        Toggle.SetControlEnabled(enabled);
+        ShortcutField.SetControlEnabled(enabled);
     }
 }

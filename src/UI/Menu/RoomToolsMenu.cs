@@ -32,6 +32,7 @@ using RoomTools.Game;
 using RoomTools.Localization;
 using RoomTools.UI.Controls;
 using RoomTools.UI.Controls.Fields;
+using RoomTools.UI.Pages;
 using RoomTools.UI.Styling;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -685,7 +686,7 @@ internal sealed class RoomToolsMenu : IDisposable
         // midRunAwaitOutro phase.
         var midRunAwaitIncluded = !window.IsOpen && !page
             && RoomControls.HostRoom is not null
-            && lateJoining.Progress.Exists(entry => entry.Phase == "midRunAwaitOutro");
+            && lateJoining.Progress.Exists(entry => entry.Stage == "midRunAwaitOutro");
         var rosterOpen = loadingPanel!.ShortcutHeld();
         // Because && binds tighter than ||, rosterShortcutEnabled gates only the mid-run await
         // case. In normal gameplay a held shortcut is enough.

@@ -38,7 +38,7 @@ internal static class SliderFields
     ///     guard against a broadcast echo or filter-driven refresh snapping the writer back under
     ///     their pointer.
     /// </summary>
-    internal static void SetSliderValue(SliderInt slider, int value)
+    internal static void SetSliderValue(this SliderInt slider, int value)
     {
         // Writes without raising a change event, so outside updates never reach the change
         // handlers.
@@ -46,7 +46,7 @@ internal static class SliderFields
     }
 
     /// <summary>Adds a labeled slider with a live numeric readout; returns the slider and its readout label.</summary>
-    internal static (SliderInt Slider, Label Readout) AddSliderRow(VisualElement parent, string caption,
+    internal static (SliderInt Slider, Label Readout) AddSliderRow(this VisualElement parent, string caption,
         int initialValue, int minimum, int maximum, Func<int, string> format, Action<int> changed, bool first = false)
     {
         // The row is fixed at 224 pixels wide, and the readout is then right-aligned, replacing
@@ -58,7 +58,7 @@ internal static class SliderFields
     }
 
     /// <summary>Slider with a readout beside it in a shared, non-wrapping row of fixed width.</summary>
-    internal static (SliderInt Slider, Label Readout) AddSliderWithReadout(VisualElement parent, int initialValue,
+    internal static (SliderInt Slider, Label Readout) AddSliderWithReadout(this VisualElement parent, int initialValue,
         int minimum, int maximum, Func<int, string> format, Action<int> changed, int width)
     {
         const int readoutWidth = 70;
@@ -88,7 +88,7 @@ internal static class SliderFields
     }
 
     /// <summary>Updates a slider readout from model data unless the slider is being dragged or holds the pointer.</summary>
-    internal static void SetSliderReadout(SliderInt slider, Label label, int? value, Func<int, string> format)
+    internal static void SetSliderReadout(this SliderInt slider, Label label, int? value, Func<int, string> format)
     {
         if (IsDragging(slider))
             return;

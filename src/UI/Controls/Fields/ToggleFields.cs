@@ -37,7 +37,7 @@ internal static class ToggleFields
     }
 
     /// <summary>Tight inline switch: small gap after the label so rows stay compact.</summary>
-    internal static Toggle AddCompactSwitch(VisualElement parent, string caption, bool value,
+    internal static Toggle AddCompactSwitch(this VisualElement parent, string caption, bool value,
         Action<bool>? changed = null)
     {
         var toggle = MakeSwitch(caption, value, changed);
@@ -145,7 +145,7 @@ internal static class ToggleFields
         return toggle;
     }
 
-    internal static void SetSwitchValue(Toggle toggle, bool? value)
+    internal static void SetSwitchValue(this Toggle toggle, bool? value)
     {
         // Both null and false store false in the underlying Toggle, so only the visuals tell
         // unknown apart from off.
