@@ -1,4 +1,4 @@
-// Stand-in for the engine's colour types (UnityEngine.Color, Color32).
+// Stand-in for the engine's colour types (UnityEngine.Color, Color32) and their hex form (ColorUtility).
 using System;
 
 namespace UnityEngine
@@ -97,6 +97,34 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Color32 c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
+    }
+
+    public static class ColorUtility
+    {
+        /// <summary>"RRGGBB" in upper-case hex.</summary>
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return $"{c.r:X2}{c.g:X2}{c.b:X2}";
+        }
+
+        /// <summary>Reads #RGB, #RGBA, #RRGGBB or #RRGGBBAA; alpha defaults to opaque.</summary>
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = Color.black;
+            if (string.IsNullOrEmpty(htmlString) || htmlString[0] != '#') return false;
+            string hex = htmlString.Substring(1);
+            if (hex.Length == 3 || hex.Length == 4)
+            {
+                var doubled = new System.Text.StringBuilder();
+                foreach (char digit in hex) doubled.Append(digit).Append(digit);
+                hex = doubled.ToString();
+            }
+            if (hex.Length == 6) hex += "FF";
+            if (hex.Length != 8 || !uint.TryParse(hex, System.Globalization.NumberStyles.AllowHexSpecifier, null, out uint value)) return false;
+            color = new Color32((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value);
+            return true;
+        }
     }
 
     public partial struct Vector4 : IEquatable<Vector4>

@@ -37,14 +37,17 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
         public static bool anyKey => Held.Count > 0;
         public static bool anyKeyDown => Down.Count > 0;
+        /// <summary>In pixels from the bottom left of the screen.</summary>
+        public static Vector3 mousePosition => StandInInput.MousePosition;
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     }
 
     /// <summary>
-    /// Not part of the engine: the stand-in's keyboard and mouse buttons, for the example and the
-    /// tests. Press holds a key for the next frame only; Hold keeps it down until Release.
+    /// Not part of the engine: the stand-in's keyboard and mouse, for the example and the tests.
+    /// Press holds a key (or KeyCode.Mouse0 + n, a mouse button) for the next frame only; Hold keeps
+    /// it down until Release. MousePosition is where Input.mousePosition puts the pointer.
     /// </summary>
     public static class StandInInput
     {
@@ -57,7 +60,10 @@ namespace UnityEngine
             StandInPlayer.FrameStarted += Latch;
             StandInPlayer.FrameEnded += Clear;
             StandInPlayer.ResetHooks += ReleaseAll;
+            StandInPlayer.ResetHooks += () => MousePosition = Vector3.zero;
         }
+
+        public static Vector3 MousePosition { get; set; }
 
         /// <summary>The key goes down in the next frame and up in the one after.</summary>
         public static void Press(KeyCode key) => PendingDown.Add((key, false));

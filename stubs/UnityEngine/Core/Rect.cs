@@ -67,6 +67,26 @@ namespace UnityEngine
         public bool Intersects(Bounds other) =>
             min.x <= other.max.x && max.x >= other.min.x && min.y <= other.max.y && max.y >= other.min.y && min.z <= other.max.z && max.z >= other.min.z;
 
+        /// <summary>Whether the ray meets the box; distance is where it enters (negative when it starts inside).</summary>
+        public bool IntersectRay(Ray ray, out float distance)
+        {
+            float enter = float.NegativeInfinity, leave = float.PositiveInfinity;
+            Vector3 origin = ray.origin, direction = ray.direction, low = min, high = max;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (Math.Abs(direction[axis]) < 1e-8f)
+                {
+                    if (origin[axis] < low[axis] || origin[axis] > high[axis]) { distance = 0f; return false; }
+                    continue;
+                }
+                float a = (low[axis] - origin[axis]) / direction[axis], b = (high[axis] - origin[axis]) / direction[axis];
+                enter = Math.Max(enter, Math.Min(a, b));
+                leave = Math.Min(leave, Math.Max(a, b));
+            }
+            distance = enter;
+            return leave >= Math.Max(enter, 0f);
+        }
+
         public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
 
         public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;

@@ -1,7 +1,7 @@
 // Not part of the engine: the stand-in's own frame loop, for the example and the tests. Frame()
-// does what the engine's player loop does once: advances Time, runs FixedUpdate, Start, Update,
-// coroutines, LateUpdate and the hooks the other stand-ins register (input, physics, UI), and
-// destroys what was destroyed during the frame.
+// does what the engine's player loop does once: advances Time, runs the fixed steps that are due
+// (FixedUpdate, then the physics stand-in), Start, Update, coroutines, LateUpdate and the hooks the
+// other stand-ins register (input, physics, UI), and destroys what was destroyed during the frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +24,7 @@ namespace UnityEngine
         /// <summary>Runs first in each frame, after Time advances (the input stand-in latches keys here).</summary>
         public static event Action FrameStarted;
 
-        /// <summary>Runs after FixedUpdate (the physics stand-in steps bodies here).</summary>
+        /// <summary>Runs after FixedUpdate in each fixed step (the physics stand-in steps bodies here).</summary>
         public static event Action PhysicsStep;
 
         /// <summary>Runs after LateUpdate (the UI stand-in runs its scheduled items here).</summary>
@@ -55,10 +55,15 @@ namespace UnityEngine
                 Time.time += Time.deltaTime;
                 FrameStarted?.Invoke();
 
+                // Fixed steps of Time.fixedDeltaTime catch up with the game clock, as in the engine:
+                // at 60 frames a second and the default 0.02 s step, most frames run one, some none.
                 Time.inFixedTimeStep = true;
-                Time.fixedTime = Time.time;
-                ForEachBehaviour("FixedUpdate");
-                PhysicsStep?.Invoke();
+                while (Time.fixedDeltaTime > 0f && Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1e-5f)
+                {
+                    Time.fixedTime += Time.fixedDeltaTime;
+                    ForEachBehaviour("FixedUpdate");
+                    PhysicsStep?.Invoke();
+                }
                 Time.inFixedTimeStep = false;
 
                 RunTimers();
@@ -143,6 +148,7 @@ namespace UnityEngine
             Coroutines.Clear();
             Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = Time.fixedTime = 0f;
             Time.timeScale = 1f;
+            Time.fixedDeltaTime = 0.02f;
             Time.frameCount = 0;
             LevelLoadTime = 0f;
             ResetHooks?.Invoke();

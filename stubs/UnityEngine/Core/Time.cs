@@ -1,4 +1,5 @@
-// Stand-in for the engine's clock (UnityEngine.Time): advanced only by StandInPlayer.Frame.
+// Stand-in for the engine's clock (UnityEngine.Time): advanced only by StandInPlayer.Frame. Inside
+// FixedUpdate and the physics step, deltaTime reads the fixed step, as in the engine.
 namespace UnityEngine
 {
     public static partial class Time
@@ -7,7 +8,13 @@ namespace UnityEngine
         public static double timeAsDouble => time;
         public static float unscaledTime { get; internal set; }
         public static double unscaledTimeAsDouble => unscaledTime;
-        public static float deltaTime { get; internal set; }
+        private static float frameDeltaTime;
+
+        public static float deltaTime
+        {
+            get => inFixedTimeStep ? fixedDeltaTime : frameDeltaTime;
+            internal set => frameDeltaTime = value;
+        }
         public static float unscaledDeltaTime { get; internal set; }
         public static float smoothDeltaTime => deltaTime;
         public static float fixedTime { get; internal set; }

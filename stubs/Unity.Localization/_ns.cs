@@ -1,2 +1,0 @@
-namespace UnityEngine.Localization { internal class __Placeholder {} }
-namespace UnityEngine.Localization.Settings { internal class __Placeholder {} }

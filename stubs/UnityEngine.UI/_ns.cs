@@ -1,1 +1,0 @@
-namespace UnityEngine.UI { internal class __Placeholder {} }
