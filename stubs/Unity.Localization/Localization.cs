@@ -37,8 +37,6 @@ namespace UnityEngine.Localization
     /// <summary>Names one entry of one string table collection.</summary>
     public class LocalizedString
     {
-        public LocalizedString() { }
-
         public LocalizedString(TableReference tableReference, TableEntryReference entryReference)
         {
             TableReference = tableReference;
@@ -88,7 +86,7 @@ namespace UnityEngine.Localization.Tables
 
         public long KeyId { get; }
 
-        public string Value { get; set; }
+        internal string Value { get; set; }
 
         public string GetLocalizedString() => Value;
     }
@@ -102,7 +100,7 @@ namespace UnityEngine.Localization.Tables
 
         public LocaleIdentifier LocaleIdentifier { get; set; }
 
-        public IReadOnlyList<StringTableEntry> Entries => entries;
+        internal IReadOnlyList<StringTableEntry> Entries => entries;
 
         /// <summary>Adds or replaces the entry for key; its key id is the next free one.</summary>
         public StringTableEntry AddEntry(string key, string localized)
@@ -131,13 +129,7 @@ namespace UnityEngine.Localization.Settings
 
     public struct TableEntryResult
     {
-        internal TableEntryResult(StringTable table, StringTableEntry entry)
-        {
-            Table = table;
-            Entry = entry;
-        }
-
-        public StringTable Table { get; }
+        internal TableEntryResult(StringTableEntry entry) => Entry = entry;
 
         public StringTableEntry Entry { get; }
     }
@@ -156,7 +148,7 @@ namespace UnityEngine.Localization.Settings
                 if (table.TableCollectionName != tableReference.TableCollectionName) continue;
                 if (locale && !table.LocaleIdentifier.Equals(locale.Identifier)) continue;
                 StringTableEntry entry = table.Entries.FirstOrDefault(tableEntryReference.Matches);
-                if (entry != null) return new TableEntryResult(table, entry);
+                if (entry != null) return new TableEntryResult(entry);
             }
             return default;
         }

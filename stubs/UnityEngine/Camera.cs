@@ -27,7 +27,7 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
 
         /// <summary>Width over height of the area drawn to.</summary>
-        public float aspect
+        internal float aspect
         {
             get
             {

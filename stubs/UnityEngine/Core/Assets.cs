@@ -42,8 +42,6 @@ namespace UnityEngine
         public bool Create() => created = true;
 
         public void Release() => created = false;
-
-        public bool IsCreated() => created;
     }
 
     public partial class Sprite : Object { }

@@ -47,9 +47,9 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 1 << 2;
+        internal const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
+        internal const int AllLayers = ~0;
 
         private static readonly Vector3 DefaultGravity = new Vector3(0f, -9.81f, 0f);
 
@@ -183,12 +183,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         private int mask;
-
-        public int value
-        {
-            get => mask;
-            set => mask = value;
-        }
 
         public static implicit operator int(LayerMask mask) => mask.mask;
 

@@ -318,7 +318,7 @@ namespace UnityEngine
         public Vector3 point { get; }
 
         /// <summary>Points away from the other collider's surface.</summary>
-        public Vector3 normal { get; }
+        internal Vector3 normal { get; }
     }
 
     /// <summary>What an OnCollision message tells one side: the other collider and where they touch.</summary>
