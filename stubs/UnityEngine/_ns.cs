@@ -1,3 +1,1 @@
-namespace UnityEngine.UIElements { internal class __Placeholder {} }
 namespace UnityEngine.Networking { internal class __Placeholder {} }
-namespace UnityEngine.TextCore.Text { internal class __Placeholder {} }
