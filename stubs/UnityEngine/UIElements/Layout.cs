@@ -133,6 +133,20 @@ namespace UnityEngine.UIElements
         /// <summary>The border-box size an element asks for; NaN marks an unknown available size.</summary>
         internal static Vector2 Measure(VisualElement e, float availableWidth, float availableHeight)
         {
+            var key = (pass, availableWidth, availableHeight);
+            if (e.measured.Key.Equals(key)) return e.measured.Size;
+            Vector2 size = MeasureNow(e, availableWidth, availableHeight);
+            e.measured = (key, size);
+            return size;
+        }
+
+        /// <summary>Counts layout passes, so a size measured earlier in the same pass is reused.</summary>
+        private static int pass;
+
+        internal static void BeginPass() => pass++;
+
+        private static Vector2 MeasureNow(VisualElement e, float availableWidth, float availableHeight)
+        {
             float? width = Fixed(e.style.width, availableWidth), height = Fixed(e.style.height, availableHeight);
             if (!width.HasValue || !height.HasValue)
             {
@@ -242,7 +256,7 @@ namespace UnityEngine.UIElements
                 float? basis = Fixed(s.flexBasis, mainSpace) ?? Fixed(row ? s.width : s.height, mainSpace);
                 if (!basis.HasValue)
                 {
-                    Vector2 measured = Measure(child, row ? float.NaN : crossSpace - m.Horizontal, row ? crossSpace - m.Vertical : float.NaN);
+                    Vector2 measured = Measure(child, row ? float.NaN : crossSpace - m.Horizontal, float.NaN);
                     basis = row ? measured.x : measured.y;
                 }
                 sizes[i] = basis.Value;
@@ -286,11 +300,13 @@ namespace UnityEngine.UIElements
                 float cross;
                 if (crossFixed.HasValue) cross = crossFixed.Value;
                 else if (align == Align.Stretch) cross = crossSpace - crossMargins;
-                else
+                else if (row)
                 {
-                    Vector2 measured = Measure(child, row ? sizes[i] : float.NaN, row ? float.NaN : sizes[i]);
-                    cross = row ? measured.y : measured.x;
+                    // Measured again at its final width only when that is narrower, where text may wrap.
+                    Vector2 natural = Measure(child, float.NaN, float.NaN);
+                    cross = sizes[i] < natural.x - 0.5f ? Measure(child, sizes[i], float.NaN).y : natural.y;
                 }
+                else cross = Measure(child, crossSpace - m.Horizontal, float.NaN).x;
                 cross = row ? ClampHeight(child, cross, inner.height) : ClampWidth(child, cross, inner.width);
                 float crossPosition = align switch
                 {

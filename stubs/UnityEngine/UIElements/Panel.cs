@@ -206,6 +206,7 @@ namespace UnityEngine.UIElements
                 layoutDirty = false;
                 laidOutSize = size;
                 var moved = new List<(VisualElement Element, Rect OldRect)>();
+                LayoutEngine.BeginPass();
                 LayoutEngine.Place(visualTree, new Rect(Vector2.zero, size), moved);
                 foreach ((VisualElement element, Rect oldRect) in moved)
                 {

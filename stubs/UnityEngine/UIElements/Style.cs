@@ -3,7 +3,6 @@
 // StyleKeyword.Null. There are no style sheets: the layout and resolved styles read these values.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine.TextCore.Text;
 
 namespace UnityEngine.UIElements
@@ -376,21 +375,20 @@ namespace UnityEngine.UIElements
         FontDefinition unityFontDefinition { get; }
     }
 
-    /// <summary>The values set in code on one element; setting a StyleKeyword.Null value removes it.</summary>
+    /// <summary>The values set in code on one element, one slot per property; setting a StyleKeyword.Null value clears it.</summary>
     internal sealed class InlineStyle : IStyle
     {
         private readonly VisualElement owner;
-        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private const int PropertyCount = 55;
+        private readonly object[] values = new object[PropertyCount];
 
         internal InlineStyle(VisualElement owner) => this.owner = owner;
 
-        private T Get<T>(T unset, [CallerMemberName] string property = null) =>
-            values.TryGetValue(property, out object value) ? (T)value : unset;
+        private T Get<T>(T unset, int property) => values[property] is T value ? value : unset;
 
-        private void Set<T>(T value, StyleKeyword keyword, [CallerMemberName] string property = null)
+        private void Set<T>(T value, StyleKeyword keyword, int property)
         {
-            if (keyword == StyleKeyword.Null) values.Remove(property);
-            else values[property] = value;
+            values[property] = keyword == StyleKeyword.Null ? (object)null : value;
             owner.MarkLayoutDirty();
         }
 
@@ -398,61 +396,61 @@ namespace UnityEngine.UIElements
         private static readonly StyleFloat NoFloat = new StyleFloat(StyleKeyword.Null);
         private static readonly StyleColor NoColor = new StyleColor(StyleKeyword.Null);
 
-        public StyleEnum<Align> alignItems { get => Get(new StyleEnum<Align>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleEnum<Align> alignSelf { get => Get(new StyleEnum<Align>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleColor backgroundColor { get => Get(NoColor); set => Set(value, value.keyword); }
-        public StyleBackground backgroundImage { get => Get(new StyleBackground(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleColor borderBottomColor { get => Get(NoColor); set => Set(value, value.keyword); }
-        public StyleLength borderBottomLeftRadius { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength borderBottomRightRadius { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleFloat borderBottomWidth { get => Get(NoFloat); set => Set(value, value.keyword); }
-        public StyleColor borderLeftColor { get => Get(NoColor); set => Set(value, value.keyword); }
-        public StyleFloat borderLeftWidth { get => Get(NoFloat); set => Set(value, value.keyword); }
-        public StyleColor borderRightColor { get => Get(NoColor); set => Set(value, value.keyword); }
-        public StyleFloat borderRightWidth { get => Get(NoFloat); set => Set(value, value.keyword); }
-        public StyleColor borderTopColor { get => Get(NoColor); set => Set(value, value.keyword); }
-        public StyleLength borderTopLeftRadius { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength borderTopRightRadius { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleFloat borderTopWidth { get => Get(NoFloat); set => Set(value, value.keyword); }
-        public StyleLength bottom { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleColor color { get => Get(NoColor); set => Set(value, value.keyword); }
-        public StyleEnum<DisplayStyle> display { get => Get(new StyleEnum<DisplayStyle>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleLength flexBasis { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleEnum<FlexDirection> flexDirection { get => Get(new StyleEnum<FlexDirection>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleFloat flexGrow { get => Get(NoFloat); set => Set(value, value.keyword); }
-        public StyleFloat flexShrink { get => Get(NoFloat); set => Set(value, value.keyword); }
-        public StyleEnum<Wrap> flexWrap { get => Get(new StyleEnum<Wrap>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleLength fontSize { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength height { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleEnum<Justify> justifyContent { get => Get(new StyleEnum<Justify>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleLength left { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength marginBottom { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength marginLeft { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength marginRight { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength marginTop { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength maxWidth { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength minHeight { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength minWidth { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleFloat opacity { get => Get(NoFloat); set => Set(value, value.keyword); }
-        public StyleEnum<Overflow> overflow { get => Get(new StyleEnum<Overflow>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleLength paddingBottom { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength paddingLeft { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength paddingRight { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleLength paddingTop { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleEnum<Position> position { get => Get(new StyleEnum<Position>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleLength right { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleEnum<TextOverflow> textOverflow { get => Get(new StyleEnum<TextOverflow>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleTextShadow textShadow { get => Get(new StyleTextShadow(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleLength top { get => Get(NoLength); set => Set(value, value.keyword); }
-        public StyleList<TimeValue> transitionDuration { get => Get(new StyleList<TimeValue>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleList<StylePropertyName> transitionProperty { get => Get(new StyleList<StylePropertyName>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleTranslate translate { get => Get(new StyleTranslate(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleFontDefinition unityFontDefinition { get => Get(new StyleFontDefinition(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleEnum<FontStyle> unityFontStyleAndWeight { get => Get(new StyleEnum<FontStyle>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleEnum<TextAnchor> unityTextAlign { get => Get(new StyleEnum<TextAnchor>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleEnum<Visibility> visibility { get => Get(new StyleEnum<Visibility>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleEnum<WhiteSpace> whiteSpace { get => Get(new StyleEnum<WhiteSpace>(StyleKeyword.Null)); set => Set(value, value.keyword); }
-        public StyleLength width { get => Get(NoLength); set => Set(value, value.keyword); }
+        public StyleEnum<Align> alignItems { get => Get(new StyleEnum<Align>(StyleKeyword.Null), 0); set => Set(value, value.keyword, 0); }
+        public StyleEnum<Align> alignSelf { get => Get(new StyleEnum<Align>(StyleKeyword.Null), 1); set => Set(value, value.keyword, 1); }
+        public StyleColor backgroundColor { get => Get(NoColor, 2); set => Set(value, value.keyword, 2); }
+        public StyleBackground backgroundImage { get => Get(new StyleBackground(StyleKeyword.Null), 3); set => Set(value, value.keyword, 3); }
+        public StyleColor borderBottomColor { get => Get(NoColor, 4); set => Set(value, value.keyword, 4); }
+        public StyleLength borderBottomLeftRadius { get => Get(NoLength, 5); set => Set(value, value.keyword, 5); }
+        public StyleLength borderBottomRightRadius { get => Get(NoLength, 6); set => Set(value, value.keyword, 6); }
+        public StyleFloat borderBottomWidth { get => Get(NoFloat, 7); set => Set(value, value.keyword, 7); }
+        public StyleColor borderLeftColor { get => Get(NoColor, 8); set => Set(value, value.keyword, 8); }
+        public StyleFloat borderLeftWidth { get => Get(NoFloat, 9); set => Set(value, value.keyword, 9); }
+        public StyleColor borderRightColor { get => Get(NoColor, 10); set => Set(value, value.keyword, 10); }
+        public StyleFloat borderRightWidth { get => Get(NoFloat, 11); set => Set(value, value.keyword, 11); }
+        public StyleColor borderTopColor { get => Get(NoColor, 12); set => Set(value, value.keyword, 12); }
+        public StyleLength borderTopLeftRadius { get => Get(NoLength, 13); set => Set(value, value.keyword, 13); }
+        public StyleLength borderTopRightRadius { get => Get(NoLength, 14); set => Set(value, value.keyword, 14); }
+        public StyleFloat borderTopWidth { get => Get(NoFloat, 15); set => Set(value, value.keyword, 15); }
+        public StyleLength bottom { get => Get(NoLength, 16); set => Set(value, value.keyword, 16); }
+        public StyleColor color { get => Get(NoColor, 17); set => Set(value, value.keyword, 17); }
+        public StyleEnum<DisplayStyle> display { get => Get(new StyleEnum<DisplayStyle>(StyleKeyword.Null), 18); set => Set(value, value.keyword, 18); }
+        public StyleLength flexBasis { get => Get(NoLength, 19); set => Set(value, value.keyword, 19); }
+        public StyleEnum<FlexDirection> flexDirection { get => Get(new StyleEnum<FlexDirection>(StyleKeyword.Null), 20); set => Set(value, value.keyword, 20); }
+        public StyleFloat flexGrow { get => Get(NoFloat, 21); set => Set(value, value.keyword, 21); }
+        public StyleFloat flexShrink { get => Get(NoFloat, 22); set => Set(value, value.keyword, 22); }
+        public StyleEnum<Wrap> flexWrap { get => Get(new StyleEnum<Wrap>(StyleKeyword.Null), 23); set => Set(value, value.keyword, 23); }
+        public StyleLength fontSize { get => Get(NoLength, 24); set => Set(value, value.keyword, 24); }
+        public StyleLength height { get => Get(NoLength, 25); set => Set(value, value.keyword, 25); }
+        public StyleEnum<Justify> justifyContent { get => Get(new StyleEnum<Justify>(StyleKeyword.Null), 26); set => Set(value, value.keyword, 26); }
+        public StyleLength left { get => Get(NoLength, 27); set => Set(value, value.keyword, 27); }
+        public StyleLength marginBottom { get => Get(NoLength, 28); set => Set(value, value.keyword, 28); }
+        public StyleLength marginLeft { get => Get(NoLength, 29); set => Set(value, value.keyword, 29); }
+        public StyleLength marginRight { get => Get(NoLength, 30); set => Set(value, value.keyword, 30); }
+        public StyleLength marginTop { get => Get(NoLength, 31); set => Set(value, value.keyword, 31); }
+        public StyleLength maxWidth { get => Get(NoLength, 32); set => Set(value, value.keyword, 32); }
+        public StyleLength minHeight { get => Get(NoLength, 33); set => Set(value, value.keyword, 33); }
+        public StyleLength minWidth { get => Get(NoLength, 34); set => Set(value, value.keyword, 34); }
+        public StyleFloat opacity { get => Get(NoFloat, 35); set => Set(value, value.keyword, 35); }
+        public StyleEnum<Overflow> overflow { get => Get(new StyleEnum<Overflow>(StyleKeyword.Null), 36); set => Set(value, value.keyword, 36); }
+        public StyleLength paddingBottom { get => Get(NoLength, 37); set => Set(value, value.keyword, 37); }
+        public StyleLength paddingLeft { get => Get(NoLength, 38); set => Set(value, value.keyword, 38); }
+        public StyleLength paddingRight { get => Get(NoLength, 39); set => Set(value, value.keyword, 39); }
+        public StyleLength paddingTop { get => Get(NoLength, 40); set => Set(value, value.keyword, 40); }
+        public StyleEnum<Position> position { get => Get(new StyleEnum<Position>(StyleKeyword.Null), 41); set => Set(value, value.keyword, 41); }
+        public StyleLength right { get => Get(NoLength, 42); set => Set(value, value.keyword, 42); }
+        public StyleEnum<TextOverflow> textOverflow { get => Get(new StyleEnum<TextOverflow>(StyleKeyword.Null), 43); set => Set(value, value.keyword, 43); }
+        public StyleTextShadow textShadow { get => Get(new StyleTextShadow(StyleKeyword.Null), 44); set => Set(value, value.keyword, 44); }
+        public StyleLength top { get => Get(NoLength, 45); set => Set(value, value.keyword, 45); }
+        public StyleList<TimeValue> transitionDuration { get => Get(new StyleList<TimeValue>(StyleKeyword.Null), 46); set => Set(value, value.keyword, 46); }
+        public StyleList<StylePropertyName> transitionProperty { get => Get(new StyleList<StylePropertyName>(StyleKeyword.Null), 47); set => Set(value, value.keyword, 47); }
+        public StyleTranslate translate { get => Get(new StyleTranslate(StyleKeyword.Null), 48); set => Set(value, value.keyword, 48); }
+        public StyleFontDefinition unityFontDefinition { get => Get(new StyleFontDefinition(StyleKeyword.Null), 49); set => Set(value, value.keyword, 49); }
+        public StyleEnum<FontStyle> unityFontStyleAndWeight { get => Get(new StyleEnum<FontStyle>(StyleKeyword.Null), 50); set => Set(value, value.keyword, 50); }
+        public StyleEnum<TextAnchor> unityTextAlign { get => Get(new StyleEnum<TextAnchor>(StyleKeyword.Null), 51); set => Set(value, value.keyword, 51); }
+        public StyleEnum<Visibility> visibility { get => Get(new StyleEnum<Visibility>(StyleKeyword.Null), 52); set => Set(value, value.keyword, 52); }
+        public StyleEnum<WhiteSpace> whiteSpace { get => Get(new StyleEnum<WhiteSpace>(StyleKeyword.Null), 53); set => Set(value, value.keyword, 53); }
+        public StyleLength width { get => Get(NoLength, 54); set => Set(value, value.keyword, 54); }
     }
 
     /// <summary>Inherited values that an element shows: its own inline value, else its nearest ancestor's.</summary>

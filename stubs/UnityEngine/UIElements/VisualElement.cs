@@ -105,6 +105,8 @@ namespace UnityEngine.UIElements
         internal bool fillsParent;
         /// <summary>Set on a scroll view's viewport, whose one child is the scrolled content.</summary>
         internal ScrollView scrollView;
+        /// <summary>The last size measured in a layout pass, with the pass and the sizes it was measured against.</summary>
+        internal ((int Pass, float Width, float Height) Key, Vector2 Size) measured;
 
         public VisualElement() => inlineStyle = new InlineStyle(this);
 
@@ -316,12 +318,25 @@ namespace UnityEngine.UIElements
             if (canGrabFocus) elementPanel.focusController.SwitchFocus(this);
         }
 
+        /// <summary>Releases the focus held by this element, or with delegatesFocus by one of its children.</summary>
+        public override void Blur()
+        {
+            if (focusController?.focusedElement is VisualElement focused && (focused == this || delegatesFocus && Contains(focused)))
+                focusController.SwitchFocus(null);
+        }
+
         // Events ----------------------------------------------------------------------------
 
-        /// <summary>Dispatches the event to its target, or to this element when it has none.</summary>
+        /// <summary>
+        /// Dispatches the event to its target, or to this element when it has none. A pointer
+        /// press, move, release or cancel goes to the element that holds that pointer's capture.
+        /// </summary>
         public override void SendEvent(EventBase e)
         {
             if (e is null) return;
+            if (e is IPointerEvent pointer && !(e is ClickEvent || e is PointerEnterEvent || e is PointerLeaveEvent)
+                && elementPanel?.GetCapture(pointer.pointerId) is VisualElement capturing)
+                e.target = capturing;
             e.target ??= this;
             EventDispatch.Dispatch(e, e.target as VisualElement ?? this);
         }
