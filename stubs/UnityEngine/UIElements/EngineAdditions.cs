@@ -1,19 +1,10 @@
 // Stand-in for the engine types that UI Toolkit's stand-in needs beside its own namespace
-// (UnityEngine.TextAnchor, FontStyle, EventModifiers, Vector2Int, ScriptableObject) and the
-// encoded bytes that ImageConversion keeps on a Texture2D.
+// (UnityEngine.EventModifiers, Vector2Int) and the encoded bytes that ImageConversion keeps on a
+// Texture2D.
 using System;
 
 namespace UnityEngine
 {
-    public enum TextAnchor
-    {
-        UpperLeft, UpperCenter, UpperRight,
-        MiddleLeft, MiddleCenter, MiddleRight,
-        LowerLeft, LowerCenter, LowerRight,
-    }
-
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-
     [Flags]
     public enum EventModifiers
     {
@@ -39,19 +30,6 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Vector2Int v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
         public override string ToString() => $"({x}, {y})";
-    }
-
-    /// <summary>An asset object made in code; it lives in the object registry until destroyed.</summary>
-    public partial class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var instance = (ScriptableObject)Activator.CreateInstance(type, true);
-            instance.name = string.Empty;
-            return instance;
-        }
     }
 
     public partial class Texture2D
