@@ -217,13 +217,19 @@ namespace UnityEngine.UIElements
             }
         }
 
+        /// <summary>Calls generateVisualContent on the displayed elements whose repaint is due.</summary>
         private void Repaint()
         {
-            foreach (VisualElement element in visualTree.SelfAndDescendants().ToArray())
+            var pending = new Stack<VisualElement>();
+            pending.Push(visualTree);
+            while (pending.Count > 0)
             {
+                VisualElement element = pending.Pop();
+                if (element.style.display == DisplayStyle.None || element.elementPanel != this) continue;
+                for (int i = element.children.Count - 1; i >= 0; i--) pending.Push(element.children[i]);
                 if (!element.repaintPending) continue;
                 element.repaintPending = false;
-                if (element.generateVisualContent is null || element.elementPanel != this) continue;
+                if (element.generateVisualContent is null) continue;
                 try
                 {
                     element.generateVisualContent(new MeshGenerationContext(element));

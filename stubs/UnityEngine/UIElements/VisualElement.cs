@@ -133,7 +133,6 @@ namespace UnityEngine.UIElements
         public IPanel panel => elementPanel;
         public override FocusController focusController => elementPanel?.focusController;
         public IVisualElementScheduler schedule => scheduler ??= new ElementScheduler(this);
-        internal ElementScheduler ScheduledItems => scheduler;
 
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
 
