@@ -1,2 +1,0 @@
-namespace UnityEngine.UIElements { internal class __Placeholder {} }
-namespace UnityEngine.TextCore.Text { internal class __Placeholder {} }
