@@ -414,7 +414,7 @@ internal sealed class RoomPage : VisualElement
                 lastLimit = capacitySetting.Value;
                 SliderFields.SetSliderValue(capacity, lastLimit);
                 if (LateJoining.IsSupported)
-                    lateJoining.RefreshAccess(Time.unscaledTime, refreshPresented: true);
+                    lateJoining.RefreshAccess(Time.unscaledTime, true);
             }
         }
         // The slider is moved only when the room's limit itself changed, so an unapplied drag
@@ -557,7 +557,7 @@ internal sealed class RoomPage : VisualElement
         {
             capacitySetting.Value = value;
             if (LateJoining.IsSupported && current == RoomControls.HostRoom)
-                lateJoining.RefreshAccess(Time.unscaledTime, refreshPresented: true);
+                lateJoining.RefreshAccess(Time.unscaledTime, true);
         }
         // The refresh runs first, so when the room has not changed, lastLimit already matches and
         // the reset below is what moves a rejected value back.

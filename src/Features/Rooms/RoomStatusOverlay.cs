@@ -1,7 +1,6 @@
 using Photon.Realtime;
 using RoomTools.Game;
 using RoomTools.Localization;
-using RoomTools.Runtime;
 using RoomTools.UI.Styling;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -21,7 +21,16 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
         }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height)
+        {
+            format = textureFormat;
+        }
+
+        public TextureFormat format { get; } = TextureFormat.RGBA32;
     }
+
+    public enum TextureFormat { RGBA32 = 4 }
 
     public partial class RenderTexture : Texture
     {
