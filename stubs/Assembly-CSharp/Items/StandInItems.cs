@@ -74,6 +74,12 @@ internal static class StandInItems
         if (StatsManager.instance)
             foreach (Item item in ItemList)
                 if (!StatsManager.instance.itemDictionary.ContainsKey(item.name)) StatsManager.instance.itemDictionary[item.name] = item;
+        if (AssetManager.instance)
+        {
+            if (!AssetManager.instance.enemyValuableSmall) AssetManager.instance.enemyValuableSmall = Templates[OrbPath(100)];
+            if (!AssetManager.instance.enemyValuableMedium) AssetManager.instance.enemyValuableMedium = Templates[OrbPath(300)];
+            if (!AssetManager.instance.enemyValuableBig) AssetManager.instance.enemyValuableBig = Templates[OrbPath(301)];
+        }
         if (RunManager.instance)
             foreach (Level level in RunManager.instance.levels.Where(level => level))
                 foreach (LevelValuables presets in level.ValuablePresets.Where(presets => presets))
