@@ -117,5 +117,6 @@ public partial class LevelGenerator
         }
         if (!ValuableDiscover.instance) new GameObject("Valuable Discover").AddComponent<ValuableDiscover>();
         if (!CosmeticWorldObjectUI.instance) new GameObject("Cosmetic World Object UI").AddComponent<CosmeticWorldObjectUI>();
+        if (!CosmeticTokenUI.instance) new GameObject("Cosmetic Token UI").AddComponent<CosmeticTokenUI>();
     }
 }
