@@ -1,0 +1,272 @@
+// Not part of the game: the game stand-in's own entry, for the example and the tests: it starts the game (Boot), hosts a room, lets remote players join and leave, moves the run between levels, answers for the remote players' clients, describes the game's state, and resets everything.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using Photon.Pun;
+using Photon.Realtime;
+using Steamworks;
+using Steamworks.Data;
+using UnityEngine;
+
+public static partial class GameStandIn
+{
+    /// <summary>The local account's Steam ID and name.</summary>
+    public const ulong LocalSteamId = 76561190000000001UL;
+    public const string LocalName = "Host";
+
+    /// <summary>Frames a wait for the game gives up after.</summary>
+    public const int WaitFrames = 3000;
+
+    private static ulong nextRemoteSteamId = LocalSteamId + 1;
+    private static int outboxSeen;
+    private static bool hooked;
+    private static Lobby lobby;
+
+    /// <summary>Remote players whose client (played by the stand-in) answers the host: loads the level,
+    /// instantiates its avatar and reports ready. A player added with responsive false never answers.</summary>
+    private static readonly Dictionary<int, bool> RemoteClients = new Dictionary<int, bool>();
+
+    /// <summary>
+    /// Starts the game as its executable does: signs the local account in to Steam and Photon, creates the
+    /// persistent managers (game, data, run, director, stats, network, menus, loading screen, assets,
+    /// input, profile) and loads the main menu. Returns once the main menu is up.
+    /// </summary>
+    public static void Boot()
+    {
+        if (!hooked)
+        {
+            hooked = true;
+            StandInPlayer.FrameStarted += AnswerRemoteClients;
+        }
+        if (!SteamClient.IsValid) SteamStandIn.SignIn(LocalSteamId, LocalName);
+        if (!PhotonNetwork.IsConnected) PhotonStandIn.Connect(SteamClient.Name, SteamClient.SteamId.Value.ToString(CultureInfo.InvariantCulture), "eu");
+        if (RunManager.instance) return;
+        Persistent("Game Manager", typeof(GameManager), typeof(DataDirector), typeof(SteamLobbyManager), typeof(InputManager), typeof(MetaManager));
+        GameObject run = Persistent("Run Manager", typeof(PhotonView));
+        run.GetComponent<PhotonView>().ViewID = 991;
+        run.AddComponent<RunManagerPUN>();
+        run.AddComponent<RunManager>();
+        Persistent("Game Director", typeof(GameDirector));
+        Persistent("Stats Manager", typeof(StatsManager));
+        GameObject pun = Persistent("Pun Manager", typeof(PhotonView));
+        pun.GetComponent<PhotonView>().ViewID = 992;
+        pun.AddComponent<PunManager>();
+        Persistent("Network Manager", typeof(NetworkManager));
+        Persistent("Menu Manager", typeof(MenuManager), typeof(MenuCursor), typeof(CursorManager));
+        Persistent("Loading UI", typeof(LoadingUI));
+        Persistent("Asset Manager", typeof(AssetManager));
+        RunManager.instance.LoadCurrentLevel();
+        WaitForLevel();
+    }
+
+    private static GameObject Persistent(string name, params Type[] components)
+    {
+        var holder = new GameObject(name);
+        UnityEngine.Object.DontDestroyOnLoad(holder);
+        foreach (Type type in components) holder.AddComponent(type);
+        return holder;
+    }
+
+    /// <summary>
+    /// Hosts a room from the main menu: a Steam lobby named after the room and a Photon room of that name,
+    /// with a new save; a public room is listed under its name (as the server list creates it), a private
+    /// one is a friends lobby. Returns the room once the lobby menu is up.
+    /// </summary>
+    public static Room HostRoom(string name, bool publicRoom = false)
+    {
+        Boot();
+        if (PhotonNetwork.InRoom) throw new InvalidOperationException("The local player is already in a room.");
+        lobby = SteamStandIn.CreateLobby(GameManager.instance.maxPlayers);
+        if (publicRoom) lobby.SetPublic();
+        SteamLobbyManager.instance.OnLobbyEntered(lobby);
+        if (MainMenuOpen.instance) MainMenuOpen.instance.MainMenuSetState((int)MainMenuOpen.MainMenuGameModeState.MultiPlayer);
+        GameManager.instance.SetLobbyType(publicRoom ? GameManager.LobbyTypes.Public : GameManager.LobbyTypes.StartPrivate);
+        GameManager.instance.SetConnectRandom(publicRoom);
+        DataDirector.instance.NetworkServerNameSet(name);
+        SemiFunc.SaveFileCreate();
+        if (MenuManager.instance) MenuManager.instance.PageCloseAll();
+        new GameObject("Network Connect").AddComponent<NetworkConnect>();
+        Wait(() => PhotonNetwork.InRoom);
+        WaitForLevel();
+        return PhotonNetwork.CurrentRoom;
+    }
+
+    /// <summary>
+    /// A remote player joins the room, as a real client could: not while the room is closed or full (null
+    /// then). Their client then plays along: it loads the current level, instantiates the player's avatar
+    /// and reports ready, unless responsive is false, in which case it never answers.
+    /// </summary>
+    public static Player AddRemotePlayer(string name, bool responsive = true)
+    {
+        Room room = PhotonNetwork.CurrentRoom ?? throw new InvalidOperationException("Host a room first.");
+        if (!room.IsOpen || room.MaxPlayers > 0 && room.PlayerCount >= room.MaxPlayers) return null;
+        ulong steamId = nextRemoteSteamId++;
+        if (lobby.Id.IsValid) SteamStandIn.AddLobbyMember(lobby, steamId, name);
+        Player player = PhotonStandIn.AddRemotePlayer(name, steamId.ToString(CultureInfo.InvariantCulture));
+        RemoteClients[player.ActorNumber] = responsive;
+        return player;
+    }
+
+    /// <summary>A remote player (by name) leaves the room; false when no such player is in it.</summary>
+    public static bool RemoveRemotePlayer(string name)
+    {
+        Player player = FindPlayer(name);
+        if (player == null || player.IsLocal) return false;
+        RemoteClients.Remove(player.ActorNumber);
+        if (lobby.Id.IsValid && ulong.TryParse(player.UserId, out ulong steamId)) SteamStandIn.RemoveLobbyMember(lobby, steamId);
+        PhotonStandIn.RemoveRemotePlayer(player);
+        return true;
+    }
+
+    public static Player FindPlayer(string name) => PhotonNetwork.PlayerList.FirstOrDefault(player =>
+        !player.IsInactive && string.Equals(player.NickName, name, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Moves the run to a run level (by asset or display name, e.g. "Museum"), or the next run level
+    /// when name is empty; false when no run level has that name. Returns once the level is played.</summary>
+    public static bool GoToLevel(string name = null)
+    {
+        Level level = null;
+        if (!string.IsNullOrEmpty(name))
+        {
+            level = RunManager.instance.levels.FirstOrDefault(candidate =>
+                string.Equals(candidate.name, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(candidate.NarrativeName, name, StringComparison.OrdinalIgnoreCase));
+            if (!level) return false;
+        }
+        RunManager.instance.StandInSetDebugLevel(level);
+        try
+        {
+            RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
+        }
+        finally
+        {
+            RunManager.instance.StandInSetDebugLevel(null);
+        }
+        return WaitForLevel();
+    }
+
+    public static bool GoToShop()
+    {
+        RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.Shop);
+        return WaitForLevel();
+    }
+
+    /// <summary>Back to the lobby menu, where the room waits between runs.</summary>
+    public static bool GoToLobby()
+    {
+        RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
+        return WaitForLevel();
+    }
+
+    /// <summary>Runs frames until the level being loaded is generated and played (or the wait gives up);
+    /// true when it is.</summary>
+    public static bool WaitForLevel() => Wait(() =>
+        RunManager.instance && !RunManager.instance.StandInChanging && LevelGenerator.Instance && LevelGenerator.Instance.Generated
+        && GameDirector.instance && GameDirector.instance.currentState == GameDirector.gameState.Main);
+
+    /// <summary>Runs frames until the condition holds, at most WaitFrames; true when it held.</summary>
+    public static bool Wait(Func<bool> condition)
+    {
+        for (int frame = 0; frame < WaitFrames; frame++)
+        {
+            if (condition()) return true;
+            StandInPlayer.Frame();
+        }
+        return condition();
+    }
+
+    /// <summary>Destroys the game and clears Steam, Photon and the engine: a fresh start for the next test.</summary>
+    public static void Reset()
+    {
+        StandInPlayer.Reset();
+        SteamStandIn.Reset();
+        RemoteClients.Clear();
+        outboxSeen = 0;
+        lobby = default;
+        nextRemoteSteamId = LocalSteamId + 1;
+    }
+
+    /// <summary>
+    /// Plays the remote players' clients, once a frame: each answers what the host sent it as a client
+    /// would (the level's prefab load with its rooms and enemies ready, its own spawn with a spawned
+    /// report, the next level with its outro done), and a player who joined during a level instantiates
+    /// their avatar there.
+    /// </summary>
+    private static void AnswerRemoteClients()
+    {
+        if (!PhotonNetwork.InRoom) return;
+        var replies = new List<Action>();
+        IReadOnlyList<PhotonStandIn.Message> outbox = PhotonStandIn.Outbox;
+        if (outbox.Count < outboxSeen) outboxSeen = 0;
+        for (; outboxSeen < outbox.Count; outboxSeen++)
+        {
+            PhotonStandIn.Message message = outbox[outboxSeen];
+            foreach (int actor in message.TargetActors)
+            {
+                Player player = PhotonNetwork.CurrentRoom.GetPlayer(actor);
+                if (player == null || !RemoteClients.TryGetValue(actor, out bool responsive) || !responsive) continue;
+                int view = message.ViewID;
+                if (message.Rpc == "PrefabsLoadRPC")
+                {
+                    replies.Add(() => PhotonStandIn.ReceiveRpc(player, view, "ModulesReadyRPC"));
+                    replies.Add(() => PhotonStandIn.ReceiveRpc(player, view, "EnemyReadyRPC"));
+                }
+                else if (message.Rpc == "UpdateLevelRPC" && AvatarOf(actor) is PlayerAvatar own)
+                    replies.Add(() => PhotonStandIn.ReceiveRpc(player, own.photonView.ViewID, "OutroDoneRPC"));
+                else if (message.Rpc == "SpawnRPC" && PhotonView.Find(view) is PhotonView avatar && avatar && avatar.OwnerActorNr == actor)
+                    replies.Add(() => PhotonStandIn.ReceiveRpc(player, LevelGenerator.ViewId, "PlayerSpawnedRPC"));
+            }
+        }
+        LevelGenerator level = LevelGenerator.Instance;
+        if (level && level.Generated && !SemiFunc.MenuLevel() || level && level.Generated && SemiFunc.RunIsLobbyMenu())
+        {
+            foreach (var client in RemoteClients)
+            {
+                Player player = PhotonNetwork.CurrentRoom.GetPlayer(client.Key);
+                if (!client.Value || player == null || player.IsInactive) continue;
+                if (AvatarOf(client.Key)) continue;
+                Transform point = level.SpawnPoint(GameDirector.instance.PlayerList.Count);
+                replies.Add(() => PlayerAvatar.StandInSpawn(player, point.position, point.rotation));
+            }
+        }
+        foreach (Action reply in replies) reply();
+    }
+
+    private static PlayerAvatar AvatarOf(int actor) => GameDirector.instance
+        ? GameDirector.instance.PlayerList.FirstOrDefault(avatar => avatar && avatar.photonView && avatar.photonView.OwnerActorNr == actor)
+        : null;
+
+    /// <summary>The game's state as text: the level, the run's money, and each player with health and life.</summary>
+    public static string Describe()
+    {
+        var text = new StringBuilder();
+        RunManager run = RunManager.instance;
+        Level level = run ? run.levelCurrent : null;
+        text.Append("level: ").Append(level ? (string.IsNullOrEmpty(level.NarrativeName) ? level.name : level.NarrativeName) : "none");
+        if (run) text.Append(" (").Append(run.levelsCompleted).Append(" completed)");
+        if (GameDirector.instance) text.Append(", ").Append(GameDirector.instance.currentState);
+        text.AppendLine();
+        if (PhotonNetwork.InRoom)
+            text.Append("room: ").Append(PhotonNetwork.CurrentRoom.Name).Append(", ").Append(PhotonNetwork.CurrentRoom.PlayerCount)
+                .Append('/').Append(PhotonNetwork.CurrentRoom.MaxPlayers).Append(PhotonNetwork.CurrentRoom.IsOpen ? ", open" : ", closed").AppendLine();
+        text.Append("funds: $").Append(SemiFunc.DollarGetString(SemiFunc.StatGetRunCurrency())).AppendLine();
+        text.AppendLine("players:");
+        if (GameDirector.instance)
+            foreach (PlayerAvatar avatar in GameDirector.instance.PlayerList)
+            {
+                if (!avatar) continue;
+                PlayerHealth health = avatar.playerHealth;
+                text.Append("  ").Append(avatar.playerName);
+                if (health) text.Append(": health ").Append(health.health).Append('/').Append(health.maxHealth);
+                text.Append(avatar.deadSet ? ", dead" : ", alive").AppendLine();
+            }
+        DescribeContents(text);
+        return text.ToString();
+    }
+
+    /// <summary>The level's contents (enemies, items and their values, vehicles, extraction points), described
+    /// by the items part of the stand-in.</summary>
+    static partial void DescribeContents(StringBuilder text);
+}
