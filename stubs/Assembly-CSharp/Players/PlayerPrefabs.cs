@@ -123,8 +123,8 @@ internal static class PlayerPrefabs
         return root;
     }
 
-    /// <summary>The local player's controller (its moving body, on the Ignore Raycast layer) and the camera
-    /// rig that follows it; an existing pair in the scene is reused.</summary>
+    /// <summary>The local player's controller (its moving body, on the Ignore Raycast layer, with the map
+    /// tool) and the camera rig that follows it; an existing pair in the scene is reused.</summary>
     internal static void CreateLocalRig(PlayerAvatar avatar, Vector3 position, Quaternion rotation)
     {
         PlayerController controller = PlayerController.instance;
@@ -139,8 +139,10 @@ internal static class PlayerPrefabs
             shape.height = 1.8f;
             shape.radius = 0.3f;
             controller = controllerObject.AddComponent<PlayerController>();
+            controllerObject.AddComponent<MapToolController>();
         }
         controller.playerAvatarScript = avatar;
+        MapToolController.instance.playerAvatar = avatar;
         controller.Teleport(position, rotation);
 
         if (!CameraPosition.instance)
