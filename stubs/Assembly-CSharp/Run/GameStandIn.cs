@@ -31,7 +31,7 @@ public static partial class GameStandIn
     /// <summary>
     /// Starts the game as its executable does: signs the local account in to Steam and Photon, creates the
     /// persistent managers (game, data, run, director, stats, network, menus, loading screen, assets,
-    /// input, profile) and loads the main menu. Returns once the main menu is up.
+    /// audio, languages, input, profile) and loads the main menu. Returns once the main menu is up.
     /// </summary>
     public static void Boot()
     {
@@ -57,6 +57,8 @@ public static partial class GameStandIn
         Persistent("Menu Manager", typeof(MenuManager), typeof(MenuCursor), typeof(CursorManager));
         Persistent("Loading UI", typeof(LoadingUI));
         Persistent("Asset Manager", typeof(AssetManager));
+        Persistent("Audio Manager", typeof(AudioManager));
+        Persistent("Localization Manager", typeof(LocalizationManager));
         RunManager.instance.LoadCurrentLevel();
         WaitForLevel();
     }

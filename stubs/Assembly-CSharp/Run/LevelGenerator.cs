@@ -1,4 +1,4 @@
-// Stand-in for the game's LevelGenerator: builds the current level in the level scene (the truck, its rooms with their room volumes and level points), spawns every player's avatar, has the items and enemies placed (PopulateLevel / PopulateShop), gathers each client's ready reports, announces the end of generation (GenerateDone) and spawns the players at the truck.
+// Stand-in for the game's LevelGenerator: builds the current level in the level scene (the truck with its spawn points and screen, the rooms with their room volumes and level points, the map), spawns every player's avatar, has the items and enemies placed (PopulateLevel / PopulateShop), gathers each client's ready reports, announces the end of generation (GenerateDone) and spawns the players at the truck.
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -212,10 +212,16 @@ public partial class LevelGenerator : MonoBehaviour
             var point = new GameObject("Spawn Point " + (i + 1));
             point.transform.SetParent(Truck.transform, false);
             point.transform.localPosition = new Vector3(i % 2 == 0 ? -1f : 1f, 0f, -2.5f + i / 2 * 2f);
+            point.AddComponent<SpawnPoint>();
             PlayerSpawnPoints.Add(point.transform);
         }
+        var safety = new GameObject("Truck Safety Spawn Point");
+        safety.transform.SetParent(Truck.transform, false);
+        safety.transform.localPosition = new Vector3(0f, 0f, 1f);
+        safety.AddComponent<TruckSafetySpawnPoint>();
         TruckScreenText.StandInCreate(Truck.transform, new Vector3(0f, 1.5f, 3.8f), TruckScreenViewId);
 
+        if (SemiFunc.RunIsLevel()) new GameObject("Map").AddComponent<Map>();
         int modules = Level ? Level.ModuleAmount : 0;
         for (int i = 0; i < modules; i++)
         {
