@@ -232,12 +232,11 @@ public partial class PlayerAvatar : MonoBehaviourPun
     /// does: the local player's through PhotonNetwork.Instantiate (with the local controller and camera
     /// rig), a remote player's as received from that player (PhotonStandIn.ReceiveInstantiate), and,
     /// outside a room, a single player's with room view IDs. In a room it also creates the player's
-    /// voice chat and links it. The input and profile managers are created first if missing. The avatar is added to GameDirector.PlayerList and returned; it is
+    /// voice chat and links it. The avatar is added to GameDirector.PlayerList and returned; it is
     /// spawned (PlayerAvatar.Spawn) by the level's PlayerSpawn when its Start runs.
     /// </summary>
     public static PlayerAvatar StandInSpawn(Player owner, Vector3 position, Quaternion rotation)
     {
-        PlayerPrefabs.CreateManagers();
         PlayerPrefabs.Register();
         bool online = PhotonNetwork.InRoom && owner != null;
         bool local = owner == null || owner.IsLocal;

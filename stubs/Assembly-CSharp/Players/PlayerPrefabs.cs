@@ -1,18 +1,10 @@
-// Not part of the game: the stand-in's network prefabs for a player (the avatar with its parts, and the voice chat), registered in Photon's prefab pool; the local player's controller and camera rig; and the persistent managers of the players' part.
+// Not part of the game: the stand-in's network prefabs for a player (the avatar with its parts, and the voice chat), registered in Photon's prefab pool and the local player's controller and camera rig.
 using Photon.Pun;
 using Photon.Voice.Unity;
 using UnityEngine;
 
 internal static class PlayerPrefabs
 {
-    /// <summary>Creates the persistent managers of the players' part that are missing: the game's input
-    /// (InputManager) and the profile (MetaManager).</summary>
-    internal static void CreateManagers()
-    {
-        if (!InputManager.instance) Object.DontDestroyOnLoad(new GameObject("Input Manager", typeof(InputManager)));
-        if (!MetaManager.instance) Object.DontDestroyOnLoad(new GameObject("Meta Manager", typeof(MetaManager)));
-    }
-
     /// <summary>Builds the prefabs once per prefab pool (a reset of the engine or of Photon drops them).</summary>
     internal static void Register()
     {
