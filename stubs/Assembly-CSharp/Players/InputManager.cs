@@ -49,7 +49,7 @@ public partial class InputManager : MonoBehaviour
     private KeyCode Key(InputKey key) => bindings.TryGetValue(key, out KeyCode code) ? code : KeyCode.None;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool KeyDown(InputKey key) => !Disabled(false) && Input.GetKeyDown(Key(key));
+    public bool KeyDown(InputKey key) => Input.GetKeyDown(Key(key));
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool KeyUp(InputKey key) => Input.GetKeyUp(Key(key));
@@ -61,9 +61,12 @@ public partial class InputManager : MonoBehaviour
     private float Axis(InputKey negative, InputKey positive, bool ignoreDisable) =>
         (KeyHold(positive, ignoreDisable) ? 1f : 0f) - (KeyHold(negative, ignoreDisable) ? 1f : 0f);
 
+    /// <summary>Walking sideways, -1 (left) to 1 (right); ignoreDisable reads it even while the player's
+    /// input is disabled.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMovementX(bool ignoreDisable = false) => Axis(InputKey.Left, InputKey.Right, ignoreDisable);
 
+    /// <summary>Walking forward (1) or back (-1).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMovementY(bool ignoreDisable = false) => Axis(InputKey.Back, InputKey.Forward, ignoreDisable);
 
