@@ -193,8 +193,8 @@ public static partial class GameStandIn
     /// <summary>
     /// Plays the remote players' clients, once a frame: each answers what the host sent it as a client
     /// would (the level's prefab load with its rooms and enemies ready, its own spawn with a spawned
-    /// report, the next level with its outro done), and a player who joined during a level instantiates
-    /// their avatar there.
+    /// report), its player's outro is done when the level ends, and a player who joined during a level
+    /// instantiates their avatar there.
     /// </summary>
     private static void AnswerRemoteClients()
     {
@@ -215,20 +215,23 @@ public static partial class GameStandIn
                     replies.Add(() => PhotonStandIn.ReceiveRpc(player, view, "ModulesReadyRPC"));
                     replies.Add(() => PhotonStandIn.ReceiveRpc(player, view, "EnemyReadyRPC"));
                 }
-                else if (message.Rpc == "UpdateLevelRPC" && AvatarOf(actor) is PlayerAvatar own)
-                    replies.Add(() => PhotonStandIn.ReceiveRpc(player, own.photonView.ViewID, "OutroDoneRPC"));
                 else if (message.Rpc == "SpawnRPC" && PhotonView.Find(view) is PhotonView avatar && avatar && avatar.OwnerActorNr == actor)
                     replies.Add(() => PhotonStandIn.ReceiveRpc(player, LevelGenerator.ViewId, "PlayerSpawnedRPC"));
             }
         }
         LevelGenerator level = LevelGenerator.Instance;
-        if (level && level.Generated && !SemiFunc.MenuLevel() || level && level.Generated && SemiFunc.RunIsLobbyMenu())
+        bool outro = GameDirector.instance && GameDirector.instance.currentState == GameDirector.gameState.Outro;
+        bool playing = level && level.Generated && !outro && RunManager.instance && !RunManager.instance.StandInChanging
+            && (!SemiFunc.MenuLevel() || SemiFunc.RunIsLobbyMenu());
+        foreach (var client in RemoteClients)
         {
-            foreach (var client in RemoteClients)
+            Player player = PhotonNetwork.CurrentRoom.GetPlayer(client.Key);
+            if (!client.Value || player == null || player.IsInactive) continue;
+            PlayerAvatar avatar = AvatarOf(client.Key);
+            if (outro && avatar && !avatar.outroDone)
+                replies.Add(() => PhotonStandIn.ReceiveRpc(player, avatar.photonView.ViewID, "OutroDoneRPC"));
+            else if (playing && !avatar)
             {
-                Player player = PhotonNetwork.CurrentRoom.GetPlayer(client.Key);
-                if (!client.Value || player == null || player.IsInactive) continue;
-                if (AvatarOf(client.Key)) continue;
                 Transform point = level.SpawnPoint(GameDirector.instance.PlayerList.Count);
                 replies.Add(() => PlayerAvatar.StandInSpawn(player, point.position, point.rotation));
             }

@@ -1,4 +1,4 @@
-// Stand-in for the game's NetworkManager: the persistent handler of the room's comings and goings: it records whose avatar has been instantiated in the level, sends a newcomer the run's stats, forgets a player who leaves, and lets the host kick a player.
+// Stand-in for the game's NetworkManager: the persistent handler of the room's comings and goings: it records whose avatar has been instantiated in the level, sends a newcomer the run's stats, forgets a player who leaves, takes the local player back to the main menu when they leave, and lets the host kick a player.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -49,6 +49,15 @@ public partial class NetworkManager : MonoBehaviourPunCallbacks
     {
         instantiatedPlayerAvatarsList.Remove(otherPlayer);
         if (LevelGenerator.Instance) LevelGenerator.Instance.PlayerLeft(otherPlayer);
+    }
+
+    /// <summary>The local player left the room: the game is offline again and returns to the main menu.</summary>
+    public override void OnLeftRoom()
+    {
+        PhotonNetwork.AutomaticallySyncScene = false;
+        if (GameManager.instance) GameManager.instance.SetGameMode(0);
+        if (SteamLobbyManager.instance) SteamLobbyManager.instance.LeaveLobby();
+        if (RunManager.instance) RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.MainMenu);
     }
 
     /// <summary>The host removes a player from the room.</summary>

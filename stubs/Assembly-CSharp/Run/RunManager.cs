@@ -1,4 +1,4 @@
-// Stand-in for the game's RunManager: the run's level catalogue (menus, truck, shops, arena, run levels), the current and previous level, the completed level count, and the change of level: the master picks the next level, tells the other clients, plays the outro and reloads the level scene, in which LevelGenerator builds the new level.
+// Stand-in for the game's RunManager: the run's level catalogue (menus, truck, shops, arena, run levels), the current and previous level, the completed level count, and the change of level: the master picks the next level, opens the room to joiners in the lobby menu only, tells the other clients, plays the outro and reloads the level scene, in which LevelGenerator builds the new level.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -124,10 +124,20 @@ public partial class RunManager : MonoBehaviour
             if (DataDirector.instance) DataDirector.instance.SaveDeleteCheck(false);
             ResetProgress();
         }
+        RoomAccessSet(levelCurrent == levelLobbyMenu);
         if (GameManager.Multiplayer() && runManagerPUN && runManagerPUN.photonView.ViewID != 0)
             runManagerPUN.photonView.RPC("UpdateLevelRPC", RpcTarget.Others, levelCurrent.name, levelsCompleted, gameOver);
         if ((SemiFunc.RunIsShop() || SemiFunc.RunIsLobby()) && StatsManager.instance) StatsManager.instance.SaveFileSave();
         BeginRestart();
+    }
+
+    /// <summary>Players join a hosted room in the lobby menu only: the room and its Steam lobby close when the
+    /// run leaves the lobby menu and open again when it returns.</summary>
+    private static void RoomAccessSet(bool open)
+    {
+        if (!GameManager.Multiplayer() || !PhotonNetwork.InRoom || !PhotonNetwork.IsMasterClient) return;
+        PhotonNetwork.CurrentRoom.IsOpen = open;
+        if (SteamLobbyManager.instance) SteamLobbyManager.instance.SetJoinable(open);
     }
 
     private Level NextLevel(bool completed, ChangeLevelType type)

@@ -37,6 +37,11 @@ public partial class SteamLobbyManager : MonoBehaviour
         if (currentLobby.Id.IsValid) currentLobby.MaxMembers = max;
     }
 
+    public void SetJoinable(bool joinable)
+    {
+        if (currentLobby.Id.IsValid) currentLobby.SetJoinable(joinable);
+    }
+
     public void LeaveLobby()
     {
         if (currentLobby.Id.IsValid) currentLobby.Leave();

@@ -38,11 +38,12 @@ public partial class TruckScreenText : MonoBehaviourPun
     /// <summary>Not part of the game: the screen in a truck.</summary>
     internal static TruckScreenText StandInCreate(Transform truck, Vector3 localPosition, int viewId)
     {
-        var holder = new GameObject("Truck Screen");
+        var holder = new GameObject("Truck Screen") { layer = LayerMask.NameToLayer("StaticGrabObject") };
         holder.transform.SetParent(truck, false);
         holder.transform.localPosition = localPosition;
         holder.AddComponent<PhotonView>().ViewID = viewId;
         TruckScreenText screen = holder.AddComponent<TruckScreenText>();
+        holder.AddComponent<BoxCollider>().size = new Vector3(1f, 0.6f, 0.1f);
         screen.staticGrabObject = holder.AddComponent<StaticGrabObject>();
         return screen;
     }
