@@ -192,8 +192,8 @@ public static partial class GameStandIn
 
     /// <summary>
     /// Plays the remote players' clients, once a frame: each answers what the host sent it as a client
-    /// would (the level's prefab load with its rooms and enemies ready, its own spawn with a spawned
-    /// report), its player's outro is done when the level ends, and a player who joined during a level
+    /// would (the level's prefab load with its rooms and enemies ready, the level's start with its player's
+    /// intro done, its own spawn with a spawned report), its player's outro is done when the level ends, and a player who joined during a level
     /// instantiates their avatar there.
     /// </summary>
     private static void AnswerRemoteClients()
@@ -215,6 +215,8 @@ public static partial class GameStandIn
                     replies.Add(() => PhotonStandIn.ReceiveRpc(player, view, "ModulesReadyRPC"));
                     replies.Add(() => PhotonStandIn.ReceiveRpc(player, view, "EnemyReadyRPC"));
                 }
+                else if (message.Rpc == "GenerateDone" && AvatarOf(actor) is PlayerAvatar own)
+                    replies.Add(() => PhotonStandIn.ReceiveRpc(player, own.photonView.ViewID, "LoadingLevelAnimationCompletedRPC"));
                 else if (message.Rpc == "SpawnRPC" && PhotonView.Find(view) is PhotonView avatar && avatar && avatar.OwnerActorNr == actor)
                     replies.Add(() => PhotonStandIn.ReceiveRpc(player, LevelGenerator.ViewId, "PlayerSpawnedRPC"));
             }

@@ -1,5 +1,6 @@
-// Stand-in for the game's LoadingUI: the loading screen shown while a level loads, which then plays the level animation of the intro; it draws nothing and keeps only whether the animation started and completed.
+// Stand-in for the game's LoadingUI: the loading screen shown while a level loads, which then plays the level animation of the intro (after which the local player's avatar reports its animation done); it draws nothing and keeps only whether the animation started and completed.
 using System.Runtime.CompilerServices;
+using Photon.Pun;
 using UnityEngine;
 
 public partial class LoadingUI : MonoBehaviour
@@ -34,7 +35,8 @@ public partial class LoadingUI : MonoBehaviour
         levelAnimationTimer = 0f;
     }
 
-    /// <summary>Starts the level animation when the intro begins, and completes it once it has played.</summary>
+    /// <summary>Starts the level animation when the intro begins, and completes it once it has played, which
+    /// the local player's avatar tells everyone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
@@ -48,6 +50,9 @@ public partial class LoadingUI : MonoBehaviour
         }
         if (levelAnimationCompleted) return;
         levelAnimationTimer += Time.deltaTime;
-        if (levelAnimationTimer >= levelAnimationTime) levelAnimationCompleted = true;
+        if (levelAnimationTimer < levelAnimationTime) return;
+        levelAnimationCompleted = true;
+        PlayerAvatar local = SemiFunc.PlayerAvatarLocal();
+        if (local && local.photonView && local.photonView.ViewID != 0) local.photonView.RPC("LoadingLevelAnimationCompletedRPC", RpcTarget.All);
     }
 }
