@@ -75,6 +75,7 @@ public partial class PhysGrabber : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RayCheck(bool grab)
     {
+        // The view is kept in a local (it is read again below) and aims the beam along its forward.
         Transform origin = playerAvatar.localCamera.GetOverrideTransform();
         Vector3 direction = origin.forward;
         RaycastHit[] hits = Physics.RaycastAll(origin.position, direction, grabRange, mask, QueryTriggerInteraction.Ignore);
@@ -89,7 +90,7 @@ public partial class PhysGrabber : MonoBehaviourPun
             if (!target) return;
             PhotonView view = target.GetComponent<PhotonView>();
             if (overrideGrabReleaseTimer > 0f && view && view.ViewID == overrideGrabReleaseViewID) return;
-            if (grab) StartGrab(target, hit.point, hit.distance);
+            if (grab) StartGrab(target, hit.point, Vector3.Distance(origin.position, hit.point));
             return;
         }
     }
