@@ -125,26 +125,29 @@ public static partial class GameStandIn
     public static Player FindPlayer(string name) => PhotonNetwork.PlayerList.FirstOrDefault(player =>
         !player.IsInactive && string.Equals(player.NickName, name, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>Moves the run to a run level (by asset or display name, e.g. "Museum"), or the next run level
-    /// when name is empty; false when no run level has that name. Returns once the level is played.</summary>
+    /// <summary>Moves the run to a level of its catalogue by asset or display name ("Museum", "Level - Shop",
+    /// "Truck", "Arena", ...), or to the next run level when name is empty; false when no level has that
+    /// name. Returns once the level is played.</summary>
     public static bool GoToLevel(string name = null)
     {
-        Level level = null;
-        if (!string.IsNullOrEmpty(name))
+        RunManager run = RunManager.instance;
+        if (string.IsNullOrEmpty(name))
         {
-            level = RunManager.instance.levels.FirstOrDefault(candidate =>
-                string.Equals(candidate.name, name, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(candidate.NarrativeName, name, StringComparison.OrdinalIgnoreCase));
-            if (!level) return false;
+            run.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
+            return WaitForLevel();
         }
-        RunManager.instance.StandInSetDebugLevel(level);
+        Level level = run.AllLevels().FirstOrDefault(candidate =>
+            string.Equals(candidate.name, name, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(candidate.NarrativeName, name, StringComparison.OrdinalIgnoreCase));
+        if (!level) return false;
+        run.StandInSetDebugLevel(level);
         try
         {
-            RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.RunLevel);
+            run.ChangeLevel(false, false);
         }
         finally
         {
-            RunManager.instance.StandInSetDebugLevel(null);
+            run.StandInSetDebugLevel(null);
         }
         return WaitForLevel();
     }

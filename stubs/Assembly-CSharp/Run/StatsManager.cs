@@ -182,6 +182,8 @@ public partial class StatsManager : MonoBehaviour
 
     // --- Save slots ---
 
+    /// <summary>The saves folder: "saves" in the engine's persistent data folder, which the environment variable
+    /// UNITY_PERSISTENT_DATA_PATH names (see StandInApplication).</summary>
     private static string SavesFolder => Path.Combine(Application.persistentDataPath, "saves");
 
     private static string SlotFile(string slot, string fileName) => Path.Combine(SavesFolder, slot, fileName + ".es3");
