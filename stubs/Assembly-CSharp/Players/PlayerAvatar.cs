@@ -18,7 +18,6 @@ public partial class PlayerAvatar : MonoBehaviourPun
     public PlayerLocalCamera localCamera;
     public PlayerAvatarVisuals playerAvatarVisuals;
     public PlayerCosmetics playerCosmetics;
-    public PlayerVisionTarget playerVisionTarget;
     public Collider playerCollider;
     /// <summary>Where the player's body is.</summary>
     public Transform playerTransform;

@@ -79,7 +79,6 @@ internal static class PlayerPrefabs
         avatar.localCamera = localCamera;
         avatar.playerAvatarVisuals = visuals;
         avatar.playerCosmetics = cosmetics;
-        avatar.playerVisionTarget = vision;
         avatar.playerCollider = body;
         avatar.playerTransform = root.transform;
         avatar.tumble = tumble;
