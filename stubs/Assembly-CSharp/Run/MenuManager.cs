@@ -124,11 +124,7 @@ public partial class MenuManager : MonoBehaviour
     /// <summary>A message with one button that closes it, on top of the current page.</summary>
     public void PagePopUp(string headerText, Color headerColor, string bodyText, string buttonText, bool richText)
     {
-        var popUp = (MenuPagePopUp)PageOpenOnTop(MenuPageIndex.PopUp);
-        popUp.headerText = headerText;
-        popUp.headerColor = headerColor;
-        popUp.bodyText = bodyText;
-        popUp.buttonText = buttonText;
+        ((MenuPagePopUp)PageOpenOnTop(MenuPageIndex.PopUp)).Setup(headerText, headerColor, bodyText, buttonText);
     }
 
     /// <summary>Asks for a line of text on top of the current page; confirming hands it to confirmEvent.</summary>

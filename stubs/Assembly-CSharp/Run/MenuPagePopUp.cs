@@ -5,12 +5,21 @@ public partial class MenuPagePopUp : MenuPage
 {
     public Color headerColor = Color.white;
     public string bodyText = string.Empty;
-    public string buttonText = "OK";
+    private MenuButton closeButton;
 
     protected override void Awake()
     {
         base.Awake();
-        Button("Close", buttonText, new Vector2(480f, 160f), Close);
+        closeButton = Button("Close", "OK", new Vector2(480f, 160f), Close);
+    }
+
+    /// <summary>The message's texts and colour.</summary>
+    public void Setup(string header, Color color, string body, string button)
+    {
+        headerText = header;
+        headerColor = color;
+        bodyText = body;
+        closeButton.buttonText = button;
     }
 
     public void Close()

@@ -172,20 +172,18 @@ public partial class RunManager : MonoBehaviour
         if (GameDirector.instance) GameDirector.instance.OutroStart();
     }
 
-    /// <summary>A client learns the master's next level: it plays the outro and waits for the master's
-    /// scene.</summary>
+    /// <summary>A client learns the master's next level: it waits for the master's scene, playing the outro
+    /// first when it is in a level.</summary>
     internal void UpdateLevel(string levelName, int completed, bool gameOver)
     {
         Level level = FindLevel(levelName);
         if (!level) return;
         if (gameOver) ResetProgress();
         SetLevelsCompleted(completed);
-        if (level == levelCurrent && !restarting && SceneManager.GetActiveScene().name != LevelScene)
-            return;
         levelPrevious = levelCurrent;
         levelCurrent = level;
         waitToChangeScene = true;
-        BeginRestart();
+        if (SceneManager.GetActiveScene().name == LevelScene) BeginRestart();
     }
 
     private void Update()
