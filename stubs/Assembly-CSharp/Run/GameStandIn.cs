@@ -248,7 +248,8 @@ public static partial class GameStandIn
         ? GameDirector.instance.PlayerList.FirstOrDefault(avatar => avatar && avatar.photonView && avatar.photonView.OwnerActorNr == actor)
         : null;
 
-    /// <summary>The game's state as text: the level, the run's money, and each player with health and life.</summary>
+    /// <summary>The game's state as text: the level, the room, the run's money, each player with health and life, and
+    /// the level's contents.</summary>
     public static string Describe()
     {
         var text = new StringBuilder();
@@ -275,8 +276,4 @@ public static partial class GameStandIn
         DescribeContents(text);
         return text.ToString();
     }
-
-    /// <summary>The level's contents (enemies, items and their values, vehicles, extraction points), described
-    /// by the items part of the stand-in.</summary>
-    static partial void DescribeContents(StringBuilder text);
 }

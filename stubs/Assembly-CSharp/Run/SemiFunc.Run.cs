@@ -58,12 +58,18 @@ public static partial class SemiFunc
         return StatsManager.instance.GetRunStatCurrency();
     }
 
-    /// <summary>Makes a new save slot for the run, named after the current time, and makes it current.</summary>
+    /// <summary>Makes a new save slot for a new run, named after the current time (a second later while that
+    /// name is taken), and makes it current.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SaveFileCreate()
     {
-        if (StatsManager.instance)
-            StatsManager.instance.SaveFileCreate(SaveFilePrefix + DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss", CultureInfo.InvariantCulture), true);
+        if (!StatsManager.instance) return;
+        List<string> taken = StatsManager.instance.SaveFileGetAll();
+        DateTime time = DateTime.Now;
+        string name;
+        while (taken.Contains(name = SaveFilePrefix + time.ToString("yyyy_MM_dd_HH_mm_ss", CultureInfo.InvariantCulture)) || name == StatsManager.instance.SaveFileCurrent)
+            time = time.AddSeconds(1);
+        StatsManager.instance.SaveFileCreate(name, true);
     }
 
     /// <summary>Loads a save slot (falling back on its backups) into the run.</summary>
