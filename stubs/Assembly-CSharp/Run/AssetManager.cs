@@ -28,8 +28,6 @@ public partial class AssetManager : MonoBehaviour
         DontDestroyOnLoad(gameObject);
     }
 
-    public Vector3 PhysDisabledPosition => physDisabledPosition;
-
     /// <summary>Plays the impact of two physics objects at a position.</summary>
     public void PhysImpactEffect(Vector3 position)
     {

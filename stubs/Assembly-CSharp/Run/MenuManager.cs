@@ -50,8 +50,6 @@ public partial class MenuManager : MonoBehaviour
     /// <summary>The page shown now; null when no menu is open.</summary>
     public MenuPage CurrentPage => currentMenuPage;
 
-    public IReadOnlyList<MenuPage> OpenPages => openPages;
-
     /// <summary>Not part of the game: a rectangle under a parent, anchored at the parent's lower left.</summary>
     internal static RectTransform StandInRect(Transform parent, string name, Vector2 position, Vector2 size, Vector2 pivot)
     {

@@ -34,8 +34,6 @@ public partial class Module : MonoBehaviourPun
     private bool ConnectingLeftTop;
     private bool ConnectingLeftBot;
 
-    public bool IsSetUp => SetupDone;
-
     /// <summary>The master sets a room's four connections (and whether it is the first room) on every client.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModuleConnectionSet(bool _top, bool _bottom, bool _right, bool _left, bool _first)

@@ -12,9 +12,6 @@ public partial class RoomVolumeCheck : MonoBehaviour
     private bool inTruck;
     private bool inExtractionPoint;
 
-    public bool InTruck => inTruck;
-    public bool InExtractionPoint => inExtractionPoint;
-
     private void Update() => CheckSet();
 
     /// <summary>Finds the room volumes around the object now.</summary>

@@ -17,8 +17,6 @@ public static partial class SemiFunc
     /// <summary>True alone, or on the master client of the room.</summary>
     public static bool IsMasterClientOrSingleplayer() => !GameManager.Multiplayer() || PhotonNetwork.IsMasterClient;
 
-    public static bool IsMasterClient() => GameManager.Multiplayer() && PhotonNetwork.IsMasterClient;
-
     /// <summary>True when an RPC may be obeyed: alone, or sent by the master client.</summary>
     public static bool MasterOnlyRPC(PhotonMessageInfo info) =>
         !GameManager.Multiplayer() || info.Sender != null && info.Sender == PhotonNetwork.MasterClient;

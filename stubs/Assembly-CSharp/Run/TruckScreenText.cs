@@ -55,10 +55,6 @@ public partial class TruckScreenText : MonoBehaviourPun
         if (instance == this) instance = null;
     }
 
-    public PlayerChatBoxState ChatBoxState => playerChatBoxState;
-
-    public bool IsTyping => isTyping;
-
     private bool Online => GameManager.Multiplayer() && photonView && photonView.ViewID != 0;
 
     /// <summary>Sends the typed chat message under a player's name; on the host, the truck then starts.</summary>
