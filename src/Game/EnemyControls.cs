@@ -131,11 +131,11 @@ internal static class EnemyControls
             MethodInfo scale = AccessTools.DeclaredMethod(typeof(SpawnCounts), nameof(Scale));
             foreach (CodeInstruction instruction in instructions)
             {
-                yield return instruction;
                 if (fields.Any(instruction.StoresField))
                 {
                     yield return new CodeInstruction(OpCodes.Call, scale);
                 }
+                yield return instruction;
             }
         }
     }

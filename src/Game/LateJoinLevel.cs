@@ -115,7 +115,7 @@ namespace RoomTools.Game {
                         return false;
                     if (point != active && State?.GetValue(point) is
                             not (ExtractionPoint.State.Idle or
-                                ExtractionPoint.State.Completed))
+                                ExtractionPoint.State.Complete))
                         return false;
                 }
                 return true;
@@ -136,7 +136,7 @@ namespace RoomTools.Game {
                 CurrentPoint?.GetValue(director) is not ExtractionPoint point ||
                 point == null ||
                 !point.isActiveAndEnabled ||
-                State?.GetValue(point) is not ExtractionPoint.State.HaulGoal ||
+                State?.GetValue(point) is not ExtractionPoint.State.Active ||
                 PendingState?.GetValue(point) is not ExtractionPoint.State.None ||
                 PointGoalReady?.GetValue(point) is not true ||
                 !point.TryGetComponent(out PhotonView view) ||
@@ -199,7 +199,7 @@ namespace RoomTools.Game {
             // Sent in the order the point moves through: the director activates it by view id,
             // then it is set to HaulGoal, then it is given its goal value.
             global.RPC("ExtractionPointActivateRPC", player, view.ViewID);
-            view.RPC("StateSetRPC", player, ExtractionPoint.State.HaulGoal);
+            view.RPC("StateSetRPC", player, ExtractionPoint.State.Active);
             view.RPC("HaulGoalSetRPC", player, goal);
         }
 
@@ -218,9 +218,9 @@ namespace RoomTools.Game {
                 if (source == null || !source.TryGetComponent(out ExtractionPoint point) ||
                     point == null || point.gameObject.scene != scene.gameObject.scene)
                     continue;
-                if (State.GetValue(point) is ExtractionPoint.State.Completed &&
+                if (State.GetValue(point) is ExtractionPoint.State.Complete &&
                     point.TryGetComponent(out PhotonView view) && view.ViewID != 0)
-                    view.RPC("StateSetRPC", player, ExtractionPoint.State.Completed);
+                    view.RPC("StateSetRPC", player, ExtractionPoint.State.Complete);
             }
         }
 

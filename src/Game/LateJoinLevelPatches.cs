@@ -101,7 +101,7 @@ namespace RoomTools.Game {
             if (method == "ExtractionCompletedAllRPC")
                 return true;
             return method == "StateSetRPC" && args.Length == 1 &&
-                args[0] is ExtractionPoint.State.Completed;
+                args[0] is ExtractionPoint.State.Complete;
         }
     }
 }

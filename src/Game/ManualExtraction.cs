@@ -251,7 +251,7 @@ internal sealed class ManualExtraction
             return "the item catalog is not ready";
         var online = GameManager.Multiplayer();
         var prefab = SpawnCatalog.ReadCosmeticBoxes()
-            .Where(setup => setup.rarity == SemiFunc.Rarity.common)
+            .Where(setup => setup.rarity == SemiFunc.Rarity.Common)
             .Select(setup => setup.prefab)
             .FirstOrDefault(reference => reference.Prefab.TryGetComponent<PhysGrabObject>(out _)
                                          && (!online || reference.Prefab.TryGetComponent<PhotonView>(out _)));
@@ -416,7 +416,7 @@ internal sealed class ManualExtraction
             // SuccessDisplay.
             if (__state)
                 instance?.RecordPress("manualExtraction", __instance, __state,
-                    ___stateSetTo == ExtractionPoint.State.SuccessDisplay || ___currentState == ExtractionPoint.State.SuccessDisplay);
+                    ___stateSetTo == ExtractionPoint.State.Success || ___currentState == ExtractionPoint.State.Success);
         }
     }
 
@@ -430,7 +430,7 @@ internal sealed class ManualExtraction
         private static bool Prefix(ExtractionPoint __instance, ExtractionPoint.State ___currentState,
             ExtractionPoint.State ___stateSetTo, bool ___tubeHit)
         {
-            if (___currentState != ExtractionPoint.State.HaulCancel || ___stateSetTo != ExtractionPoint.State.Idle || ___tubeHit)
+            if (___currentState != ExtractionPoint.State.Cancel || ___stateSetTo != ExtractionPoint.State.Idle || ___tubeHit)
                 return true;
             if (__instance.hurtColliders)
                 __instance.hurtColliders.SetActive(false);

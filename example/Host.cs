@@ -1,0 +1,117 @@
+// The host's part around the plugin, for the example and the tests: what BepInEx's chainloader does
+// (config folder, a console log listener, a manager object with the plugins added, so their Awake
+// runs), what the Unity player does (frames, keys) and the game's part (boot, a room hosted by the
+// local player, remote players joining and leaving, level changes), through the stand-ins.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace RoomTools.Example;
+
+public sealed class Host : IDisposable
+{
+    private Host(string root) => Root = root;
+
+    /// <summary>The folder holding this run's BepInEx folder and the game's data.</summary>
+    public string Root { get; }
+
+    /// <summary>The chainloader's manager object, which holds the plugins.</summary>
+    public GameObject Manager { get; private set; }
+
+    public RoomToolsPlugin Plugin { get; private set; }
+
+    public UiScreen Screen { get; } = new UiScreen();
+
+    /// <summary>
+    /// Starts a fresh engine and game with the plugin loaded, as the game's executable and BepInEx
+    /// do; with hostRoom the local player then hosts a room and waits in its lobby.
+    /// </summary>
+    public static Host Start(string root = null, bool hostRoom = true, bool logToConsole = false)
+    {
+        root ??= Path.Combine(Path.GetTempPath(), "roomtools-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        Environment.SetEnvironmentVariable(Paths.RootVariable, Path.Combine(root, "BepInEx"));
+        Environment.SetEnvironmentVariable(StandInApplication.PersistentDataVariable, Path.Combine(root, "GameData"));
+        GameStandIn.Reset();
+        BepInEx.Bootstrap.Chainloader.PluginInfos.Clear();
+        if (logToConsole && !BepInEx.Logging.Logger.Listeners.OfType<ConsoleLogListener>().Any())
+            BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
+        var host = new Host(root);
+        host.Manager = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(host.Manager);
+        host.Manager.AddComponent<ExamplePlugin>();
+        host.Plugin = host.Manager.AddComponent<RoomToolsPlugin>();
+        GameStandIn.Boot();
+        if (hostRoom) GameStandIn.HostRoom("RoomTools room");
+        StandInPlayer.Frame();
+        return host;
+    }
+
+    public void Frames(int count) => StandInPlayer.Frames(count);
+
+    /// <summary>Presses a key (optionally with held modifiers, "LeftControl+K") for one frame.</summary>
+    public void Key(string spec)
+    {
+        KeyCode[] keys = spec.Split('+').Select(ParseKey).ToArray();
+        foreach (KeyCode modifier in keys.Take(keys.Length - 1)) StandInInput.Hold(modifier);
+        StandInInput.Press(keys[keys.Length - 1]);
+        StandInPlayer.Frame();
+        foreach (KeyCode modifier in keys.Take(keys.Length - 1)) StandInInput.Release(modifier);
+        StandInPlayer.Frame();
+    }
+
+    public void Hold(string key)
+    {
+        StandInInput.Hold(ParseKey(key));
+        StandInPlayer.Frame();
+    }
+
+    public void Release(string key)
+    {
+        StandInInput.Release(ParseKey(key));
+        StandInPlayer.Frame();
+    }
+
+    public static KeyCode ParseKey(string name) =>
+        Enum.TryParse(name.Trim(), true, out KeyCode key) ? key : throw new ArgumentException($"Unknown key {name}.");
+
+    public string Show() => Screen.Show();
+
+    public void Click(int number)
+    {
+        UiScreen.Click(Screen.Element(number));
+        StandInPlayer.Frame();
+    }
+
+    public void Set(int number, string value)
+    {
+        UiScreen.Set(Screen.Element(number), value);
+        StandInPlayer.Frame();
+    }
+
+    /// <summary>Destroys the plugin's object, as quitting the game does: OnDestroy runs.</summary>
+    public void Dispose()
+    {
+        if (Manager) UnityEngine.Object.DestroyImmediate(Manager);
+        Manager = null;
+    }
+}
+
+/// <summary>A second plugin beside RoomTools, as another mod would be, with one setting of each kind the mod manager edits.</summary>
+[BepInPlugin("example.otherplugin", "Other Plugin", "1.2.0")]
+public sealed class ExamplePlugin : BaseUnityPlugin
+{
+    public enum Mode { Quiet, Normal, Loud }
+
+    private void Awake()
+    {
+        Config.Bind("General", "Enabled", true, "Turns the plugin on.");
+        Config.Bind("General", "Mode", Mode.Normal, "How loud it is.");
+        Config.Bind("General", "Greeting", "Hello", "Text it shows.");
+        Config.Bind("Numbers", "Count", 3, new BepInEx.Configuration.ConfigDescription("How many.", new BepInEx.Configuration.AcceptableValueRange<int>(1, 10)));
+        Config.Bind("Numbers", "Speed", 1.5f, "How fast.");
+        Config.Bind("Numbers", "Ratio", 0.25, "A ratio.");
+    }
+}
