@@ -3,6 +3,7 @@
 // runs), what the Unity player does (frames, keys) and the game's part (boot, a room hosted by the
 // local player, remote players joining and leaving, level changes), through the stand-ins.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -25,6 +26,9 @@ public sealed class Host : IDisposable
 
     public UiScreen Screen { get; } = new UiScreen();
 
+    /// <summary>Every message the plugins logged, as the BepInEx console shows them.</summary>
+    public List<(LogLevel Level, string Source, string Message)> Log { get; } = new();
+
     /// <summary>
     /// Starts a fresh engine and game with the plugin loaded, as the game's executable and BepInEx
     /// do; with hostRoom the local player then hosts a room and waits in its lobby.
@@ -39,6 +43,8 @@ public sealed class Host : IDisposable
         if (logToConsole && !BepInEx.Logging.Logger.Listeners.OfType<ConsoleLogListener>().Any())
             BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
         var host = new Host(root);
+        BepInEx.Logging.Logger.Listeners.RemoveAll(listener => listener is Recorder);
+        BepInEx.Logging.Logger.Listeners.Add(new Recorder(host.Log));
         host.Manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(host.Manager);
         host.Manager.AddComponent<ExamplePlugin>();
@@ -97,6 +103,14 @@ public sealed class Host : IDisposable
         if (Manager) UnityEngine.Object.DestroyImmediate(Manager);
         Manager = null;
     }
+}
+
+/// <summary>Keeps what the plugins log for the host.</summary>
+internal sealed class Recorder(List<(LogLevel Level, string Source, string Message)> log) : ILogListener
+{
+    public void LogEvent(object sender, LogEventArgs eventArgs) => log.Add((eventArgs.Level, eventArgs.Source?.SourceName, eventArgs.Data?.ToString()));
+
+    public void Dispose() { }
 }
 
 /// <summary>A second plugin beside RoomTools, as another mod would be, with one setting of each kind the mod manager edits.</summary>
