@@ -1,1 +1,0 @@
-namespace __AssemblyCSharp { internal class __Placeholder {} }

@@ -1,1 +1,0 @@
-namespace UnityEngine.InputSystem.UI { internal class __Placeholder {} }

@@ -1,1 +1,0 @@
-namespace TMPro { internal class __Placeholder {} }
