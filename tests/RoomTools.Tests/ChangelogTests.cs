@@ -82,7 +82,7 @@ public class ChangelogTests
     }
 
     /// <summary>Answers every request on a free local port with one status and body; the web stand-in is pointed at it.</summary>
-    private sealed class PackageServer : IDisposable
+    internal sealed class PackageServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly Task serving;

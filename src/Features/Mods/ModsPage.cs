@@ -204,7 +204,7 @@ sealed class ModsPage : VisualElement
         if (!string.IsNullOrWhiteSpace(defaultText)) description += " " + text.Format("modsDefault", defaultText);
         var range = entry.Description.AcceptableValues;
         if (range is not null)
-            description += string.Format(" {0} {1}", text["modsAllowed"], range);
+            description += " " + text.Format("modsAllowed", range.ToString());
         // Entries with no description, default or allowed values get no hint label.
         if (string.IsNullOrWhiteSpace(description)) return;
         var hint = UiStyle.MakeLabel(description, 11, UiStyle.Muted);
@@ -220,7 +220,14 @@ sealed class ModsPage : VisualElement
     /// Writes the entry's default through Save, so it reports success or failure in the same way as
     /// an edit.
     /// </summary>
-    void Reset(ConfigEntryBase entry) => Save(entry, entry.DefaultValue);
+    void Reset(ConfigEntryBase entry)
+    {
+        Save(entry, entry.DefaultValue);
+        // The rebuilt controls show the restored value; the status line keeps the outcome.
+        var outcome = status.text;
+        Refresh();
+        status.text = outcome;
+    }
 
     void TrySaveText(ConfigEntryBase entry, TextField field)
     {
@@ -230,8 +237,8 @@ sealed class ModsPage : VisualElement
             // type AddEntry routes here; invariant culture means a point, not a comma, marks
             // fractions.
             object value = entry.SettingType == typeof(string) ? field.value
-                : entry.SettingType == typeof(int) ? int.Parse(field.value, CultureInfo.InvariantCulture)
-                : entry.SettingType == typeof(float) ? float.Parse(field.value, CultureInfo.InvariantCulture)
+                : entry.SettingType == typeof(int) ? (object)int.Parse(field.value, CultureInfo.InvariantCulture)
+                : entry.SettingType == typeof(float) ? (object)float.Parse(field.value, CultureInfo.InvariantCulture)
                 : double.Parse(field.value, CultureInfo.InvariantCulture);
             Save(entry, value);
             // After a save the field shows the stored value, which can differ from the typed text.
