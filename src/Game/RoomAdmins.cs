@@ -548,8 +548,8 @@ namespace RoomTools.Game
                 }
                 var current = run.levelCurrent;
                 // An empty or unknown level name leaves target null, which fails the map and shop
-                // commands; unknown commands also fail.
-                var target = string.IsNullOrEmpty(transitionTarget) ? null : run.levels.FirstOrDefault(candidate => candidate && candidate.name == transitionTarget);
+                // commands; unknown commands also fail. Shop commands name one of the run's shops.
+                var target = string.IsNullOrEmpty(transitionTarget) ? null : (command is "shopReload" or "shopSwitch" ? run.levelShop : run.levels).FirstOrDefault(candidate => candidate && candidate.name == transitionTarget);
                 bool success = command switch
                 {
                     "returnShop" => RoundControls.TryGoToShop(current),

@@ -427,6 +427,7 @@ namespace RoomTools.Localization
         ["playersBans"] = "封禁与权限",
         ["adminGrant"] = "设为管理员",
         ["adminRevoke"] = "撤销管理员",
+        ["adminConfig"] = "管理员修改了共享设置",
         ["adminRole"] = "管理员",
         ["adminScope"] = "安装 RoomTools 的管理员可治疗、复活和踢出符合条件的玩家。",
         ["adminNeedsMod"] = "目标玩家未安装 RoomTools，无法设为管理员。",

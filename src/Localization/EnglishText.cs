@@ -428,6 +428,7 @@ namespace RoomTools.Localization
             ["playersBans"] = "Bans & Access",
             ["adminGrant"] = "Make admin",
             ["adminRevoke"] = "Revoke admin",
+            ["adminConfig"] = "Admin changed a shared setting",
             ["adminRole"] = "Admin",
             ["adminScope"] = "Admins with RoomTools can heal, revive and kick eligible players.",
             ["adminNeedsMod"] = "The target does not have RoomTools and cannot be made an admin.",

@@ -65,6 +65,8 @@ internal sealed class PlayersPage : VisualElement
     readonly RoomActivity activity;
     readonly RoomAdmins admins;
     readonly Button copyOutfit;
+    readonly Toggle stamina;
+    readonly Toggle invincible;
     readonly PlayerActions playerActions;
     readonly Action<string, bool> notify;
     /// <summary>
@@ -190,6 +192,10 @@ internal sealed class PlayersPage : VisualElement
         var rescueActions = MakeGroup("playerRescueGroup", out _);
         rescue = MakeButton(rescueActions, "healPlayer", RescueSelected,
             ButtonTone.Standard);
+        // The host assigns a guest running RoomTools unlimited stamina or invincibility.
+        var abilityActions = MakeGroup("playerPersonalAbilities", out _);
+        stamina = abilityActions.AddCompactSwitch(text["playerUnlimitedStamina"], false, value => SetAbility(true, value));
+        invincible = abilityActions.AddCompactSwitch(text["playerInvincible"], false, value => SetAbility(false, value));
         var controlActions = MakeGroup("playerControlGroup", out _);
         kill = MakeButton(controlActions, "playerKill", AskKill, ButtonTone.Destructive);
         knockdown = MakeButton(controlActions, "playerKnockdown", ToggleKnockdown, ButtonTone.Caution);
@@ -593,6 +599,12 @@ internal sealed class PlayersPage : VisualElement
         admin.tooltip = selection is { } scopeTarget && PlayerAbilities.RoomToolsInstalled(scopeTarget) != true
             ? text["adminNeedsMod"] : text["adminScope"];
         UiStyle.SetControlEnabled(copyOutfit, canCopyOutfit);
+        var abilityValues = host && selection is { } abilityTarget && !PlayerAbilities.IsLocal(abilityTarget)
+            ? abilities.Read(abilityTarget) : null;
+        stamina.SetSwitchValue(abilityValues?.Stamina);
+        invincible.SetSwitchValue(abilityValues?.Invincible);
+        UiStyle.SetControlEnabled(stamina, abilityValues.HasValue);
+        UiStyle.SetControlEnabled(invincible, abilityValues.HasValue);
         UiStyle.SetControlEnabled(mute, selection is { } muteTarget && PlayerMute.CanToggle(muteTarget));
         mute.text = selection is { } mutedTarget && PlayerMute.IsMuted(mutedTarget)
             ? text["playerUnmute"] : text["playerMute"];
@@ -818,6 +830,13 @@ internal sealed class PlayersPage : VisualElement
             (true, _, var skipped) => text.Format("outfitCopiedPartial", skipped),
             null => text["copyOutfitUnavailable"],
         }, result is not null);
+    }
+
+    void SetAbility(bool isStamina, bool value)
+    {
+        if (selection is not { } player || !abilities.Set(player, isStamina, value))
+            notify(text["playerActionUnavailable"], false);
+        RefreshActions();
     }
 
     void AskTransferHost()

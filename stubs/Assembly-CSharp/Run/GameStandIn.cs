@@ -1,4 +1,4 @@
-// Not part of the game: the game stand-in's own entry, for the example and the tests: it starts the game (Boot), hosts a room, lets remote players join and leave, moves the run between levels, answers for the remote players' clients, describes the game's state, and resets everything.
+// Not part of the game: the game stand-in's own entry, for the example and the tests: it starts the game (Boot), hosts a room or joins one as a guest, lets remote players join and leave, moves the run between levels, answers for the remote players' clients, describes the game's state, and resets everything.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,6 +27,9 @@ public static partial class GameStandIn
     /// <summary>Remote players whose client (played by the stand-in) answers the host: loads the level,
     /// instantiates its avatar and reports ready. A player added with responsive false never answers.</summary>
     private static readonly Dictionary<int, bool> RemoteClients = new Dictionary<int, bool>();
+
+    /// <summary>The Steam ID each remote player's name was given, so a player who comes back keeps their account.</summary>
+    private static readonly Dictionary<string, ulong> RemoteAccounts = new Dictionary<string, ulong>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Starts the game as its executable does: signs the local account in to Steam and Photon, creates the
@@ -96,20 +99,46 @@ public static partial class GameStandIn
     }
 
     /// <summary>
+    /// Joins, from the main menu, a room that a remote player (hostName, its master client) hosts and waits
+    /// in its lobby menu: the host's client tells the newcomer its level and loads the scenes, which the
+    /// guest's client follows. Returns the room once the lobby menu is up.
+    /// </summary>
+    public static Room JoinRoom(string name, string hostName = "Room Host")
+    {
+        Boot();
+        if (PhotonNetwork.InRoom) throw new InvalidOperationException("The local player is already in a room.");
+        new GameObject("Network Connect").AddComponent<NetworkConnect>();
+        Room room = PhotonStandIn.JoinRoom(name, GameManager.instance.maxPlayers, hostName, RemoteAccount(hostName).ToString(CultureInfo.InvariantCulture));
+        PhotonStandIn.ReceiveRpc(room.GetPlayer(room.MasterClientId), RunManager.instance.GetComponent<PhotonView>().ViewID,
+            "UpdateLevelRPC", RunManager.instance.levelLobbyMenu.name, 0, false);
+        foreach (string scene in new[] { RunManager.ReloadScene, RunManager.LevelScene })
+        {
+            StandInPlayer.Frame();
+            // PUN's room property naming the master's scene.
+            room.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["curScn"] = scene });
+        }
+        Wait(() => MenuPageLobby.instance);
+        return room;
+    }
+
+    /// <summary>
     /// A remote player joins the room, as a real client could: not while the room is closed or full (null
-    /// then). Their client then plays along: it loads the current level, instantiates the player's avatar
+    /// then); a player who was here before comes back with the same account. Their client then plays along: it loads the current level, instantiates the player's avatar
     /// and reports ready, unless responsive is false, in which case it never answers.
     /// </summary>
     public static Player AddRemotePlayer(string name, bool responsive = true)
     {
         Room room = PhotonNetwork.CurrentRoom ?? throw new InvalidOperationException("Host a room first.");
         if (!room.IsOpen || room.MaxPlayers > 0 && room.PlayerCount >= room.MaxPlayers) return null;
-        ulong steamId = nextRemoteSteamId++;
+        ulong steamId = RemoteAccount(name);
         if (lobby.Id.IsValid) SteamStandIn.AddLobbyMember(lobby, steamId, name);
         Player player = PhotonStandIn.AddRemotePlayer(name, steamId.ToString(CultureInfo.InvariantCulture));
         RemoteClients[player.ActorNumber] = responsive;
         return player;
     }
+
+    private static ulong RemoteAccount(string name) => FindPlayer(name) == null && RemoteAccounts.TryGetValue(name, out ulong known)
+        ? known : RemoteAccounts[name] = nextRemoteSteamId++;
 
     /// <summary>A remote player (by name) leaves the room; false when no such player is in it.</summary>
     public static bool RemoveRemotePlayer(string name)
@@ -188,6 +217,7 @@ public static partial class GameStandIn
         StandInPlayer.Reset();
         SteamStandIn.Reset();
         RemoteClients.Clear();
+        RemoteAccounts.Clear();
         outboxSeen = 0;
         lobby = default;
         nextRemoteSteamId = LocalSteamId + 1;
