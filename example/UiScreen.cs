@@ -90,7 +90,7 @@ public sealed class UiScreen
         using (var up = PointerUpEvent.GetPooled(centre)) { up.target = element; element.SendEvent(up); }
     }
 
-    /// <summary>Sets a switch, slider, text field (then Enter) or choice (by its text or its number from 1).</summary>
+    /// <summary>Sets a switch, slider (then lets go), text field (then Enter) or choice (by its text or its number from 1).</summary>
     public static void Set(VisualElement element, string value)
     {
         switch (element)
@@ -99,10 +99,15 @@ public sealed class UiScreen
                 toggle.value = value is "on" or "true" or "1";
                 break;
             case SliderInt slider:
+                // Focus, then let go, as a drag does: sliders that save on release save then.
+                slider.Focus();
                 slider.value = int.Parse(value, CultureInfo.InvariantCulture);
+                slider.Blur();
                 break;
             case Slider slider:
+                slider.Focus();
                 slider.value = float.Parse(value, CultureInfo.InvariantCulture);
+                slider.Blur();
                 break;
             case TextField field:
                 field.Focus();
