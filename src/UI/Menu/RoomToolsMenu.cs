@@ -688,9 +688,8 @@ internal sealed class RoomToolsMenu : IDisposable
             && RoomControls.HostRoom is not null
             && lateJoining.Progress.Exists(entry => entry.Stage == "midRunAwaitOutro");
         var rosterOpen = loadingPanel!.ShortcutHeld();
-        // Because && binds tighter than ||, rosterShortcutEnabled gates only the mid-run await
-        // case. In normal gameplay a held shortcut is enough.
-        var loadingOwnsInput = (duringGameplay || midRunAwaitIncluded && rosterShortcutEnabled.Value)
+        // The shortcut opens the panel only while it is enabled.
+        var loadingOwnsInput = (duringGameplay || midRunAwaitIncluded) && rosterShortcutEnabled.Value
             && rosterOpen
             && RunManager.instance
             && RunManager.instance.levelCurrent
