@@ -39,6 +39,8 @@ public sealed class Host : IDisposable
         Environment.SetEnvironmentVariable(Paths.RootVariable, Path.Combine(root, "BepInEx"));
         Environment.SetEnvironmentVariable(StandInApplication.PersistentDataVariable, Path.Combine(root, "GameData"));
         GameStandIn.Reset();
+        // A new game process starts with no AppDomain data, where the plugin keeps its room activity.
+        AppDomain.CurrentDomain.SetData("alnoren.roomtools.activity", null);
         BepInEx.Bootstrap.Chainloader.PluginInfos.Clear();
         if (logToConsole && !BepInEx.Logging.Logger.Listeners.OfType<ConsoleLogListener>().Any())
             BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
