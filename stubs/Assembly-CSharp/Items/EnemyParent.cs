@@ -95,7 +95,7 @@ public partial class EnemyParent : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Despawn()
     {
-        if (!Spawned) return;
+        if (EnableObject ? !EnableObject.activeSelf : !Spawned) return;
         EnemyHealth health = Enemy ? Enemy.Health : null;
         bool died = health && health.dead;
         if (died && health.spawnValuable && health.spawnValuableCurrent < health.spawnValuableMax)

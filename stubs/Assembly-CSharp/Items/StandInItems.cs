@@ -150,6 +150,7 @@ internal static class StandInItems
     {
         var holder = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
         holder.SetActive(false);
+        holder.StandInPrefab = true;
         Object.DontDestroyOnLoad(holder);
         holder.AddComponent<PhotonView>();
         Templates[path] = holder;

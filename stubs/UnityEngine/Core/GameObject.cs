@@ -44,6 +44,13 @@ namespace UnityEngine
 
         public bool activeInHierarchy => !destroyed && activeSelfValue && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
+        /// <summary>Not the engine's: a prefab template, kept inactive so it never wakes. Like a prefab asset's, its
+        /// parts are active for children queries.</summary>
+        public bool StandInPrefab { get; set; }
+
+        private bool QueryActive => StandInPrefab ? !destroyed
+            : !destroyed && activeSelfValue && (transform.parent is null || transform.parent.gameObject.QueryActive);
+
         public bool isStatic { get; set; }
 
         public Scene scene
@@ -138,12 +145,12 @@ namespace UnityEngine
         public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
 
         public Component GetComponentInChildren(Type type, bool includeInactive) =>
-            Hierarchy().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents(type)).FirstOrDefault();
+            Hierarchy().Where(g => includeInactive || g.QueryActive).SelectMany(g => g.GetComponents(type)).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
-            Hierarchy().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
+            Hierarchy().Where(g => includeInactive || g.QueryActive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
