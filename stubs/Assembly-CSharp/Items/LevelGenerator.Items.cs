@@ -41,10 +41,12 @@ public partial class LevelGenerator
         {
             ItemManager.instance.GetPurchasedItems();
             z = -4f;
+            int copies = 0;
             foreach (Item item in ItemManager.instance.purchasedItems)
             {
                 if (item.prefab == null || string.IsNullOrEmpty(item.prefab.ResourcePath)) continue;
-                StandInItems.Spawn(item.prefab.ResourcePath, new Vector3(-2.3f, 0.02f + (z > 4f ? 1f : 0f), z > 4f ? z - 8.8f : z), Quaternion.identity);
+                GameObject owned = StandInItems.Spawn(item.prefab.ResourcePath, new Vector3(-2.3f, 0.02f + (z > 4f ? 1f : 0f), z > 4f ? z - 8.8f : z), Quaternion.identity);
+                if (owned) owned.GetComponent<ItemAttributes>().InstanceNameSet(item.name + "/" + ++copies);
                 z += 0.8f;
             }
         }

@@ -183,6 +183,7 @@ internal static class StandInItems
         holder.AddComponent<RoomVolumeCheck>().CheckPosition = box.center;
         holder.AddComponent<PhysGrabObject>();
         holder.AddComponent<PhysGrabObjectImpactDetector>();
+        holder.AddComponent<PhotonTransformView>();
         return holder;
     }
 
