@@ -3,59 +3,64 @@ using RoomTools.Example;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace RoomTools.Tests;
 
-public class Issue10SpawnTests(ITestOutputHelper output)
+public class Issue10SpawnTests
 {
     private static void Pick(string name) =>
         Window.Click(Window.Page.Query<Label>().ToList().First(label => label.text == name).parent);
 
-    private static void Choose(string caption, string value)
+    private static void Choose(string value)
     {
-        DropdownField field = Window.Page.Query<DropdownField>().ToList().First(field => field.tooltip == caption || field.choices.Contains(value));
-        field.value = value;
+        Window.Page.Query<DropdownField>().ToList().First(field => field.choices.Contains(value)).value = value;
         StandInPlayer.Frame();
     }
 
+    private static T Newest<T>(T[] before) where T : Component => Object.FindObjectsOfType<T>().Except(before).Single();
+
     [Fact]
-    public void SpawnPagesPutTheChosenThingAtTheHostATeammateOrTheTruck()
+    public void SpawnPagesPutTheChosenEnemyItemValuableOrVehicleAtTheTeammateTruckOrHost()
     {
         using Host host = Host.Start();
         GameStandIn.AddRemotePlayer("Bob");
         Assert.True(GameStandIn.GoToLevel("Warehouse"));
-        var pool = (Photon.Pun.DefaultPool)Photon.Pun.PhotonNetwork.PrefabPool;
-        output.WriteLine("colliders " + pool.ResourceCache["Items/Item Tracker"].GetComponentsInChildren<Collider>().Length + " " + pool.ResourceCache["Items/Item Tracker"].GetComponentsInChildren<Collider>(true).Length);
+        PlayerAvatar local = SemiFunc.PlayerAvatarLocal();
+        PlayerAvatar bob = GameDirector.instance.PlayerList.Single(player => player.playerName == "Bob");
+        bob.transform.position = new Vector3(0f, 0f, 40f);
+
         Window.Go(host, "Enemies", "Spawn enemies");
         Pick("Hunter");
-        Choose("Spawn location", "Near teammate");
-        output.WriteLine(host.Show());
-        Choose(null, "Bob · #2");
-        output.WriteLine(host.Show());
+        Choose("Near teammate");
+        Assert.False(Window.Button("Spawn").enabledSelf);
+        Assert.Equal("Select a teammate", Window.Button("Spawn").tooltip);
+        Choose("Bob · #2");
+        Enemy[] enemies = Object.FindObjectsOfType<Enemy>();
         Window.Click("Spawn");
-        host.Frames(5);
-        output.WriteLine(host.Show());
-        output.WriteLine(GameStandIn.Describe());
-        foreach (var e in EnemyDirector.instance.enemiesSpawned) output.WriteLine(e.GetComponentInChildren<Enemy>(true).transform.position.ToString());
-        foreach (var p in GameDirector.instance.PlayerList) output.WriteLine(p.playerName + " " + p.transform.position);
-        foreach (var p in SemiFunc.LevelPointsGetAll()) output.WriteLine("point " + p.transform.position + " " + p.Truck);
-        output.WriteLine("truck " + TruckSafetySpawnPoint.instance.transform.position);
+        Vector3 enemy = Newest(enemies).transform.position;
+        Assert.True(Vector3.Distance(enemy, bob.transform.position) < Vector3.Distance(enemy, local.transform.position));
+
         Window.Go(host, "Items", "Spawn items");
+        Window.Page.Q<TextField>().value = "track";
         Pick("Tracker");
-        Choose("Spawn location", "Inside truck");
+        Choose("Inside truck");
+        ItemAttributes[] items = Object.FindObjectsOfType<ItemAttributes>();
         Window.Click("Spawn");
+        Assert.True(Vector3.Distance(Newest(items).transform.position, TruckSafetySpawnPoint.instance.transform.position) < 2f);
+
         Window.Click("Valuables");
+        Window.Page.Q<TextField>().value = "";
+        Choose("Large");
         Pick("Valuable Statue");
+        Choose("Near host");
+        ValuableObject[] valuables = Object.FindObjectsOfType<ValuableObject>();
         Window.Click("Spawn");
-        output.WriteLine(host.Show());
+        Assert.True(Vector3.Distance(Newest(valuables).transform.position, local.transform.position) < 6f);
+
         Window.Go(host, "Vehicles", "Spawn vehicles");
         Pick("Vehicle Kart");
+        ItemVehicle[] karts = Object.FindObjectsOfType<ItemVehicle>();
         Window.Click("Spawn");
-        output.WriteLine(host.Show());
-        host.Frames(5);
-        output.WriteLine(GameStandIn.Describe());
-        foreach (var p in Object.FindObjectsOfType<ItemAttributes>()) output.WriteLine(p.name + " " + p.transform.position);
-        foreach (var p in Object.FindObjectsOfType<ValuableObject>()) output.WriteLine(p.name + " " + p.transform.position);
+        Assert.True(Vector3.Distance(Newest(karts).transform.position, local.transform.position) < 6f);
     }
 }

@@ -278,12 +278,12 @@ internal sealed class SceneObjectsList : VisualElement
     }
 
     /// <summary>
-    /// Equipment tab keeps Equipment entries; valuables tab keeps valuables, orbs and cosmetic
-    /// boxes.
+    /// The vehicle list keeps every entry Refresh left; equipment tab keeps Equipment entries;
+    /// valuables tab keeps valuables, orbs and cosmetic boxes.
     /// </summary>
-    private bool InKind(SceneItems.Entry item) => valuables
+    private bool InKind(SceneItems.Entry item) => showVehicles || (valuables
         ? item.Category is SceneItems.Kind.Valuable or SceneItems.Kind.Orb or SceneItems.Kind.CosmeticBox
-        : item.Category == SceneItems.Kind.Equipment;
+        : item.Category == SceneItems.Kind.Equipment);
 
     private static bool MatchesCategory(SceneItems.Entry item, string key)
     {

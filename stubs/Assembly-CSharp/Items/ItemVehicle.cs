@@ -1,4 +1,4 @@
-// Stand-in for the game's drivable vehicle: a player who grabs it takes the driver's seat (jump leaves
+// Stand-in for the game's drivable vehicle: a player who grabs it takes the driver's seat (interact leaves
 // it); the driver's forward and back keys drive it while its wheels touch the ground and its battery
 // has charge (driving drains it). Hard crashes wear it down until it is fully destroyed. It carries a
 // valuable cargo box.
@@ -61,7 +61,7 @@ public partial class ItemVehicle : MonoBehaviour
                 SeatSet(0, local.photonView.ViewID);
             return;
         }
-        if (SemiFunc.InputDown(InputKey.Jump))
+        if (SemiFunc.InputDown(InputKey.Interact))
         {
             ClearSeat(seat);
             return;

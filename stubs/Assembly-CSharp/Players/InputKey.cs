@@ -12,4 +12,5 @@ public enum InputKey
     Map,
     Tab,
     Esc,
+    Interact,
 }

@@ -21,6 +21,7 @@ public partial class InputManager : MonoBehaviour
         [InputKey.Map] = KeyCode.Tab,
         [InputKey.Tab] = KeyCode.Tab,
         [InputKey.Esc] = KeyCode.Escape,
+        [InputKey.Interact] = KeyCode.E,
     };
 
     /// <summary>Degrees of aim per pixel of mouse movement.</summary>

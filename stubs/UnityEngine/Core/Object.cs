@@ -173,6 +173,17 @@ namespace UnityEngine
                     Array copy = (Array)array.Clone();
                     for (int i = 0; i < copy.Length; i++) copy.SetValue(Remap(copy.GetValue(i), map), i);
                     return copy;
+                // An array of serialized plain classes is copied element by element, as the engine copies serialized data.
+                case Array array when array.GetType().GetElementType() is { IsClass: true, IsSerializable: true } element && element != typeof(string):
+                    Array elements = (Array)array.Clone();
+                    for (int i = 0; i < elements.Length; i++)
+                    {
+                        if (elements.GetValue(i) is not { } item) continue;
+                        object itemCopy = Activator.CreateInstance(item.GetType(), true);
+                        CopyFields(item, itemCopy, map);
+                        elements.SetValue(itemCopy, i);
+                    }
+                    return elements;
                 case IList list when list.GetType().IsGenericType && list.GetType().GetGenericTypeDefinition() == typeof(List<>)
                                       && typeof(Object).IsAssignableFrom(list.GetType().GetGenericArguments()[0]):
                     IList listCopy = (IList)Activator.CreateInstance(list.GetType());
