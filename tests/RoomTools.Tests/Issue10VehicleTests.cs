@@ -1,15 +1,25 @@
 using System.Linq;
+using Photon.Pun;
 using RoomTools.Example;
-using RoomTools.Features.Items;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace RoomTools.Tests;
 
-public class Issue10VehicleTests(ITestOutputHelper output)
+public class Issue10VehicleTests
 {
+    /// <summary>Forward for a while, then as long back, so the kart ends at rest.</summary>
+    private static void Drive(Host host)
+    {
+        host.Hold("W");
+        host.Frames(15);
+        host.Release("W");
+        host.Hold("S");
+        host.Frames(15);
+        host.Release("S");
+    }
+
     [Fact]
     public void SceneVehiclesAndVehicleSettingsActOnTheKartAndCart()
     {
@@ -17,46 +27,41 @@ public class Issue10VehicleTests(ITestOutputHelper output)
         Assert.True(GameStandIn.GoToLevel("Warehouse"));
         PlayerAvatar local = SemiFunc.PlayerAvatarLocal();
         ItemVehicle kart = Object.FindObjectsOfType<ItemVehicle>().Single();
+        PhysGrabCart cart = Object.FindObjectsOfType<PhysGrabCart>().Single();
         ItemBattery battery = kart.GetComponent<ItemBattery>();
         Window.Go(host, "Vehicles", "Scene Vehicles");
-        host.Frames(2);
-        output.WriteLine(host.Show());
+        Assert.Equal(2, Window.Page.Query<Button>().ToList().Count(button => button.text == "Bring"));
         Window.Page.Q<TextField>().value = "kart";
-        host.Frames(2);
-        output.WriteLine(host.Show());
-        Window.Click(Window.Button("Bring"));
-        host.Frames(5);
-        output.WriteLine($"kart {kart.transform.position} host {local.transform.position}");
+        Assert.False(Window.Button("Charge").enabledSelf);
+        Window.Click("Bring");
+        Assert.True(Vector3.Distance(kart.transform.position, local.transform.position) < 3f);
 
         host.Key("Escape");
         kart.SeatSetRPC(0, local.photonView.ViewID);
-        host.Hold("W");
-        host.Frames(60);
-        host.Release("W");
-        output.WriteLine($"driving: kart {kart.transform.position} battery {battery.batteryLife} cam {CameraPosition.instance.playerOffset}");
+        Drive(host);
+        Assert.True(battery.batteryLife < 100f);
         Window.Go(host, "Vehicles", "Scene Vehicles");
         host.Frames(40);
-        Window.Click(Window.Button("Charge"));
-        output.WriteLine($"charged: battery {battery.batteryLife}");
+        Window.Click("Charge");
+        Assert.Equal(100f, battery.batteryLife);
+
         Window.Go(host, "Vehicles", "Vehicle Settings");
         Window.Click(Window.Switch("Unlimited vehicle battery"));
         Window.Click(Window.Switch("Auto-right"));
         Window.Click(Window.Switch("Hand carts"));
         Issue10Ui.Drag(Window.Page.Query<SliderInt>().First(), 50);
-        output.WriteLine("camera setting " + HarmonyLib.Traverse.Create(host.Plugin).Field("runtime").Field("vehicleRules").Property("CameraHeight").Property("Value").GetValue());
         host.Key("Escape");
-        output.WriteLine("camera setting " + HarmonyLib.Traverse.Create(host.Plugin).Field("runtime").Field("vehicleRules").Property("CameraHeight").Property("Value").GetValue() + " " + CameraPosition.instance.playerOffset + " " + kart.seats[0].seatedPlayer);
-        host.Hold("W");
-        for (int f = 0; f < 60; f++) { host.Frames(1); output.WriteLine($"f{f} {kart.health} {local.transform.position} {CameraPosition.instance.playerOffset.y} {(bool)ItemVehicle.GetVehicleForPlayer(PlayerAvatar.instance)} {kart.transform.position}"); }
-        host.Release("W");
-        output.WriteLine($"driving: kart {kart.transform.position} battery {battery.batteryLife} cam {CameraPosition.instance.playerOffset}");
+        Drive(host);
+        Assert.Equal(100f, battery.batteryLife);
+        Assert.Equal(2f, CameraPosition.instance.playerOffset.y, 3);
         host.Key("E");
-        host.Frames(2);
-        output.WriteLine($"left: cam {CameraPosition.instance.playerOffset} seat {kart.seats[0].seatedPlayer}");
+        Assert.Equal(1.5f, CameraPosition.instance.playerOffset.y, 3);
+
         kart.transform.rotation = Quaternion.Euler(0f, 0f, 60f);
         host.Frames(120);
-        output.WriteLine($"tipped: {kart.transform.rotation.eulerAngles}");
-        PhysGrabCart cart = Object.FindObjectsOfType<PhysGrabCart>().Single();
+        Assert.True(Vector3.Angle(kart.transform.up, Vector3.up) < 10f);
+
+        // A death pit opens under the cart and under the kart: hovering spares hand carts only.
         foreach (Component target in new Component[] { cart, kart })
         {
             var pit = new GameObject("Pit");
@@ -67,8 +72,70 @@ public class Issue10VehicleTests(ITestOutputHelper output)
             pit.AddComponent<DeathPitForce>();
         }
         host.Frames(30);
-        output.WriteLine($"cart {(bool)cart} kart {(bool)kart}");
-        output.WriteLine(GameStandIn.Describe());
-        output.WriteLine(host.Show());
+        Assert.True(cart);
+        Assert.False(kart);
+    }
+
+    [Fact]
+    public void AGuestDriversLiftKeysGoToTheHostAsAPhotonEvent()
+    {
+        using Host host = Host.Start();
+        Photon.Realtime.Player bob = GameStandIn.AddRemotePlayer("Bob");
+        Assert.True(GameStandIn.GoToLevel("Warehouse"));
+        PhotonNetwork.CurrentRoom.SetMasterClient(bob);
+        ItemVehicle kart = Object.FindObjectsOfType<ItemVehicle>().Single();
+        kart.SeatSetRPC(0, SemiFunc.PlayerAvatarLocal().photonView.ViewID);
+        Window.Go(host, "Vehicles", "Vehicle Settings");
+        host.Frames(40);
+        Assert.False(Window.Switch("Driving lift").enabledSelf);
+        host.Key("Escape");
+        int view = kart.GetComponent<PhotonView>().ViewID;
+
+        host.Hold("Space");
+        host.Frames(3);
+        PhotonStandIn.Message lift = PhotonStandIn.Outbox.Last(message => message.Code == 174);
+        Assert.Equal(new[] { bob.ActorNumber }, lift.TargetActors);
+        Assert.Equal(new object[] { "alnoren.roomtools.vehicleLift.1", view, 1 }, (object[])lift.Content);
+        host.Release("Space");
+        Assert.Equal(new object[] { "alnoren.roomtools.vehicleLift.1", view, 0 }, (object[])PhotonStandIn.Outbox.Last(message => message.Code == 174).Content);
+        Assert.Same(SemiFunc.PlayerAvatarLocal(), kart.seats[0].seatedPlayer);
+    }
+
+    [Fact]
+    public void CargoRulesLiftTheValueLimitTakeHeldItemsAndKeepCargoFromASoftLock()
+    {
+        using Host host = Host.Start();
+        Assert.True(GameStandIn.GoToLevel("Warehouse"));
+        ItemValuableBox cargo = Object.FindObjectsOfType<ItemVehicle>().Single().valuableBox;
+        ValuableObject[] loads = Object.FindObjectsOfType<ValuableObject>().OrderByDescending(valuable => valuable.dollarValueCurrent).ToArray();
+        void Load(int index)
+        {
+            loads[index].transform.position = cargo.boxChecker.transform.position;
+            host.Frames(60);
+        }
+        for (int index = 0; index < 4; index++) Load(index);
+        ValuableObject refused = loads.Take(4).Single(load => load);
+        Assert.True(cargo.CurrentValue + refused.dollarValueCurrent > cargo.valueLimit);
+
+        Window.Go(host, "Vehicles", "Vehicle Settings");
+        Window.Click(Window.Switch("Remove cargo value limit"));
+        host.Key("Escape");
+        host.Frames(60);
+        Assert.False(refused);
+        loads[4].GetComponent<PhysGrabObject>().GrabStarted(PhysGrabber.instance);
+        Load(4);
+        Assert.True(loads[4]);
+        Window.Go(host, "Vehicles", "Vehicle Settings");
+        Window.Click(Window.Switch("Absorb held items"));
+        host.Key("Escape");
+        host.Frames(60);
+        Assert.False(loads[4]);
+        Assert.Equal(loads.Take(5).Sum(load => load.dollarValueOriginal), cargo.CurrentValue);
+
+        ExtractionPoint point = Object.FindObjectsOfType<ExtractionPoint>().First();
+        point.OnClick();
+        Load(5);
+        Assert.True(Object.FindObjectsOfType<ValuableObject>().Sum(valuable => valuable.dollarValueCurrent) < point.haulGoal);
+        Assert.False(ValuableDirector.instance.SoftLockExtractionCheck());
     }
 }

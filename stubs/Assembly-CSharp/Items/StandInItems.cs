@@ -288,6 +288,7 @@ internal static class StandInItems
         vehicle.wheelFront = Child(holder, "Wheel Front", new Vector3(0f, 0.05f, 0.9f)).transform;
         vehicle.wheelBack = Child(holder, "Wheel Back", new Vector3(0f, 0.05f, -0.9f)).transform;
         GameObject cargo = Child(holder, "Cargo", new Vector3(0f, 1f, -0.6f));
+        cargo.AddComponent<PhotonView>();
         vehicle.valuableBox = cargo.AddComponent<ItemValuableBox>();
         GameObject checker = Child(cargo, "Checker", Vector3.zero);
         PhysGrabObjectComponentInsideBoxChecker boxChecker = checker.AddComponent<PhysGrabObjectComponentInsideBoxChecker>();
