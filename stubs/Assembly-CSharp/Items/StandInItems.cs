@@ -141,6 +141,7 @@ internal static class StandInItems
             .AddComponent<ItemRubberDuck>();
         Cart();
         Vehicle();
+        Upgrade("Item Upgrade Player Health").AddComponent<ItemUpgradePlayerHealth>();
 
         EnemyPrefab();
         LevelObjects();
@@ -244,6 +245,17 @@ internal static class StandInItems
         return holder;
     }
 
+    /// <summary>A player upgrade item: switched on, it gives its player the upgrade its component names.</summary>
+    private static GameObject Upgrade(string name)
+    {
+        string path = "Items/" + name;
+        GameObject holder = Grabbable(path, new Vector3(0.3f, 0.3f, 0.3f), 1f);
+        holder.AddComponent<ItemAttributes>().item = ItemAsset(name, SemiFunc.itemType.player_upgrade, SemiFunc.itemVolume.upgrade, path, 4000f, 6000f);
+        holder.AddComponent<ItemToggle>();
+        holder.AddComponent<ItemUpgrade>();
+        return holder;
+    }
+
     private static Item ItemAsset(string name, SemiFunc.itemType type, SemiFunc.itemVolume volume, string path, float min, float max)
     {
         Item item = ScriptableObject.CreateInstance<Item>();
@@ -335,7 +347,7 @@ internal static class StandInItems
         NewTemplate(ValuableDirectorPath).AddComponent<ValuableDirector>().cosmeticWorldObjectSetups = CosmeticSetups;
         NewTemplate(EnemyDirectorPath).AddComponent<EnemyDirector>().enemiesDifficulty1.Add(enemySetup);
         ShopManager shop = NewTemplate(ShopManagerPath).AddComponent<ShopManager>();
-        shop.potentialItems.AddRange(ItemList.Where(item => item.itemType != SemiFunc.itemType.melee));
+        shop.potentialItems.AddRange(ItemList.Where(item => item.itemType != SemiFunc.itemType.melee && item.itemType != SemiFunc.itemType.player_upgrade));
         shop.potentialItemConsumables.AddRange(ItemList.Where(item => item.itemType == SemiFunc.itemType.melee));
 
         GameObject point = NewTemplate(ExtractionPointPath);

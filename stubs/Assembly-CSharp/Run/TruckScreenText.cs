@@ -71,6 +71,19 @@ public partial class TruckScreenText : MonoBehaviourPun
         RunManager.instance.ChangeLevel(SemiFunc.RunIsLevel(), false);
     }
 
+    /// <summary>A guest's client sends what its player, holding the screen, typed: the master sends it under that player's name.</summary>
+    [PunRPC]
+    private void ChatMessageSendRPC(string message, PhotonMessageInfo _info)
+    {
+        if (!SemiFunc.IsMasterClientOrSingleplayer() || _info.Sender == null) return;
+        PlayerAvatar sender = SemiFunc.PlayerGetList().Find(avatar => avatar && avatar.photonView && avatar.photonView.OwnerActorNr == _info.Sender.ActorNumber);
+        if (!sender || !sender.physGrabber) return;
+        staticGrabObject.GrabStarted(sender.physGrabber);
+        chatMessage = message;
+        ChatMessageSend(sender.playerName);
+        staticGrabObject.GrabEnded(sender.physGrabber);
+    }
+
     /// <summary>Has the screen type a message for everyone (typingSpeedIndex 0: the normal speed).</summary>
     public void MessageSendCustom(string playerName, string message, int typingSpeedIndex)
     {

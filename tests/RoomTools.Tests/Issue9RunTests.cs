@@ -1,0 +1,238 @@
+using System.Collections.Generic;
+using System.Linq;
+using Photon.Pun;
+using RoomTools.Example;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace RoomTools.Tests;
+
+/// <summary>The Run page's jobs (levels and shop, upgrades, revival rules, item power), run from the plugin's start.</summary>
+public class Issue9RunTests
+{
+    [Fact]
+    public void LevelTabMovesTheRunOnlyAfterEachConfirmationAndRefusesWhereTheRunCannotGo()
+    {
+        using Host host = Host.Start();
+        GameStandIn.GoToLevel("Warehouse");
+        Window.Go(host, "Run", "Levels & Shop");
+        Set(Window.Page.Q<DropdownField>(), "Museum");
+        Window.Click("Switch map");
+        Assert.Equal("Warehouse", Level());
+        Confirm("Confirm map switch");
+        Assert.Equal("Museum", Level());
+
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Restart level");
+        Confirm("Confirm restart");
+        Assert.Equal("Museum", Level());
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Go to shop");
+        Confirm("Confirm return to shop");
+        Assert.Equal(("Shop", 0), (Level(), RunManager.instance.levelsCompleted));
+
+        // In the shop the level's own moves are refused: their buttons are off and a click opens no confirmation.
+        Window.Go(host, "Run", "Levels & Shop");
+        Assert.False(Window.Button("Skip level").enabledInHierarchy);
+        Window.Click("Skip level");
+        Assert.Equal("Shop", Level());
+        Window.Click("Return to lobby");
+        Confirm("Confirm return to lobby");
+        Assert.Equal("Lobby", Level());
+
+        GameStandIn.GoToLevel("Harbor");
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Skip level");
+        Confirm("Confirm skip");
+        Assert.Equal(("Shop", 1), (Level(), RunManager.instance.levelsCompleted));
+    }
+
+    [Fact]
+    public void HostOnlyDepartureRefusesAGuestsTruckCommandUntilItIsSwitchedOff()
+    {
+        using Host host = Host.Start();
+        Photon.Realtime.Player guest = GameStandIn.AddRemotePlayer("Guest");
+        GameStandIn.GoToLevel("Truck");
+        Window.Go(host, "Run", "Levels & Shop");
+        Set(Window.Switch("Host-only departure"), "on");
+        TruckScreenText screen = TruckScreenText.instance;
+        PhotonStandIn.ReceiveRpc(guest, screen.photonView.ViewID, "ChatMessageSendRPC", "Let's go");
+        host.Frames(240);
+        Assert.Equal("Truck", Level());
+        Assert.Contains("Only the host or an administrator can start the truck.", screen.lines.Last());
+
+        Set(Window.Switch("Host-only departure"), "off");
+        PhotonStandIn.ReceiveRpc(guest, screen.photonView.ViewID, "ChatMessageSendRPC", "Let's go");
+        GameStandIn.WaitForLevel();
+        Assert.Equal("Warehouse", Level());
+    }
+
+    [Fact]
+    public void TeamUpgradeLevelsAndCapsReachEveryPlayerTheJoinerTemporaryAdjustmentsComeAndGoAndAStatsResetDropsThem()
+    {
+        using Host host = Host.Start();
+        Photon.Realtime.Player guest = GameStandIn.AddRemotePlayer("Guest");
+        GameStandIn.GoToLevel("Warehouse");
+        Window.Go(host, "Run", "Team Upgrades");
+        Assert.False(Window.Button("Apply to team").enabledInHierarchy);
+        SliderInt[] sliders = Sliders();
+        Set(sliders[0], "3");
+        Set(sliders[3], "2");
+        Set(sliders[2], "5");
+        Window.Click("Apply to team");
+        string host1 = GameStandIn.LocalSteamId.ToString();
+        Assert.Equal((3, 3), (StatsManager.instance.playerUpgradeHealth[host1], StatsManager.instance.playerUpgradeHealth[guest.UserId]));
+        Assert.Equal((2, 2), (StatsManager.instance.playerUpgradeStamina[host1], StatsManager.instance.playerUpgradeStamina[guest.UserId]));
+        Assert.Contains("health 100/160", PlayerLine("Guest"));
+
+        // A player who joins mid-level (once late joining opens the room) gets the team's levels.
+        GameStandIn.Wait(() => PhotonNetwork.CurrentRoom.IsOpen);
+        Photon.Realtime.Player late = GameStandIn.AddRemotePlayer("Late");
+        GameStandIn.Wait(() => PlayerLine("Late") != null);
+        host.Frames(60);
+        Assert.Equal(3, StatsManager.instance.playerUpgradeHealth[late.UserId]);
+
+        Window.Go(host, "Run", "Team Upgrades");
+        Window.Click("Temporary");
+        Set(Window.Page.Query<DropdownField>().First().Query<DropdownField>().First(), "Guest");
+        Set(Sliders().Last(), "7");
+        Window.Click("Apply");
+        Assert.Equal((7, 3), (StatsManager.instance.playerUpgradeHealth[guest.UserId], StatsManager.instance.playerUpgradeHealth[host1]));
+        Window.Click("Clear");
+        Assert.Equal(3, StatsManager.instance.playerUpgradeHealth[guest.UserId]);
+        Window.Click("Apply");
+        Window.Click("Clear all");
+        Assert.Equal(3, StatsManager.instance.playerUpgradeHealth[guest.UserId]);
+
+        // A run that ends resets the stats, and with them the team's levels: the next level starts everyone at 0.
+        RunManager.instance.ResetProgress();
+        GameStandIn.GoToLevel("Museum");
+        Assert.Equal(0, StatsManager.instance.playerUpgradeHealth.GetValueOrDefault(guest.UserId));
+    }
+
+    [Fact]
+    public void SharedUpgradesGiveOneGuestsUpgradeItemToEveryPlayer()
+    {
+        using Host host = Host.Start();
+        Photon.Realtime.Player guest = GameStandIn.AddRemotePlayer("Guest");
+        GameStandIn.GoToLevel("Warehouse");
+        Window.Go(host, "Run", "Team Upgrades");
+        Assert.True(Window.Switch("Share upgrades with the team").value);
+        GameObject item = PhotonNetwork.InstantiateRoomObject("Items/Item Upgrade Player Health", new Vector3(0f, 0.5f, 6f), Quaternion.identity);
+        PlayerAvatar buyer = SemiFunc.PlayerGetList().Single(avatar => avatar.photonView.OwnerActorNr == guest.ActorNumber);
+        PhotonStandIn.ReceiveRpc(guest, item.GetComponent<PhotonView>().ViewID, "ToggleItemRPC", true, buyer.photonView.ViewID);
+        host.Frames(5);
+        Assert.False(item);
+        Assert.Equal(1, StatsManager.instance.playerUpgradeHealth[guest.UserId]);
+        Assert.Equal(1, StatsManager.instance.playerUpgradeHealth[GameStandIn.LocalSteamId.ToString()]);
+        Assert.Contains("/120", PlayerLine("Host"));
+    }
+
+    [Fact]
+    public void RevivalRulesHealACrouchingPlayerAndReviveTheDeadInTheTruckAfterTheCountdown()
+    {
+        using Host host = Host.Start();
+        GameStandIn.GoToLevel("Warehouse");
+        PlayerAvatar local = SemiFunc.PlayerAvatarLocal();
+        Window.Go(host, "Run", "Revival rules");
+        SliderInt[] sliders = Sliders();
+        Assert.False(sliders[0].enabledInHierarchy);
+        Set(Window.Switch("Enable crouch healing"), "on");
+        Set(Window.Switch("Enable automatic revival"), "on");
+        host.Frames(31);
+        Set(sliders[2], "10");
+        Set(sliders[0], "2");
+        Window.Click("Inside the truck");
+        Set(sliders[1], "40");
+        host.Key("Escape");
+
+        local.playerHealth.Hurt(50, false);
+        host.Hold("LeftControl");
+        StandInPlayer.Seconds(2.1f);
+        host.Release("LeftControl");
+        Assert.Contains("health 70/100", PlayerLine("Host"));
+
+        local.PlayerDeath(-1);
+        StandInPlayer.Seconds(1f);
+        Assert.Contains("dead", PlayerLine("Host"));
+        StandInPlayer.Seconds(2.5f);
+        Assert.Contains("health 40/100, alive", PlayerLine("Host"));
+        Assert.True(Vector3.Distance(local.transform.position, LevelGenerator.Instance.Truck.transform.position) < 5f);
+    }
+
+    [Fact]
+    public void UnlimitedBatteryKeepsToolsWeaponsAndDronesFullAndTheChargingStationChargesFreeAndHeals()
+    {
+        using Host host = Host.Start();
+        GameStandIn.GoToLevel("Warehouse");
+        Window.Go(host, "Run", "Power & Recovery");
+        foreach (string power in new[] { "Tools", "Weapons", "Drones", "Unlimited charge", "Heal players" })
+            Set(Window.Switch(power), "on");
+        Set(Sliders()[0], "20");
+        ItemBattery tracker = Battery("Item Tracker"), drone = Battery("Item Drone Battery");
+        tracker.BatteryToggle(true);
+        drone.BatteryToggle(true);
+        ItemToggle revolver = Battery("Item Gun Revolver").GetComponent<ItemToggle>(), duck = Battery("Item Rubber Duck").GetComponent<ItemToggle>();
+        for (int use = 0; use < 8; use++)
+            foreach (ItemToggle weapon in new[] { revolver, duck })
+            {
+                weapon.ToggleItem(true);
+                host.Frames(1);
+                weapon.ToggleItem(false);
+                host.Frames(1);
+            }
+        StandInPlayer.Seconds(2f);
+        Assert.Equal(8, revolver.GetComponent<ItemGunRevolver>().shotsFired);
+        Assert.Equal(8, duck.GetComponent<ItemRubberDuck>().quacks);
+        Assert.All(new[] { tracker, drone, revolver.GetComponent<ItemBattery>(), duck.GetComponent<ItemBattery>() }, battery => Assert.Equal(100f, battery.batteryLife));
+
+        ChargingStation station = ChargingStation.instance;
+        Transform area = station.transform.Find("Charge Area");
+        Set(Window.Switch("Tools"), "off");
+        tracker.batteryLife = 10f;
+        tracker.GetComponent<PhysGrabObject>().Teleport(area.position, Quaternion.identity);
+        PlayerController.instance.Teleport(area.position + Vector3.down * 0.5f, Quaternion.identity);
+        SemiFunc.PlayerAvatarLocal().playerHealth.Hurt(50, false);
+        StandInPlayer.Seconds(2.1f);
+        Assert.Contains("health 90/100", PlayerLine("Host"));
+        StandInPlayer.Seconds(3f);
+        Assert.Equal(100f, tracker.batteryLife);
+        Assert.Equal(1f, station.Charge);
+    }
+
+    private static ItemBattery Battery(string item) =>
+        Object.FindObjectsOfType<ItemAttributes>().First(attributes => attributes.item && attributes.item.name == item).GetComponent<ItemBattery>();
+
+    /// <summary>The page's sliders that show, in the page's order.</summary>
+    private static SliderInt[] Sliders() => Window.Page.Query<SliderInt>().ToList().Where(Shown).ToArray();
+
+    private static bool Shown(VisualElement element)
+    {
+        for (; element != null; element = element.parent)
+            if (!element.visible || element.style.display == DisplayStyle.None) return false;
+        return true;
+    }
+
+    /// <summary>The player's line of the game's state: health and life.</summary>
+    private static string PlayerLine(string name) =>
+        GameStandIn.Describe().Split('\n').FirstOrDefault(line => line.TrimStart().StartsWith(name + ":"));
+
+    private static string Level() => RunManager.instance.levelCurrent.NarrativeName;
+
+    /// <summary>Sets a control as a user does; a slider's value is committed when it loses focus.</summary>
+    private static void Set(VisualElement element, string value)
+    {
+        element.Focus();
+        UiScreen.Set(element, value);
+        element.Blur();
+        StandInPlayer.Frame();
+    }
+
+    /// <summary>Confirms the open confirmation, then lets the run finish what it started.</summary>
+    private static void Confirm(string caption)
+    {
+        Window.Click(Window.Button(Window.Root, caption));
+        GameStandIn.WaitForLevel();
+    }
+}
