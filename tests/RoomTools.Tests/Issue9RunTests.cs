@@ -201,6 +201,99 @@ public class Issue9RunTests
         Assert.Equal(1f, station.Charge);
     }
 
+    [Fact]
+    public void ExtractionListOpensForceCompletesCancelsAndTeleportsToItsPoints()
+    {
+        using Host host = Host.Start();
+        GameStandIn.GoToLevel("Warehouse");
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Extraction points");
+        Set(Window.Switch("Confirm delivery manually"), "off");
+        Window.Click("Open point");
+        host.Frames(31);
+        ExtractionPoint[] points = Object.FindObjectsOfType<ExtractionPoint>().OrderBy(point => RoomTools.Game.RoundControls.ExtractionNumber(point)).ToArray();
+        Assert.Equal("Active", State(points[0]));
+        // The other point is locked while one is open: its Open button is off.
+        Assert.False(Window.Page.Query<Button>().ToList().Last(button => button.text == "Open point").enabledInHierarchy);
+        Window.Click("Force complete");
+        Window.Click(Window.Button(Window.Root, "Confirm completion"));
+        host.Frames(2);
+        Assert.Equal("Complete", State(points[0]));
+
+        host.Frames(31);
+        Window.Click("Open point");
+        Window.Click(Window.Page.Query<Button>().ToList().Last(button => button.text == "Teleport"));
+        host.Frames(5);
+        Assert.True(Vector3.Distance(SemiFunc.PlayerAvatarLocal().transform.position, points[1].transform.position) < 10f);
+        Deliver(points[1]);
+        GameStandIn.Wait(() => State(points[1]) == "Success");
+        host.Frames(31);
+        Window.Click("Cancel extraction");
+        host.Frames(2);
+        Assert.Equal("Cancel", State(points[1]));
+        GameStandIn.Wait(() => State(points[1]) == "Active");
+    }
+
+    [Fact]
+    public void ManualConfirmationHoldsTheDeliveryUntilTheButtonIsGrabbedAndASecondGrabCancelsIt()
+    {
+        using Host host = Host.Start();
+        GameStandIn.GoToLevel("Warehouse");
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Extraction points");
+        Assert.True(Window.Switch("Confirm delivery manually").value);
+        Window.Click("Open point");
+        host.Key("Escape");
+        ExtractionPoint point = Object.FindObjectsOfType<ExtractionPoint>().Single(candidate => State(candidate) == "Active");
+        Deliver(point);
+        StandInPlayer.Seconds(3f);
+        Assert.Equal("Active", State(point));
+
+        PhysGrabObject button = RoomTools.Game.ManualExtraction.LocalButton;
+        Vector3 target = button.transform.position + Vector3.up * 0.2f;
+        Vector3 away = Vector3.ProjectOnPlane(target - point.transform.position, Vector3.up).normalized;
+        PlayerController.instance.Teleport(new Vector3(target.x, 0.05f, target.z) + away * 2f, Quaternion.identity);
+        host.Frames(3);
+        Vector3 aim = target - SemiFunc.PlayerAvatarLocal().localCamera.transform.position;
+        StandInInput.MousePosition = new Vector3(Mathf.Atan2(aim.x, aim.z) * Mathf.Rad2Deg * 10f,
+            Mathf.Atan2(aim.y, new Vector2(aim.x, aim.z).magnitude) * Mathf.Rad2Deg * 10f, 0f);
+        host.Frames(2);
+        Grab(host);
+        GameStandIn.Wait(() => State(point) == "Success");
+        Assert.Equal("Success", State(point));
+        host.Frames(30);
+        Grab(host);
+        GameStandIn.Wait(() => State(point) == "Cancel");
+        Assert.Equal("Cancel", State(point));
+    }
+
+    /// <summary>The local player grabs what they aim at for a moment and lets go.</summary>
+    private static void Grab(Host host)
+    {
+        host.Hold("Mouse0");
+        host.Frames(4);
+        host.Release("Mouse0");
+    }
+
+    /// <summary>Carries valuables into the point's zone until they meet its goal, as the team does.</summary>
+    private static void Deliver(ExtractionPoint point)
+    {
+        float haul = 0f;
+        int slot = 0;
+        foreach (ValuableObject valuable in Object.FindObjectsOfType<ValuableObject>().OrderByDescending(valuable => valuable.dollarValueCurrent))
+        {
+            if (haul >= point.haulGoal) break;
+            haul += valuable.dollarValueCurrent;
+            Vector3 spot = point.transform.position + new Vector3((slot % 2 - 0.5f) * 1.6f, 0.1f, (slot / 2 - 0.5f) * 1.6f);
+            valuable.GetComponent<PhysGrabObject>().Teleport(spot, Quaternion.identity);
+            slot++;
+        }
+    }
+
+    /// <summary>The point's state as the game's state shows it.</summary>
+    private static string State(ExtractionPoint point) =>
+        typeof(ExtractionPoint).GetField("currentState", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(point).ToString();
+
     private static ItemBattery Battery(string item) =>
         Object.FindObjectsOfType<ItemAttributes>().First(attributes => attributes.item && attributes.item.name == item).GetComponent<ItemBattery>();
 
