@@ -267,6 +267,67 @@ public class Issue9RunTests
         Assert.Equal("Cancel", State(point));
     }
 
+    [Fact]
+    public void ShopDrawsSpendATokenOfTheChosenTypeOrTeamFundsAtTheMachineAndTheHostApprovesAGuestsFreeDraw()
+    {
+        string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "roomtools-" + System.Guid.NewGuid().ToString("N").Substring(0, 8));
+        System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, "GameData"));
+        System.IO.File.WriteAllText(System.IO.Path.Combine(root, "GameData", MetaManager.FileName), "unlocks=0,1\ntokens=2,0\n");
+        using Host host = Host.Start(root);
+        Photon.Realtime.Player guest = GameStandIn.AddRemotePlayer("Guest");
+        GameStandIn.GoToShop();
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Shop");
+        TextField balance = Window.Page.Q<TextField>();
+        Set(balance, "5x");
+        Assert.False(Window.Button("Apply").enabledInHierarchy);
+        Set(balance, "5");
+        Window.Click("Apply");
+        Assert.Equal(5, SemiFunc.StatGetRunCurrency());
+
+        Set(Sliders()[0], "2");
+        Set(Dropdowns()[1], "Rare");
+        DrawAtTheMachine(host);
+        Assert.Equal(new[] { "unlocks=0,1,5", "tokens=0" }, System.IO.File.ReadAllLines(MetaManager.SavePath).Take(2));
+
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Shop");
+        Set(Dropdowns()[0], "Team balance");
+        DrawAtTheMachine(host);
+        Assert.Equal(4, SemiFunc.StatGetRunCurrency());
+        Assert.Equal(5, System.IO.File.ReadAllLines(MetaManager.SavePath)[0].Split(',').Length);
+
+        // A guest by the machine asks for a free draw (event 175): refused while free draws are off, approved once on.
+        CosmeticShopMachine machine = CosmeticShopMachine.instance;
+        int view = machine.GetComponent<PhotonView>().ViewID;
+        SemiFunc.PlayerGetList().Single(avatar => avatar.photonView.OwnerActorNr == guest.ActorNumber)
+            .Teleport(machine.transform.Find("Info Text Trigger").position + Vector3.down, Quaternion.identity);
+        PhotonStandIn.ClearOutbox();
+        PhotonStandIn.ReceiveEvent(guest, 175, new object[] { "alnoren.roomtools.shopDraw.2", (byte)2, view, 41 });
+        Assert.DoesNotContain(PhotonStandIn.Outbox, message => message.Code == 175 && message.TargetActors.Contains(guest.ActorNumber) && ((object[])message.Content)[1] is (byte)3);
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Shop");
+        Set(Window.Switch("Unlimited free draws"), "on");
+        host.Frames(40);
+        PhotonStandIn.ReceiveEvent(guest, 175, new object[] { "alnoren.roomtools.shopDraw.2", (byte)2, view, 42 });
+        Assert.Contains(PhotonStandIn.Outbox, message => message.Code == 175 && message.TargetActors.SequenceEqual(new[] { guest.ActorNumber })
+            && ((object[])message.Content).Skip(1).SequenceEqual(new object[] { (byte)3, view, 42, 2 }));
+    }
+
+    /// <summary>The local player walks up to the cosmetic machine and presses grab there.</summary>
+    private static void DrawAtTheMachine(Host host)
+    {
+        host.Key("Escape");
+        Transform prompt = CosmeticShopMachine.instance.transform.Find("Info Text Trigger");
+        PlayerController.instance.Teleport(new Vector3(prompt.position.x, 0.05f, prompt.position.z), Quaternion.identity);
+        host.Frames(70);
+        host.Key("Mouse0");
+        host.Frames(2);
+    }
+
+    /// <summary>The page's choices that show, in the page's order.</summary>
+    private static DropdownField[] Dropdowns() => Window.Page.Query<DropdownField>().ToList().Where(Shown).ToArray();
+
     /// <summary>The local player grabs what they aim at for a moment and lets go.</summary>
     private static void Grab(Host host)
     {
