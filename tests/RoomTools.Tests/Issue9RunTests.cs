@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Photon.Pun;
 using RoomTools.Example;
@@ -51,9 +50,7 @@ public class Issue9RunTests
     [Fact]
     public void HostOnlyDepartureRefusesAGuestsTruckCommandUntilItIsSwitchedOff()
     {
-        using Host host = Host.Start();
-        Photon.Realtime.Player guest = GameStandIn.AddRemotePlayer("Guest");
-        GameStandIn.GoToLevel("Truck");
+        using Host host = StartWithGuest("Truck", out Photon.Realtime.Player guest);
         Window.Go(host, "Run", "Levels & Shop");
         Set(Window.Switch("Host-only departure"), "on");
         TruckScreenText screen = TruckScreenText.instance;
@@ -69,11 +66,9 @@ public class Issue9RunTests
     }
 
     [Fact]
-    public void TeamUpgradeLevelsAndCapsReachEveryPlayerTheJoinerTemporaryAdjustmentsComeAndGoAndAStatsResetDropsThem()
+    public void TeamUpgradeLevelsAndCapsReachEveryPlayerAndTheJoinerAndTemporaryAdjustmentsComeAndGo()
     {
-        using Host host = Host.Start();
-        Photon.Realtime.Player guest = GameStandIn.AddRemotePlayer("Guest");
-        GameStandIn.GoToLevel("Warehouse");
+        using Host host = StartWithGuest("Warehouse", out Photon.Realtime.Player guest);
         Window.Go(host, "Run", "Team Upgrades");
         Assert.False(Window.Button("Apply to team").enabledInHierarchy);
         SliderInt[] sliders = Sliders();
@@ -81,9 +76,9 @@ public class Issue9RunTests
         Set(sliders[3], "2");
         Set(sliders[2], "5");
         Window.Click("Apply to team");
-        string host1 = GameStandIn.LocalSteamId.ToString();
-        Assert.Equal((3, 3), (StatsManager.instance.playerUpgradeHealth[host1], StatsManager.instance.playerUpgradeHealth[guest.UserId]));
-        Assert.Equal((2, 2), (StatsManager.instance.playerUpgradeStamina[host1], StatsManager.instance.playerUpgradeStamina[guest.UserId]));
+        string hostId = GameStandIn.LocalSteamId.ToString();
+        Assert.Equal((3, 3), (StatsManager.instance.playerUpgradeHealth[hostId], StatsManager.instance.playerUpgradeHealth[guest.UserId]));
+        Assert.Equal((2, 2), (StatsManager.instance.playerUpgradeStamina[hostId], StatsManager.instance.playerUpgradeStamina[guest.UserId]));
         Assert.Contains("health 100/160", PlayerLine("Guest"));
 
         // A player who joins mid-level (once late joining opens the room) gets the team's levels.
@@ -95,38 +90,43 @@ public class Issue9RunTests
 
         Window.Go(host, "Run", "Team Upgrades");
         Window.Click("Temporary");
-        Set(Window.Page.Query<DropdownField>().First().Query<DropdownField>().First(), "Guest");
+        Set(Dropdowns()[0], "Guest");
         Set(Sliders().Last(), "7");
         Window.Click("Apply");
-        Assert.Equal((7, 3), (StatsManager.instance.playerUpgradeHealth[guest.UserId], StatsManager.instance.playerUpgradeHealth[host1]));
+        Assert.Equal((7, 3), (StatsManager.instance.playerUpgradeHealth[guest.UserId], StatsManager.instance.playerUpgradeHealth[hostId]));
         Window.Click("Clear");
         Assert.Equal(3, StatsManager.instance.playerUpgradeHealth[guest.UserId]);
         Window.Click("Apply");
         Window.Click("Clear all");
         Assert.Equal(3, StatsManager.instance.playerUpgradeHealth[guest.UserId]);
-
-        // A run that ends resets the stats, and with them the team's levels: the next level starts everyone at 0.
-        RunManager.instance.ResetProgress();
-        GameStandIn.GoToLevel("Museum");
-        Assert.Equal(0, StatsManager.instance.playerUpgradeHealth.GetValueOrDefault(guest.UserId));
     }
 
     [Fact]
-    public void SharedUpgradesGiveOneGuestsUpgradeItemToEveryPlayer()
+    public void SharedUpgradesGiveAGuestsUpgradeItemToEveryPlayerAndAStatsResetStartsTheTeamOver()
     {
-        using Host host = Host.Start();
-        Photon.Realtime.Player guest = GameStandIn.AddRemotePlayer("Guest");
-        GameStandIn.GoToLevel("Warehouse");
+        using Host host = StartWithGuest("Warehouse", out Photon.Realtime.Player guest);
+        string hostId = GameStandIn.LocalSteamId.ToString();
         Window.Go(host, "Run", "Team Upgrades");
         Assert.True(Window.Switch("Share upgrades with the team").value);
+        UseHealthUpgrade(host, guest);
+        Assert.Equal((1, 1), (StatsManager.instance.playerUpgradeHealth[guest.UserId], StatsManager.instance.playerUpgradeHealth[hostId]));
+        Assert.Contains("/120", PlayerLine("Host"));
+
+        // A run that ends resets the stats and the team's level with them: the next upgrade starts from 0 again, not from 1.
+        RunManager.instance.ResetProgress();
+        GameStandIn.GoToLevel("Museum");
+        UseHealthUpgrade(host, guest);
+        Assert.Equal((1, 1), (StatsManager.instance.playerUpgradeHealth[guest.UserId], StatsManager.instance.playerUpgradeHealth[hostId]));
+    }
+
+    /// <summary>A guest switches on a health upgrade item (their client's RPC reaches the host).</summary>
+    private static void UseHealthUpgrade(Host host, Photon.Realtime.Player guest)
+    {
         GameObject item = PhotonNetwork.InstantiateRoomObject("Items/Item Upgrade Player Health", new Vector3(0f, 0.5f, 6f), Quaternion.identity);
         PlayerAvatar buyer = SemiFunc.PlayerGetList().Single(avatar => avatar.photonView.OwnerActorNr == guest.ActorNumber);
         PhotonStandIn.ReceiveRpc(guest, item.GetComponent<PhotonView>().ViewID, "ToggleItemRPC", true, buyer.photonView.ViewID);
         host.Frames(5);
         Assert.False(item);
-        Assert.Equal(1, StatsManager.instance.playerUpgradeHealth[guest.UserId]);
-        Assert.Equal(1, StatsManager.instance.playerUpgradeHealth[GameStandIn.LocalSteamId.ToString()]);
-        Assert.Contains("/120", PlayerLine("Host"));
     }
 
     [Fact]
@@ -205,14 +205,9 @@ public class Issue9RunTests
     public void ExtractionListOpensForceCompletesCancelsAndTeleportsToItsPoints()
     {
         using Host host = Host.Start();
-        GameStandIn.GoToLevel("Warehouse");
-        Window.Go(host, "Run", "Levels & Shop");
-        Window.Click("Extraction points");
-        Set(Window.Switch("Confirm delivery manually"), "off");
-        Window.Click("Open point");
-        host.Frames(31);
+        ExtractionPoint opened = OpenFirstPoint(host, false);
         ExtractionPoint[] points = Object.FindObjectsOfType<ExtractionPoint>().OrderBy(point => RoomTools.Game.RoundControls.ExtractionNumber(point)).ToArray();
-        Assert.Equal("Active", State(points[0]));
+        Assert.Equal(points[0], opened);
         // The other point is locked while one is open: its Open button is off.
         Assert.False(Window.Page.Query<Button>().ToList().Last(button => button.text == "Open point").enabledInHierarchy);
         Window.Click("Force complete");
@@ -238,13 +233,8 @@ public class Issue9RunTests
     public void ManualConfirmationHoldsTheDeliveryUntilTheButtonIsGrabbedAndASecondGrabCancelsIt()
     {
         using Host host = Host.Start();
-        GameStandIn.GoToLevel("Warehouse");
-        Window.Go(host, "Run", "Levels & Shop");
-        Window.Click("Extraction points");
-        Assert.True(Window.Switch("Confirm delivery manually").value);
-        Window.Click("Open point");
+        ExtractionPoint point = OpenFirstPoint(host, true);
         host.Key("Escape");
-        ExtractionPoint point = Object.FindObjectsOfType<ExtractionPoint>().Single(candidate => State(candidate) == "Active");
         Deliver(point);
         StandInPlayer.Seconds(3f);
         Assert.Equal("Active", State(point));
@@ -314,6 +304,41 @@ public class Issue9RunTests
             && ((object[])message.Content).Skip(1).SequenceEqual(new object[] { (byte)3, view, 42, 2 }));
     }
 
+    [Fact]
+    public void StockMultiplierAndReloadFillTheNextShopWithMoreStockOnExtraFloorSlots()
+    {
+        using Host host = Host.Start();
+        GameStandIn.GoToShop();
+        int stock = Object.FindObjectsOfType<ItemAttributes>().Length;
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Shop");
+        Set(Sliders()[1], "3");
+        Window.Click("Reload shop");
+        Window.Click(Window.Button(Window.Root, "Confirm reload"));
+        GameStandIn.WaitForLevel();
+        Assert.Equal("Shop", Level());
+        Assert.True(Object.FindObjectsOfType<ItemVolume>().Count(slot => slot.name == "RoomTools Shop Floor Slot") > 0);
+        Assert.True(Object.FindObjectsOfType<ItemAttributes>().Length > stock);
+    }
+
+    [Fact]
+    public void UnlimitedBoxExtractionCountsEverySpawnedBoxPastTheRoundsLimit()
+    {
+        using Host host = Host.Start();
+        ExtractionPoint point = OpenFirstPoint(host, false);
+        Set(Window.Switch("Unlimited box extraction"), "on");
+        // Five boxes as RoomTools spawns them (its spawn marker in the instantiation data).
+        CosmeticWorldObject[] boxes = Enumerable.Range(0, 5).Select(_ => PhotonNetwork.InstantiateRoomObject("Valuables/Cosmetic World Object - Common",
+            new Vector3(0f, 0.1f, 6f), Quaternion.identity, 0, new object[] { "alnoren.roomtools.spawnedBox" }).GetComponent<CosmeticWorldObject>()).ToArray();
+        host.Frames(31);
+        Deliver(point);
+        for (int i = 0; i < boxes.Length; i++)
+            boxes[i].GetComponent<PhysGrabObject>().Teleport(point.transform.position + new Vector3(i * 0.75f - 1.5f, 0.1f, -1.6f), Quaternion.identity);
+        GameStandIn.Wait(() => State(point) == "Complete");
+        host.Frames(60);
+        Assert.Equal(5, RoundDirector.instance.cosmeticWorldObjectsExtracted.Count);
+    }
+
     /// <summary>The local player walks up to the cosmetic machine and presses grab there.</summary>
     private static void DrawAtTheMachine(Host host)
     {
@@ -334,6 +359,18 @@ public class Issue9RunTests
         host.Hold("Mouse0");
         host.Frames(4);
         host.Release("Mouse0");
+    }
+
+    /// <summary>In a level, opens the first extraction point from the window's list, with or without the manual delivery button.</summary>
+    private static ExtractionPoint OpenFirstPoint(Host host, bool manualConfirmation)
+    {
+        GameStandIn.GoToLevel("Warehouse");
+        Window.Go(host, "Run", "Levels & Shop");
+        Window.Click("Extraction points");
+        Set(Window.Switch("Confirm delivery manually"), manualConfirmation ? "on" : "off");
+        Window.Click("Open point");
+        host.Frames(31);
+        return Object.FindObjectsOfType<ExtractionPoint>().Single(point => State(point) == "Active");
     }
 
     /// <summary>Carries valuables into the point's zone until they meet its goal, as the team does.</summary>
@@ -371,6 +408,15 @@ public class Issue9RunTests
     /// <summary>The player's line of the game's state: health and life.</summary>
     private static string PlayerLine(string name) =>
         GameStandIn.Describe().Split('\n').FirstOrDefault(line => line.TrimStart().StartsWith(name + ":"));
+
+    /// <summary>Starts the plugin with a guest in the room, then moves the run to a level.</summary>
+    private static Host StartWithGuest(string level, out Photon.Realtime.Player guest)
+    {
+        Host host = Host.Start();
+        guest = GameStandIn.AddRemotePlayer("Guest");
+        GameStandIn.GoToLevel(level);
+        return host;
+    }
 
     private static string Level() => RunManager.instance.levelCurrent.NarrativeName;
 

@@ -73,7 +73,6 @@ public partial class LevelGenerator
         if (shop)
         {
             if (checkout) shop.extractionPoint = checkout.transform;
-            shop.GetAllItemVolumesInScene();
             shop.ShopInitialize(new List<PunManager.ItemSpawn>());
         }
         if (RoundDirector.instance) RoundDirector.instance.StartRound(0f);

@@ -38,12 +38,13 @@ public partial class ShopManager : MonoBehaviour
         itemVolumes = FindObjectsOfType<ItemVolume>().ToList();
     }
 
-    /// <summary>Stocks the shelves (the master's call): for each category up to its target, an item on a free
-    /// slot of its size; the planned spawns are listed in itemSpawns.</summary>
+    /// <summary>Stocks the shelves (the master's call): collects the shelf slots, then for each category up to its
+    /// target, an item on a free slot of its size; the planned spawns are listed in itemSpawns.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShopInitialize(List<PunManager.ItemSpawn> itemSpawns)
     {
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
+        GetAllItemVolumesInScene();
         var free = new List<ItemVolume>(itemVolumes.Where(volume => volume));
         var stocked = new Dictionary<Item, int>();
         foreach (var (items, target) in new[] { (potentialItems, itemSpawnTargetAmount), (potentialItemConsumables, itemConsumablesAmount),

@@ -347,8 +347,11 @@ internal static class StandInItems
         NewTemplate(ValuableDirectorPath).AddComponent<ValuableDirector>().cosmeticWorldObjectSetups = CosmeticSetups;
         NewTemplate(EnemyDirectorPath).AddComponent<EnemyDirector>().enemiesDifficulty1.Add(enemySetup);
         ShopManager shop = NewTemplate(ShopManagerPath).AddComponent<ShopManager>();
-        shop.potentialItems.AddRange(ItemList.Where(item => item.itemType != SemiFunc.itemType.melee && item.itemType != SemiFunc.itemType.player_upgrade));
-        shop.potentialItemConsumables.AddRange(ItemList.Where(item => item.itemType == SemiFunc.itemType.melee));
+        // Each category lists an item once for every copy the shop may stand.
+        shop.potentialItems.AddRange(ItemList.Where(item => item.itemType != SemiFunc.itemType.melee && item.itemType != SemiFunc.itemType.player_upgrade)
+            .SelectMany(item => Enumerable.Repeat(item, item.maxAmountInShop)));
+        shop.potentialItemConsumables.AddRange(ItemList.Where(item => item.itemType == SemiFunc.itemType.melee)
+            .SelectMany(item => Enumerable.Repeat(item, item.maxAmountInShop)));
 
         GameObject point = NewTemplate(ExtractionPointPath);
         ExtractionPoint extraction = point.AddComponent<ExtractionPoint>();
