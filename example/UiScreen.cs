@@ -55,6 +55,12 @@ public sealed class UiScreen
             string state = element.enabledInHierarchy ? string.Empty : " (disabled)";
             return $"[{numbered.Count}]{state}";
         }
+        // A list's rows are picked by clicking them.
+        if (element.parent is { } content && content.GetFirstAncestorOfType<ScrollView>() is { parent: ListView list } scroll && scroll.contentContainer == content)
+        {
+            string selected = list.selectedIndex == content.IndexOf(element) ? " (selected)" : string.Empty;
+            return $"{Number()} row{selected}";
+        }
         switch (element)
         {
             case Button button:

@@ -292,7 +292,7 @@ public static partial class GameStandIn
         if (PhotonNetwork.InRoom)
             text.Append("room: ").Append(PhotonNetwork.CurrentRoom.Name).Append(", ").Append(PhotonNetwork.CurrentRoom.PlayerCount)
                 .Append('/').Append(PhotonNetwork.CurrentRoom.MaxPlayers).Append(PhotonNetwork.CurrentRoom.IsOpen ? ", open" : ", closed").AppendLine();
-        text.Append("funds: $").Append(SemiFunc.DollarGetString(SemiFunc.StatGetRunCurrency())).AppendLine();
+        text.Append("funds: $").Append(SemiFunc.DollarGetString(SemiFunc.StatGetRunCurrency())).AppendLine("K");
         text.AppendLine("players:");
         if (GameDirector.instance)
             foreach (PlayerAvatar avatar in GameDirector.instance.PlayerList)
