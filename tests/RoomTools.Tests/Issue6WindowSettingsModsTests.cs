@@ -5,6 +5,7 @@ using System.Net;
 using BepInEx;
 using Photon.Voice.Unity;
 using RoomTools.Example;
+using RoomTools.Mods;
 using RoomTools.UI.Controls;
 using RoomTools.UI.Styling;
 using UnityEngine;
@@ -278,7 +279,6 @@ public class Issue6WindowSettingsModsTests
         Assert.Equal(new[] { "Mod manager", "CarryFriend", "Installed", "ShrinkCart", "Recommended" },
             Texts(Window.Page).Where(text => !text.EndsWith("。")));
         foreach (Button open in All<Button>().Where(button => button.text == "Open link")) Window.Click(open);
-        Assert.Equal(new[] { "https://thunderstore.io/c/repo/p/SampleAuthor/CarryFriend/", "https://thunderstore.io/c/repo/p/OtherAuthor/ShrinkCart/" },
-            StandInApplication.OpenedUrls);
+        Assert.Equal(ModCatalog.Recommended.Select(mod => mod.Link), StandInApplication.OpenedUrls);
     }
 }

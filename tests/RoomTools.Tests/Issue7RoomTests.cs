@@ -209,7 +209,8 @@ public class Issue7RoomTests
         using (Host host = Host.Start(hostRoom: false))
         {
             root = host.Root;
-            string slot = "REPO_SAVE_2025_01_02_03_04_05";
+            SemiFunc.SaveFileCreate();
+            string slot = StatsManager.instance.SaveFileCurrent;
             Directory.CreateDirectory(Path.Combine(root, "GameData", "saves", slot));
             File.WriteAllText(Path.Combine(root, "GameData", "saves", slot, slot + ".es3"), "runStats\tlevel\t2\nrunStats\tcurrency\t40\n");
             Window.Go(host, "Room", "Mid-run joining");
