@@ -1,6 +1,7 @@
 // Stand-in for the game's valuable cargo box (on a vehicle): it opens when its checker finds valuables,
 // takes them in one by one (each absorption pulls the valuable in and adds its value) up to its value
-// limit and size limit, is full at the limit, and hands its value over when its vehicle is extracted.
+// limit and size limit, none held or in a cart, is full at the limit, and hands its value over when its
+// vehicle is extracted.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -65,7 +66,7 @@ public partial class ItemValuableBox : MonoBehaviour
         foreach (PhysGrabObject obj in objects)
         {
             if (!obj || obj.dead || claimedValuables.Contains(obj) || !obj.TryGetComponent(out ValuableObject valuable) || valuable.committedToExtraction) continue;
-            if (currentValue + pending + valuable.dollarValueCurrent > valueLimit || obj.grabbed)
+            if (currentValue + pending + valuable.dollarValueCurrent > valueLimit || obj.grabbed || obj.impactDetector && obj.impactDetector.inCart)
             {
                 validObjectsInBox.Add(obj);
                 continue;
