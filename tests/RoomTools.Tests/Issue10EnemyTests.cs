@@ -81,7 +81,7 @@ public class Issue10EnemyTests
         Assert.True(GameStandIn.GoToLevel("Warehouse"));
         Assert.Single(EnemyDirector.instance.enemiesSpawned);
         Window.Go(host, "Enemies", "Enemy settings");
-        Issue10Ui.Drag(Window.Page.Q<SliderInt>(), 3);
+        Window.Drag(Window.Page.Q<SliderInt>(), 3);
         Assert.True(GameStandIn.GoToLevel());
         EnemyHealth[] enemies = EnemyDirector.instance.enemiesSpawned.Select(parent => parent.GetComponentInChildren<EnemyHealth>(true)).ToArray();
         Assert.Equal(3, enemies.Length);
@@ -106,20 +106,5 @@ public class Issue10EnemyTests
         host.Frames(60);
         ValuableObject merged = Object.FindObjectsOfType<EnemyValuable>().Single().GetComponent<ValuableObject>();
         Assert.Equal(sum, merged.dollarValueCurrent);
-    }
-}
-
-/// <summary>What the tests of issue 10 work the window with beyond Window.</summary>
-internal static class Issue10Ui
-{
-    /// <summary>Drags a slider to a value and lets go, as a mouse does.</summary>
-    internal static void Drag(SliderInt slider, int value)
-    {
-        VisualElement track = slider.Q(null, BaseSlider<int>.dragContainerUssClassName);
-        Rect bounds = track.worldBound;
-        var at = new Vector2(bounds.x + bounds.width * (value - slider.lowValue) / (slider.highValue - slider.lowValue), bounds.center.y);
-        using (var down = PointerDownEvent.GetPooled(at)) { down.target = track; track.SendEvent(down); }
-        using (var up = PointerUpEvent.GetPooled(at)) { up.target = track; track.SendEvent(up); }
-        StandInPlayer.Frame();
     }
 }

@@ -49,7 +49,7 @@ public class Issue10VehicleTests
         Window.Click(Window.Switch("Unlimited vehicle battery"));
         Window.Click(Window.Switch("Auto-right"));
         Window.Click(Window.Switch("Hand carts"));
-        Issue10Ui.Drag(Window.Page.Query<SliderInt>().First(), 50);
+        Window.Drag(Window.Page.Query<SliderInt>().First(), 50);
         host.Key("Escape");
         Drive(host);
         Assert.Equal(100f, battery.batteryLife);

@@ -17,15 +17,8 @@ public class Issue11PersonalTests
         host.Frames(5);
     }
 
-    /// <summary>Drags a slider's handle to a fraction of its track and lets go, as a mouse does.</summary>
-    private static void Drag(SliderInt slider, float fraction)
-    {
-        Rect track = slider.Q(null, BaseSlider<int>.dragContainerUssClassName).worldBound;
-        Vector2 point = new(track.x + track.width * fraction, track.center.y);
-        using (var down = PointerDownEvent.GetPooled(point)) { down.target = slider; slider.SendEvent(down); }
-        using (var up = PointerUpEvent.GetPooled(point)) { up.target = slider; slider.SendEvent(up); }
-        StandInPlayer.Frame();
-    }
+    private static void Drag(SliderInt slider, float fraction) =>
+        Window.Drag(slider, Mathf.RoundToInt(Mathf.Lerp(slider.lowValue, slider.highValue, fraction)));
 
     [Fact]
     public void AbilitiesKeepStaminaBlockDamageDeathAndTumblesAndTheFlightKeyFliesOnlyWhileTheWindowIsClosed()

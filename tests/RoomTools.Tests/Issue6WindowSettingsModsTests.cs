@@ -19,15 +19,8 @@ public class Issue6WindowSettingsModsTests
 {
     private static VisualElement Panel => Window.Root.Q<Button>("close-window").parent.parent;
 
-    private static bool Shown(VisualElement element)
-    {
-        for (; element != null; element = element.parent)
-            if (element.style.display == DisplayStyle.None) return false;
-        return true;
-    }
-
     private static string[] Texts(VisualElement scope) =>
-        scope.Query<Label>().ToList().Where(Shown).Select(label => label.text).ToArray();
+        scope.Query<Label>().ToList().Where(Window.Shown).Select(label => label.text).ToArray();
 
     private static T[] All<T>() where T : VisualElement => Window.Page.Query<T>().ToList().ToArray();
 
@@ -186,9 +179,9 @@ public class Issue6WindowSettingsModsTests
             Assert.Contains(line, cfg);
         Assert.Equal("skyBlue", UiStyle.Theme.Key);
         Label toast = Window.Root.Query<Label>().ToList().Single(label => label.text.StartsWith("Restored "));
-        Assert.True(Shown(toast));
+        Assert.True(Window.Shown(toast));
         StandInPlayer.Seconds(3);
-        Assert.False(Shown(toast));
+        Assert.False(Window.Shown(toast));
     }
 
     [Fact]
@@ -223,13 +216,13 @@ public class Issue6WindowSettingsModsTests
         using Host host = StartWith("[Changelog]\nSeenVersion = 0.0.0\n");
         host.Key("Insert");
         VisualElement dot = Window.Button(Window.Root.Q<SidebarNavigation>(), "Settings").Children().Last();
-        Assert.True(Shown(dot));
+        Assert.True(Window.Shown(dot));
         Assert.Contains("The changelog has new entries.", Texts(Window.Root));
         Assert.True(StandInWeb.WaitForResponses(TimeSpan.FromSeconds(10)));
 
         Window.Go(host, "Settings", "Changelog");
         StandInPlayer.Seconds(1);
-        Assert.False(Shown(dot));
+        Assert.False(Window.Shown(dot));
         Assert.Contains("SeenVersion = 0.0.1", Cfg(host));
         Assert.Equal(new[] { "Settings", "Version 0.0.2 is available on Thunderstore.", "0.0.1", "2026-08-01", "Current" }, Texts(Window.Page).Take(5));
     }

@@ -37,10 +37,7 @@ public class Issue8PlayersTests
     private static void Slide(string caption, int value)
     {
         SliderInt slider = Window.Page.Query<SliderInt>().ToList().Single(candidate => candidate.tooltip == caption);
-        slider.Focus();
-        slider.value = value;
-        slider.Blur();
-        StandInPlayer.Frame();
+        Window.Set(slider, value.ToString());
     }
 
     /// <summary>Clicks an action, then the confirmation's button.</summary>

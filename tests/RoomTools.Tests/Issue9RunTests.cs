@@ -16,7 +16,7 @@ public class Issue9RunTests
         using Host host = Host.Start();
         GameStandIn.GoToLevel("Warehouse");
         Window.Go(host, "Run", "Levels & Shop");
-        Set(Window.Page.Q<DropdownField>(), "Museum");
+        Window.Set(Window.Page.Q<DropdownField>(), "Museum");
         Window.Click("Switch map");
         Assert.Equal("Warehouse", Level());
         Confirm("Confirm map switch");
@@ -52,14 +52,14 @@ public class Issue9RunTests
     {
         using Host host = StartWithGuest("Truck", out Photon.Realtime.Player guest);
         Window.Go(host, "Run", "Levels & Shop");
-        Set(Window.Switch("Host-only departure"), "on");
+        Window.Set(Window.Switch("Host-only departure"), "on");
         TruckScreenText screen = TruckScreenText.instance;
         PhotonStandIn.ReceiveRpc(guest, screen.photonView.ViewID, "ChatMessageSendRPC", "Let's go");
         host.Frames(240);
         Assert.Equal("Truck", Level());
         Assert.Contains("Only the host or an administrator can start the truck.", screen.lines.Last());
 
-        Set(Window.Switch("Host-only departure"), "off");
+        Window.Set(Window.Switch("Host-only departure"), "off");
         PhotonStandIn.ReceiveRpc(guest, screen.photonView.ViewID, "ChatMessageSendRPC", "Let's go");
         GameStandIn.WaitForLevel();
         Assert.Equal("Warehouse", Level());
@@ -72,9 +72,9 @@ public class Issue9RunTests
         Window.Go(host, "Run", "Team Upgrades");
         Assert.False(Window.Button("Apply to team").enabledInHierarchy);
         SliderInt[] sliders = Sliders();
-        Set(sliders[0], "3");
-        Set(sliders[3], "2");
-        Set(sliders[2], "5");
+        Window.Set(sliders[0], "3");
+        Window.Set(sliders[3], "2");
+        Window.Set(sliders[2], "5");
         Window.Click("Apply to team");
         string hostId = GameStandIn.LocalSteamId.ToString();
         Assert.Equal((3, 3), (StatsManager.instance.playerUpgradeHealth[hostId], StatsManager.instance.playerUpgradeHealth[guest.UserId]));
@@ -90,8 +90,8 @@ public class Issue9RunTests
 
         Window.Go(host, "Run", "Team Upgrades");
         Window.Click("Temporary");
-        Set(Dropdowns()[0], "Guest");
-        Set(Sliders().Last(), "7");
+        Window.Set(Dropdowns()[0], "Guest");
+        Window.Set(Sliders().Last(), "7");
         Window.Click("Apply");
         Assert.Equal((7, 3), (StatsManager.instance.playerUpgradeHealth[guest.UserId], StatsManager.instance.playerUpgradeHealth[hostId]));
         Window.Click("Clear");
@@ -138,13 +138,13 @@ public class Issue9RunTests
         Window.Go(host, "Run", "Revival rules");
         SliderInt[] sliders = Sliders();
         Assert.False(sliders[0].enabledInHierarchy);
-        Set(Window.Switch("Enable crouch healing"), "on");
-        Set(Window.Switch("Enable automatic revival"), "on");
+        Window.Set(Window.Switch("Enable crouch healing"), "on");
+        Window.Set(Window.Switch("Enable automatic revival"), "on");
         host.Frames(31);
-        Set(sliders[2], "10");
-        Set(sliders[0], "2");
+        Window.Set(sliders[2], "10");
+        Window.Set(sliders[0], "2");
         Window.Click("Inside the truck");
-        Set(sliders[1], "40");
+        Window.Set(sliders[1], "40");
         host.Key("Escape");
 
         local.playerHealth.Hurt(50, false);
@@ -168,8 +168,8 @@ public class Issue9RunTests
         GameStandIn.GoToLevel("Warehouse");
         Window.Go(host, "Run", "Power & Recovery");
         foreach (string power in new[] { "Tools", "Weapons", "Drones", "Unlimited charge", "Heal players" })
-            Set(Window.Switch(power), "on");
-        Set(Sliders()[0], "20");
+            Window.Set(Window.Switch(power), "on");
+        Window.Set(Sliders()[0], "20");
         ItemBattery tracker = Battery("Item Tracker"), drone = Battery("Item Drone Battery");
         tracker.BatteryToggle(true);
         drone.BatteryToggle(true);
@@ -189,7 +189,7 @@ public class Issue9RunTests
 
         ChargingStation station = ChargingStation.instance;
         Transform area = station.transform.Find("Charge Area");
-        Set(Window.Switch("Tools"), "off");
+        Window.Set(Window.Switch("Tools"), "off");
         tracker.batteryLife = 10f;
         tracker.GetComponent<PhysGrabObject>().Teleport(area.position, Quaternion.identity);
         PlayerController.instance.Teleport(area.position + Vector3.down * 0.5f, Quaternion.identity);
@@ -269,20 +269,20 @@ public class Issue9RunTests
         Window.Go(host, "Run", "Levels & Shop");
         Window.Click("Shop");
         TextField balance = Window.Page.Q<TextField>();
-        Set(balance, "5x");
+        Window.Set(balance, "5x");
         Assert.False(Window.Button("Apply").enabledInHierarchy);
-        Set(balance, "5");
+        Window.Set(balance, "5");
         Window.Click("Apply");
         Assert.Equal(5, SemiFunc.StatGetRunCurrency());
 
-        Set(Sliders()[0], "2");
-        Set(Dropdowns()[1], "Rare");
+        Window.Set(Sliders()[0], "2");
+        Window.Set(Dropdowns()[1], "Rare");
         DrawAtTheMachine(host);
         Assert.Equal(new[] { "unlocks=0,1,5", "tokens=0" }, System.IO.File.ReadAllLines(MetaManager.SavePath).Take(2));
 
         Window.Go(host, "Run", "Levels & Shop");
         Window.Click("Shop");
-        Set(Dropdowns()[0], "Team balance");
+        Window.Set(Dropdowns()[0], "Team balance");
         DrawAtTheMachine(host);
         Assert.Equal(4, SemiFunc.StatGetRunCurrency());
         Assert.Equal(5, System.IO.File.ReadAllLines(MetaManager.SavePath)[0].Split(',').Length);
@@ -297,7 +297,7 @@ public class Issue9RunTests
         Assert.DoesNotContain(PhotonStandIn.Outbox, message => message.Code == 175 && message.TargetActors.Contains(guest.ActorNumber) && ((object[])message.Content)[1] is (byte)3);
         Window.Go(host, "Run", "Levels & Shop");
         Window.Click("Shop");
-        Set(Window.Switch("Unlimited free draws"), "on");
+        Window.Set(Window.Switch("Unlimited free draws"), "on");
         host.Frames(40);
         PhotonStandIn.ReceiveEvent(guest, 175, new object[] { "alnoren.roomtools.shopDraw.2", (byte)2, view, 42 });
         Assert.Contains(PhotonStandIn.Outbox, message => message.Code == 175 && message.TargetActors.SequenceEqual(new[] { guest.ActorNumber })
@@ -312,7 +312,7 @@ public class Issue9RunTests
         int stock = Object.FindObjectsOfType<ItemAttributes>().Length;
         Window.Go(host, "Run", "Levels & Shop");
         Window.Click("Shop");
-        Set(Sliders()[1], "3");
+        Window.Set(Sliders()[1], "3");
         Window.Click("Reload shop");
         Window.Click(Window.Button(Window.Root, "Confirm reload"));
         GameStandIn.WaitForLevel();
@@ -326,7 +326,7 @@ public class Issue9RunTests
     {
         using Host host = Host.Start();
         ExtractionPoint point = OpenFirstPoint(host, false);
-        Set(Window.Switch("Unlimited box extraction"), "on");
+        Window.Set(Window.Switch("Unlimited box extraction"), "on");
         // Five boxes as RoomTools spawns them (its spawn marker in the instantiation data).
         CosmeticWorldObject[] boxes = Enumerable.Range(0, 5).Select(_ => PhotonNetwork.InstantiateRoomObject("Valuables/Cosmetic World Object - Common",
             new Vector3(0f, 0.1f, 6f), Quaternion.identity, 0, new object[] { "alnoren.roomtools.spawnedBox" }).GetComponent<CosmeticWorldObject>()).ToArray();
@@ -351,7 +351,7 @@ public class Issue9RunTests
     }
 
     /// <summary>The page's choices that show, in the page's order.</summary>
-    private static DropdownField[] Dropdowns() => Window.Page.Query<DropdownField>().ToList().Where(Shown).ToArray();
+    private static DropdownField[] Dropdowns() => Window.Page.Query<DropdownField>().ToList().Where(Window.Shown).ToArray();
 
     /// <summary>The local player grabs what they aim at for a moment and lets go.</summary>
     private static void Grab(Host host)
@@ -367,7 +367,7 @@ public class Issue9RunTests
         GameStandIn.GoToLevel("Warehouse");
         Window.Go(host, "Run", "Levels & Shop");
         Window.Click("Extraction points");
-        Set(Window.Switch("Confirm delivery manually"), manualConfirmation ? "on" : "off");
+        Window.Set(Window.Switch("Confirm delivery manually"), manualConfirmation ? "on" : "off");
         Window.Click("Open point");
         host.Frames(31);
         return Object.FindObjectsOfType<ExtractionPoint>().Single(point => State(point) == "Active");
@@ -396,14 +396,7 @@ public class Issue9RunTests
         Object.FindObjectsOfType<ItemAttributes>().First(attributes => attributes.item && attributes.item.name == item).GetComponent<ItemBattery>();
 
     /// <summary>The page's sliders that show, in the page's order.</summary>
-    private static SliderInt[] Sliders() => Window.Page.Query<SliderInt>().ToList().Where(Shown).ToArray();
-
-    private static bool Shown(VisualElement element)
-    {
-        for (; element != null; element = element.parent)
-            if (!element.visible || element.style.display == DisplayStyle.None) return false;
-        return true;
-    }
+    private static SliderInt[] Sliders() => Window.Page.Query<SliderInt>().ToList().Where(Window.Shown).ToArray();
 
     /// <summary>The player's line of the game's state: health and life.</summary>
     private static string PlayerLine(string name) =>
@@ -419,15 +412,6 @@ public class Issue9RunTests
     }
 
     private static string Level() => RunManager.instance.levelCurrent.NarrativeName;
-
-    /// <summary>Sets a control as a user does; a slider's value is committed when it loses focus.</summary>
-    private static void Set(VisualElement element, string value)
-    {
-        element.Focus();
-        UiScreen.Set(element, value);
-        element.Blur();
-        StandInPlayer.Frame();
-    }
 
     /// <summary>Confirms the open confirmation, then lets the run finish what it started.</summary>
     private static void Confirm(string caption)

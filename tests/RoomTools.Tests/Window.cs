@@ -50,4 +50,30 @@ internal static class Window
     }
 
     internal static void Click(string caption) => Click(Button(caption));
+
+    /// <summary>Sets a switch, slider, text field or choice as the example's set does.</summary>
+    internal static void Set(VisualElement element, string value)
+    {
+        UiScreen.Set(element, value);
+        StandInPlayer.Frame();
+    }
+
+    /// <summary>Drags a slider to a value and lets go, as a mouse does.</summary>
+    internal static void Drag(SliderInt slider, int value)
+    {
+        VisualElement track = slider.Q(null, BaseSlider<int>.dragContainerUssClassName);
+        Rect bounds = track.worldBound;
+        var at = new Vector2(bounds.x + bounds.width * (value - slider.lowValue) / (slider.highValue - slider.lowValue), bounds.center.y);
+        using (var down = PointerDownEvent.GetPooled(at)) { down.target = track; track.SendEvent(down); }
+        using (var up = PointerUpEvent.GetPooled(at)) { up.target = track; track.SendEvent(up); }
+        StandInPlayer.Frame();
+    }
+
+    /// <summary>Neither the element nor a parent is hidden.</summary>
+    internal static bool Shown(VisualElement element)
+    {
+        for (; element != null; element = element.parent)
+            if (!element.visible || element.style.display == DisplayStyle.None) return false;
+        return true;
+    }
 }
