@@ -42,8 +42,8 @@ public static partial class SemiFunc
         pocket_cart,
     }
 
-    /// <summary>Not part of the game: the stand-in's one random source, seeded so runs repeat.</summary>
-    internal static readonly System.Random StandInRandom = new System.Random(1234);
+    /// <summary>Not part of the game: the stand-in's one random source, seeded so runs repeat; GameStandIn.Reset seeds it again.</summary>
+    internal static System.Random StandInRandom = new System.Random(1234);
 
     /// <summary>A whole amount with thousands separators: 12345 gives "12,345".</summary>
     public static string DollarGetString(int value) => value.ToString("#,0", CultureInfo.InvariantCulture);

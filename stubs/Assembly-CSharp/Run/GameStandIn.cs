@@ -221,6 +221,7 @@ public static partial class GameStandIn
         outboxSeen = 0;
         lobby = default;
         nextRemoteSteamId = LocalSteamId + 1;
+        SemiFunc.StandInRandom = new System.Random(1234);
     }
 
     /// <summary>
