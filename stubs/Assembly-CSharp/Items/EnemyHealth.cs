@@ -38,7 +38,7 @@ public partial class EnemyHealth : MonoBehaviour
     public void Hurt(int _damage, Vector3 _hurtDirection)
     {
         if (dead || deadImpulse || _damage <= 0) return;
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(HurtRPC), RpcTarget.All, _damage);
         else
             HurtRPC(_damage);
@@ -51,7 +51,7 @@ public partial class EnemyHealth : MonoBehaviour
     private void Death(Vector3 _deathDirection)
     {
         if (dead || deadImpulse) return;
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(DeathRPC), RpcTarget.All);
         else
             DeathRPC();

@@ -68,7 +68,7 @@ public partial class EnemyParent : MonoBehaviour
         LevelPoint point = !firstSpawnPointUsed && firstSpawnPoint ? firstSpawnPoint : SpawnPointPick();
         firstSpawnPointUsed = true;
         if (point && Enemy) Enemy.EnemyTeleported(point.transform.position);
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(SpawnRPC), RpcTarget.All);
         else
             SpawnRPC();
@@ -104,7 +104,7 @@ public partial class EnemyParent : MonoBehaviour
             Transform center = Enemy.CenterTransform ? Enemy.CenterTransform : Enemy.transform;
             StandInItems.Spawn(StandInItems.OrbPath(health.health), center.position, Quaternion.identity);
         }
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(DespawnRPC), RpcTarget.All, died);
         else
             DespawnRPC(died);

@@ -82,7 +82,7 @@ public partial class ExtractionPoint : MonoBehaviour
     /// <summary>The director opened this point with a goal (the master's call).</summary>
     internal void Activate(int goal)
     {
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(HaulGoalSetRPC), RpcTarget.All, goal);
         else
             HaulGoalSetRPC(goal);

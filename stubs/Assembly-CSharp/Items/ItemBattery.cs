@@ -74,7 +74,7 @@ public partial class ItemBattery : MonoBehaviour
     /// <summary>Tells everyone the bars shown and the charge (the master's call).</summary>
     private void BatteryFullPercentChange(int batteryLifeBars, bool charge, bool noSound)
     {
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(BatteryFullPercentChangeRPC), RpcTarget.All, batteryLifeBars, charge, batteryLife, noSound);
         else
             BatteryFullPercentChangeRPC(batteryLifeBars, charge, batteryLife, noSound);
@@ -91,7 +91,7 @@ public partial class ItemBattery : MonoBehaviour
     public void BatteryToggle(bool on)
     {
         if (on && batteryLife <= 0f) return;
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(BatteryToggleRPC), RpcTarget.All, on);
         else
             BatteryToggleRPC(on);

@@ -34,7 +34,7 @@ public partial class ItemEquippable : MonoBehaviour
     /// <summary>Puts the item in the spot of the avatar whose view ID is given.</summary>
     public void RequestEquip(int spot, int ownerId)
     {
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(RPC_UpdateItemState), RpcTarget.All, (int)ItemState.Equipped, spot, ownerId);
         else
             RPC_UpdateItemState((int)ItemState.Equipped, spot, ownerId);
@@ -45,7 +45,7 @@ public partial class ItemEquippable : MonoBehaviour
     public void RequestUnequip()
     {
         if (!IsEquipped()) return;
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(RPC_StartUnequip), RpcTarget.MasterClient, ownerPlayerId);
         else
             RPC_StartUnequip(ownerPlayerId);
@@ -59,7 +59,7 @@ public partial class ItemEquippable : MonoBehaviour
         if (requestingPlayerId != ownerPlayerId || !IsEquipped()) return;
         PhysGrabber grabber = PhotonView.Find(ownerPlayerId) is { } owner && owner ? owner.GetComponentInChildren<PhysGrabber>() : null;
         int grabberView = grabber && grabber.photonView ? grabber.photonView.ViewID : -1;
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(RPC_CompleteUnequip), RpcTarget.All, grabberView);
         else
             RPC_CompleteUnequip(grabberView);

@@ -15,7 +15,7 @@ public partial class ItemToggle : MonoBehaviour
     /// <summary>Switches the item for everyone; player is the switching avatar's view ID.</summary>
     public void ToggleItem(bool toggle, int player = -1)
     {
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(ToggleItemRPC), RpcTarget.All, toggle, player);
         else
             ToggleItemRPC(toggle, player);

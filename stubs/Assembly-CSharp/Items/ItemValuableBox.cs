@@ -114,7 +114,7 @@ public partial class ItemValuableBox : MonoBehaviour
 
     private void ValueSet(float value)
     {
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(ValueSetRPC), RpcTarget.All, value);
         else
             ValueSetRPC(value);
@@ -142,7 +142,7 @@ public partial class ItemValuableBox : MonoBehaviour
 
     private void StateSet(State state)
     {
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(StateSetRPC), RpcTarget.All, state);
         else
             StateSetRPC(state);

@@ -90,7 +90,7 @@ public partial class ItemVehicle : MonoBehaviour
 
     private void SeatSet(int seat, int playerViewId)
     {
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(SeatSetRPC), RpcTarget.All, seat, playerViewId);
         else
             SeatSetRPC(seat, playerViewId);

@@ -118,7 +118,7 @@ public partial class PhysGrabObject : MonoBehaviour
     /// <summary>Moves the object for everyone (the master's call).</summary>
     public void Teleport(Vector3 position, Quaternion rotation)
     {
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(SetPositionRPC), RpcTarget.All, position, rotation);
         else
             SetPositionLogic(position, rotation);
@@ -148,7 +148,7 @@ public partial class PhysGrabObject : MonoBehaviour
         if (dead && !this) return;
         dead = true;
         if (RoundDirector.instance) RoundDirector.instance.dollarHaulList.Remove(gameObject);
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             PhotonNetwork.Destroy(gameObject);
         else
             Destroy(gameObject);

@@ -53,7 +53,7 @@ public partial class RoundDirector : MonoBehaviour
         foreach (ValuableObject valuable in FindObjectsOfType<ValuableObject>())
             if (!valuable.GetComponent<EnemyValuable>()) total += valuable.dollarValueCurrent;
         int goal = Mathf.Max(1, Mathf.RoundToInt(total * goalShare));
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (photonView.Networked())
             photonView.RPC(nameof(StartRoundRPC), RpcTarget.AllBuffered, goal);
         else
             StartRoundRPC(goal);
@@ -84,7 +84,7 @@ public partial class RoundDirector : MonoBehaviour
     {
         if (extractionPointActive || !point) return;
         PhotonView view = point.GetComponent<PhotonView>();
-        if (PhotonNetwork.InRoom && photonView && photonView.ViewID != 0 && view)
+        if (photonView.Networked() && view)
             photonView.RPC(nameof(ExtractionPointActivateRPC), RpcTarget.All, view.ViewID);
         else
             ActivatePoint(point);

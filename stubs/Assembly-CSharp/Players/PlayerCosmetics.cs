@@ -38,7 +38,7 @@ public partial class PlayerCosmetics : MonoBehaviourPun
             meta.cosmeticEquipped.AddRange(ids);
             meta.Save();
         }
-        if (sync && PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (sync && photonView.Networked())
             photonView.RPC(nameof(SetupCosmeticsRPC), RpcTarget.OthersBuffered, ids.ToArray());
         if (deathHeadCosmetics) deathHeadCosmetics.SetupCosmetics(false, false, ids);
     }
@@ -50,7 +50,7 @@ public partial class PlayerCosmetics : MonoBehaviourPun
     public void SetupColors(bool sync, int[] colors)
     {
         colorsEquipped = (int[])colors.Clone();
-        if (sync && PhotonNetwork.InRoom && photonView && photonView.ViewID != 0)
+        if (sync && photonView.Networked())
             photonView.RPC(nameof(SetupColorsRPC), RpcTarget.OthersBuffered, colorsEquipped);
         if (deathHeadCosmetics) deathHeadCosmetics.SetupColors(false, colorsEquipped);
     }

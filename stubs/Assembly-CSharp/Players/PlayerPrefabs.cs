@@ -23,14 +23,6 @@ internal static class PlayerPrefabs
         return root;
     }
 
-    private static GameObject Child(GameObject parent, string name, Vector3 localPosition)
-    {
-        var child = new GameObject(name);
-        child.transform.SetParent(parent.transform, false);
-        child.transform.localPosition = localPosition;
-        return child;
-    }
-
     private static GameObject BuildAvatar()
     {
         GameObject root = Template("Player Avatar");
@@ -45,15 +37,15 @@ internal static class PlayerPrefabs
         body.height = 1.8f;
         body.radius = 0.3f;
 
-        GameObject visualsObject = Child(root, "Visuals", Vector3.zero);
+        GameObject visualsObject = StandInItems.Child(root, "Visuals", Vector3.zero);
         PlayerAvatarVisuals visuals = visualsObject.AddComponent<PlayerAvatarVisuals>();
-        PlayerAvatarRightArm arm = Child(visualsObject, "Right Arm", new Vector3(0.25f, 1.3f, 0f)).AddComponent<PlayerAvatarRightArm>();
-        Transform topHead = Child(visualsObject, "Top Head", new Vector3(0f, 1.45f, 0f)).transform;
-        PlayerLocalCamera localCamera = Child(root, "Local Camera", new Vector3(0f, 1.5f, 0f)).AddComponent<PlayerLocalCamera>();
-        Transform eyes = Child(root, "Vision", new Vector3(0f, 1.5f, 0f)).transform;
-        Transform grabPoint = Child(root, "Grab Point", new Vector3(0f, 1.5f, 1f)).transform;
+        PlayerAvatarRightArm arm = StandInItems.Child(visualsObject, "Right Arm", new Vector3(0.25f, 1.3f, 0f)).AddComponent<PlayerAvatarRightArm>();
+        Transform topHead = StandInItems.Child(visualsObject, "Top Head", new Vector3(0f, 1.45f, 0f)).transform;
+        PlayerLocalCamera localCamera = StandInItems.Child(root, "Local Camera", new Vector3(0f, 1.5f, 0f)).AddComponent<PlayerLocalCamera>();
+        Transform eyes = StandInItems.Child(root, "Vision", new Vector3(0f, 1.5f, 0f)).transform;
+        Transform grabPoint = StandInItems.Child(root, "Grab Point", new Vector3(0f, 1.5f, 1f)).transform;
 
-        GameObject tumbleObject = Child(root, "Tumble", Vector3.zero);
+        GameObject tumbleObject = StandInItems.Child(root, "Tumble", Vector3.zero);
         tumbleObject.AddComponent<PhotonView>();
         Rigidbody tumbleBody = tumbleObject.AddComponent<Rigidbody>();
         tumbleBody.isKinematic = true;
@@ -65,7 +57,7 @@ internal static class PlayerPrefabs
         PhysGrabObject tumbleGrab = tumbleObject.AddComponent<PhysGrabObject>();
         PlayerTumble tumble = tumbleObject.AddComponent<PlayerTumble>();
 
-        GameObject headObject = Child(root, "Death Head", new Vector3(0f, 0.5f, 0f));
+        GameObject headObject = StandInItems.Child(root, "Death Head", new Vector3(0f, 0.5f, 0f));
         headObject.SetActive(false);
         headObject.AddComponent<PhotonView>();
         headObject.AddComponent<Rigidbody>();

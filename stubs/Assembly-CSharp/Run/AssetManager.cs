@@ -17,16 +17,7 @@ public partial class AssetManager : MonoBehaviour
     public Vector3 lastImpactEffectPosition;
     public int impactEffectCount;
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     /// <summary>Plays the impact of two physics objects at a position.</summary>
     public void PhysImpactEffect(Vector3 position)

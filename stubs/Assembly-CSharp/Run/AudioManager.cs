@@ -9,14 +9,5 @@ public partial class AudioManager : MonoBehaviour
     public float musicVolume = 1f;
     public float soundVolume = 1f;
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 }

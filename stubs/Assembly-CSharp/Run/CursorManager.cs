@@ -7,16 +7,7 @@ public partial class CursorManager : MonoBehaviour
 
     private float unlockTimer;
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     /// <summary>Frees the cursor for a time.</summary>
     public void Unlock(float time) => unlockTimer = Mathf.Max(unlockTimer, time);

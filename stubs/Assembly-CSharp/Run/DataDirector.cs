@@ -11,16 +11,7 @@ public partial class DataDirector : MonoBehaviour
 
     public string NetworkServerName => networkServerName;
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     public void NetworkServerNameSet(string name) => networkServerName = name ?? string.Empty;
 

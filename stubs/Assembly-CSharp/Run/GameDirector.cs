@@ -41,16 +41,7 @@ public partial class GameDirector : MonoBehaviour
     private bool outroSent;
     private float wipedTime = -1f;
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     /// <summary>A new level scene: the list starts empty and the level loads.</summary>
     internal void LevelLoad()

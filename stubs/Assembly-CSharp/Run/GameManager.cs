@@ -40,16 +40,7 @@ public partial class GameManager : MonoBehaviour
     /// <summary>The work-in-progress features switched on.</summary>
     public List<DebugCommandHandler.WIPTypes> wipTypesActive = new List<DebugCommandHandler.WIPTypes>();
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     public static bool Multiplayer() => instance && instance.gameMode == 1;
 

@@ -16,16 +16,7 @@ public partial class LoadingUI : MonoBehaviour
 
     public bool LevelAnimationCompleted => levelAnimationCompleted;
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     /// <summary>A new level loads: the screen shows again and the animation waits for the intro.</summary>
     internal void LevelLoad()

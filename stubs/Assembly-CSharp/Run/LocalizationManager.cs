@@ -14,13 +14,7 @@ public partial class LocalizationManager : MonoBehaviour
 
     private void Awake()
     {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
+        if (!StandInSingleton.Claim(ref instance, this)) return;
         foreach (string code in new[] { "en-US", "zh-CN" })
         {
             var language = ScriptableObject.CreateInstance<LanguageAsset>();

@@ -8,16 +8,7 @@ public partial class MenuCursor : MonoBehaviour
     public bool shown;
     private float overrideHideTimer;
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     /// <summary>Hides the menu cursor for a time.</summary>
     public void OverrideHide(float time) => overrideHideTimer = Mathf.Max(overrideHideTimer, time);

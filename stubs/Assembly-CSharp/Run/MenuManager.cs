@@ -32,13 +32,7 @@ public partial class MenuManager : MonoBehaviour
 
     private void Awake()
     {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
+        if (!StandInSingleton.Claim(ref instance, this)) return;
         var canvasObject = new GameObject("Menu Canvas", typeof(RectTransform));
         canvasObject.transform.SetParent(transform, false);
         canvas = (RectTransform)canvasObject.transform;

@@ -12,16 +12,7 @@ public partial class NetworkManager : MonoBehaviourPunCallbacks
     /// <summary>The players whose avatar exists in the current level.</summary>
     private readonly List<Player> instantiatedPlayerAvatarsList = new List<Player>();
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     /// <summary>A new level scene: no avatar is there yet.</summary>
     internal void LevelLoad() => instantiatedPlayerAvatarsList.Clear();

@@ -19,16 +19,7 @@ public partial class PunManager : MonoBehaviourPun
     /// <summary>The dictionaries as last sent, for the delta sync.</summary>
     private readonly Dictionary<string, Dictionary<string, int>> lastSynced = new Dictionary<string, Dictionary<string, int>>();
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     private static bool Online => GameManager.Multiplayer() && PhotonNetwork.InRoom;
 

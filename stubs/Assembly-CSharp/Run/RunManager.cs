@@ -58,13 +58,7 @@ public partial class RunManager : MonoBehaviour
 
     private void Awake()
     {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
+        if (!StandInSingleton.Claim(ref instance, this)) return;
         runManagerPUN = GetComponent<RunManagerPUN>();
         levelMainMenu = Level.StandInCreate("Level - Main Menu", "Main Menu", 0, false);
         levelLobbyMenu = Level.StandInCreate("Level - Lobby Menu", "Lobby", 0, false);

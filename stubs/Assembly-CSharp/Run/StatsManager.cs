@@ -62,13 +62,7 @@ public partial class StatsManager : MonoBehaviour
 
     private void Awake()
     {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
+        if (!StandInSingleton.Claim(ref instance, this)) return;
         dictionaryOfDictionaries["runStats"] = runStats;
         dictionaryOfDictionaries["playerHealth"] = playerHealth;
         dictionaryOfDictionaries["playerUpgradeHealth"] = playerUpgradeHealth;

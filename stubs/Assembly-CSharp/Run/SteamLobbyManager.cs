@@ -10,16 +10,7 @@ public partial class SteamLobbyManager : MonoBehaviour
 
     private Lobby currentLobby;
 
-    private void Awake()
-    {
-        if (instance && instance != this)
-        {
-            Destroy(gameObject);
-            return;
-        }
-        instance = this;
-        DontDestroyOnLoad(gameObject);
-    }
+    private void Awake() => StandInSingleton.Claim(ref instance, this);
 
     /// <summary>Steam reports the lobby the local player created or joined.</summary>
     public void OnLobbyEntered(Lobby lobby) => currentLobby = lobby;
