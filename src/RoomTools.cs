@@ -9,7 +9,7 @@ namespace RoomTools
 {
     [BepInPlugin(PluginId, "RoomTools", "0.0.1")]
     [BepInDependency("Vippy.ScalerCore", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("zichen.carryfriend", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Features.Players.CarryFriendSettings.PluginId, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class RoomToolsPlugin : BaseUnityPlugin
     {
         private const string PluginId = "alnoren.roomtools";

@@ -167,11 +167,12 @@ internal static class PlayerRoster
     }
 
     /// <summary>
-    /// Moving other players needs both round editing rights and readable scene items. Moving only
-    /// yourself needs the scene items and a local avatar that can be repositioned.
+    /// Moving other players needs round editing rights (or an admin's right to request it) and
+    /// readable scene items. Moving only yourself needs the scene items and a local avatar that can
+    /// be repositioned.
     /// </summary>
     private static bool CanMovePlayers =>
-        RoundControls.CanEdit && SceneItems.CanRead;
+        (RoundControls.CanEdit || RoomAdmins.CanAdminRequest) && SceneItems.CanRead;
 
     private static bool CanMoveSelf => SceneItems.CanRead && CanReposition(SemiFunc.PlayerAvatarLocal());
 

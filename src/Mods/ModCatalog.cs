@@ -69,7 +69,7 @@ internal static class ModCatalog
     internal static IReadOnlyList<RecommendedMod> Recommended { get; } =
     [
         new("CarryFriend", "背起队友。",
-            "sampleauthor.carryfriend", "https://thunderstore.io/c/repo/p/SampleAuthor/CarryFriend/"),
+            Features.Players.CarryFriendSettings.PluginId, "https://thunderstore.io/c/repo/p/SampleAuthor/CarryFriend/"),
         new("ShrinkCart", "缩小购物车和撤离点物品。",
             "OtherAuthor.ShrinkCart", "https://thunderstore.io/c/repo/p/OtherAuthor/ShrinkCart/")
     ];

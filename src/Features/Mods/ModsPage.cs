@@ -204,7 +204,7 @@ sealed class ModsPage : VisualElement
         if (!string.IsNullOrWhiteSpace(defaultText)) description += " " + text.Format("modsDefault", defaultText);
         var range = entry.Description.AcceptableValues;
         if (range is not null)
-            description += " " + text.Format("modsAllowed", range.ToString());
+            description += " " + text.Format("modsAllowed", range.ToDescriptionString().TrimStart('#', ' '));
         // Entries with no description, default or allowed values get no hint label.
         if (string.IsNullOrWhiteSpace(description)) return;
         var hint = UiStyle.MakeLabel(description, 11, UiStyle.Muted);

@@ -545,7 +545,7 @@ internal sealed class PlayersPage : VisualElement
         // Counts as host only when a GameManager exists and this client is the master client or
         // playing alone.
         var host = GameManager.instance != null && SemiFunc.IsMasterClientOrSingleplayer();
-        var canEdit = RoundControls.CanEdit;
+        var canEdit = RoundControls.CanEdit || admins.CanRequest;
         var canKick = selection is { } kickTarget
             && (PlayerRoster.CanKick(kickTarget) || admins.CanAct(kickTarget, RoomAdmins.Action.Kick));
         var canCopyOutfit = selection is { } outfitTarget && PlayerOutfit.CanSelect(outfitTarget);
@@ -626,7 +626,7 @@ internal sealed class PlayersPage : VisualElement
 
     /// <summary>
     /// The team actions are open to the host or to an admin who can send requests; heal also needs
-    /// an active round or the shop, and revive needs CanReviveInLevel.
+    /// an active round or the shop, and revive needs the revival stage.
     /// </summary>
     void RefreshTeamActions()
     {
@@ -634,7 +634,7 @@ internal sealed class PlayersPage : VisualElement
             || admins.CanRequest;
         var canHeal = canCommand && (PlayerRoster.IsActiveRound() || SemiFunc.RunIsShop())
             && roster.Any(player => player.NeedsHealing);
-        var canRevive = canCommand && RoundControls.CanReviveInLevel
+        var canRevive = canCommand && RoundControls.RevivalStageActive
             && roster.Any(player => player.CanRevive);
         var canReturn = canCommand && roster.Any(PlayerRoster.CanReturnToTruck);
         UiStyle.SetControlEnabled(healTeam, canHeal);

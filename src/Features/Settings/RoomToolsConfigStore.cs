@@ -24,7 +24,8 @@ internal static class RoomToolsConfigStore
     {
         "Moderation/PermanentBans",
         "Moderation/Administrators",
-        "Room/LastPublicRoomName"
+        "Room/LastPublicRoomName",
+        "Changelog/SeenVersion"
     };
 
     /// <summary>

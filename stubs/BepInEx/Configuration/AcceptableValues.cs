@@ -14,8 +14,6 @@ namespace BepInEx.Configuration
 
         /// <summary>The line written above the setting in the .cfg file.</summary>
         public abstract string ToDescriptionString();
-
-        public override string ToString() => ToDescriptionString().TrimStart('#', ' ');
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RoomTools.Tests;
 
-public class Issue10EnemyTests
+public class EnemyTests
 {
     private static Button RowButton(string name, string caption) =>
         Window.Button(Window.Page.Query<Label>().ToList().First(label => label.text == name).parent.parent, caption);

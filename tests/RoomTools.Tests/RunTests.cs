@@ -8,7 +8,7 @@ using Xunit;
 namespace RoomTools.Tests;
 
 /// <summary>The Run page's jobs (levels and shop, upgrades, revival rules, item power), run from the plugin's start.</summary>
-public class Issue9RunTests
+public class RunTests
 {
     [Fact]
     public void LevelTabMovesTheRunOnlyAfterEachConfirmationAndRefusesWhereTheRunCannotGo()

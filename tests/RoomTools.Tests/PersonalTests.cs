@@ -9,7 +9,7 @@ using Xunit;
 namespace RoomTools.Tests;
 
 /// <summary>Personal: abilities, camera modes, labels and minimap, each set in the window and seen in the level.</summary>
-public class Issue11PersonalTests
+public class PersonalTests
 {
     private static void ToLevel(Host host)
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RoomTools.Tests;
 
-public class Issue10CargoHoverTests
+public class CargoHoverTests
 {
     private static void Toggle(Host host, params string[] switches)
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RoomTools.Tests;
 
-public class Issue10ItemTests
+public class ItemTests
 {
     private static SceneObjectRow Row(string name, System.Func<SceneObjectRow, bool> which = null) =>
         Window.Page.Query<SceneObjectRow>().ToList().First(row => row.Cells.NameLabel.text.StartsWith(name) && (which?.Invoke(row) ?? true));

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RoomTools.Tests;
 
-public class Issue10SpawnTests
+public class SpawnTests
 {
     private static void Pick(string name) =>
         Window.Click(Window.Page.Query<Label>().ToList().First(label => label.text == name).parent);

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RoomTools.Tests;
 
-public class Issue10VehicleTests
+public class VehicleTests
 {
     /// <summary>Forward for a while, then as long back, so the kart ends at rest.</summary>
     private static void Drive(Host host)

@@ -11,7 +11,7 @@ using Xunit;
 namespace RoomTools.Tests;
 
 /// <summary>Players › Online and Bans & Access, admins and player abilities, through the window.</summary>
-public class Issue8PlayersTests
+public class PlayersTests
 {
     private const string Admin = "alnoren.roomtools.admin.1", Abilities = "alnoren.roomtools.playerAbilities.2";
 
@@ -247,6 +247,30 @@ public class Issue8PlayersTests
         Confirm("Kill", "Confirm kill");
         host.Frames(360);
         Assert.True(Shows("The host could not confirm the request."));
+    }
+
+    [Fact]
+    public void AnAdminGuestsTeamAndHealButtonsSendTheirRequestsToTheHost()
+    {
+        using Host host = StartLevel(out _, out Player bob);
+        PhotonNetwork.CurrentRoom.SetMasterClient(bob);
+        PhotonStandIn.ReceiveEvent(bob, 171, new object[] { Admin, (byte)1, new[] { PhotonNetwork.LocalPlayer.ActorNumber } });
+        Avatar("Alice").playerHealth.Hurt(60, false);
+        Avatar("Bob").PlayerDeath(-1);
+        host.Frames(40);
+        Window.Go(host, "Players", "Online");
+        Select(host, "Alice");
+        Window.Click("Heal");
+        Assert.Equal((int)RoomAdmins.Action.Heal, LastSent(171, bob.ActorNumber)[4]);
+        PhotonStandIn.ReceiveEvent(bob, 171, new object[] { Admin, (byte)3, LastSent(171, bob.ActorNumber)[2], true });
+        foreach (var (button, action) in new[] { ("Heal team", RoomAdmins.Action.TeamHeal), ("Revive team", RoomAdmins.Action.TeamRevive) })
+        {
+            Window.Click(button);
+            Assert.Equal((int)action, LastSent(171, bob.ActorNumber)[4]);
+            PhotonStandIn.ReceiveEvent(bob, 171, new object[] { Admin, (byte)3, LastSent(171, bob.ActorNumber)[2], true });
+        }
+        Confirm("Send team to truck", "Confirm team return");
+        Assert.Equal((int)RoomAdmins.Action.TeamToTruck, LastSent(171, bob.ActorNumber)[4]);
     }
 
     [Fact]

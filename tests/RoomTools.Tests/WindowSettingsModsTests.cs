@@ -15,7 +15,7 @@ using Xunit;
 
 namespace RoomTools.Tests;
 
-public class Issue6WindowSettingsModsTests
+public class WindowSettingsModsTests
 {
     private static VisualElement Panel => Window.Root.Q<Button>("close-window").parent.parent;
 
@@ -175,7 +175,7 @@ public class Issue6WindowSettingsModsTests
         Window.Click("Restore default configuration");
         Window.Click(Window.Button(Window.Root.Q<ConfirmationOverlay>(), "Restore defaults"));
         string cfg = Cfg(host);
-        foreach (string line in new[] { "Theme = skyBlue", "Capacity = 6", "MicrophoneMusicMode = false", "LastPublicRoomName = Night shift", "PermanentBans = MTIz:Qm9i", "Administrators = NDU2:QW5u" })
+        foreach (string line in new[] { "Theme = skyBlue", "Capacity = 6", "MicrophoneMusicMode = false", "LastPublicRoomName = Night shift", "SeenVersion = 0.0.1", "PermanentBans = MTIz:Qm9i", "Administrators = NDU2:QW5u" })
             Assert.Contains(line, cfg);
         Assert.Equal("skyBlue", UiStyle.Theme.Key);
         Label toast = Window.Root.Query<Label>().ToList().Single(label => label.text.StartsWith("Restored "));
@@ -257,7 +257,7 @@ public class Issue6WindowSettingsModsTests
         Assert.Contains("How many. Default: 3 Allowed: Acceptable value range: From 1 to 10", Texts(Window.Page));
     }
 
-    [BepInPlugin("sampleauthor.carryfriend", "CarryFriend", "1.0.0")]
+    [BepInPlugin(RoomTools.Features.Players.CarryFriendSettings.PluginId, "CarryFriend", "1.0.0")]
     private sealed class CarryFriendStandIn : BaseUnityPlugin { }
 
     [Fact]
