@@ -3,11 +3,17 @@
 // runs), what the Unity player does (frames, keys) and the game's part (boot, a room hosted by the
 // local player, remote players joining and leaving, level changes), through the stand-ins.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Logging;
+using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 
 namespace RoomTools.Example;
@@ -56,6 +62,78 @@ public sealed class Host : IDisposable
         StandInPlayer.Frame();
         return host;
     }
+
+    /// <summary>The remote player who hosts the room the example joins as a guest.</summary>
+    public const string RemoteHost = "Owner";
+
+    private int sentSeen;
+
+    /// <summary>"NAME CODE VALUE...": the remote player NAME raises Photon event CODE with these values
+    /// (see Value), as that player's RoomTools does.</summary>
+    public void Event(string spec)
+    {
+        string[] words = Regex.Matches(spec, "\"[^\"]*\"|\\S+").Select(match => match.Value).ToArray();
+        if (words.Length < 2) throw new ArgumentException("event NAME CODE VALUE...");
+        PhotonStandIn.ReceiveEvent(Remote(words[0]), byte.Parse(words[1], CultureInfo.InvariantCulture), words.Skip(2).Select(Value).ToArray());
+        StandInPlayer.Frame();
+    }
+
+    /// <summary>The remote player NAME types text into the truck screen's chat, as the game sends it.</summary>
+    public void Say(string name, string text)
+    {
+        Player sender = Remote(name);
+        if (!TruckScreenText.instance) throw new ArgumentException("No truck screen here.");
+        PhotonStandIn.ReceiveRpc(sender, TruckScreenText.instance.photonView.ViewID, "ChatMessageSendRPC", text);
+        StandInPlayer.Frame();
+    }
+
+    private static Player Remote(string name) =>
+        GameStandIn.FindPlayer(name) is { IsLocal: false } player ? player : throw new ArgumentException($"No remote player {name}.");
+
+    /// <summary>One value: true/false, 2b a byte, 7 an int, 1.5f a float, [3,4] an int array, "two words" or
+    /// any other word a string.</summary>
+    public static object Value(string word)
+    {
+        if (word is "true" or "false") return word == "true";
+        if (word.Length > 1 && word.StartsWith('"') && word.EndsWith('"')) return word[1..^1];
+        if (word.StartsWith('[') && word.EndsWith(']'))
+            return word[1..^1].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(item => int.Parse(item, CultureInfo.InvariantCulture)).ToArray();
+        if (word.EndsWith('b') && byte.TryParse(word[..^1], NumberStyles.None, CultureInfo.InvariantCulture, out byte small)) return small;
+        if (word.EndsWith('f') && float.TryParse(word[..^1], NumberStyles.Float, CultureInfo.InvariantCulture, out float real)) return real;
+        return int.TryParse(word, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int number) ? number : word;
+    }
+
+    /// <summary>What the local client sent to remote players since the last call, one message a line: to whom,
+    /// and the event code or the RPC's view and method, then the values.</summary>
+    public string Sent()
+    {
+        IReadOnlyList<PhotonStandIn.Message> outbox = PhotonStandIn.Outbox;
+        if (sentSeen > outbox.Count) sentSeen = 0;
+        var text = new StringBuilder();
+        for (; sentSeen < outbox.Count; sentSeen++)
+        {
+            PhotonStandIn.Message message = outbox[sentSeen];
+            text.Append("to ").Append(string.Join(",", message.TargetActors.Select(actor => $"{PhotonNetwork.CurrentRoom?.GetPlayer(actor)?.NickName ?? "actor"} {actor}")));
+            text.Append(message.Rpc != null ? $": view {message.ViewID} RPC {message.Rpc}" : $": event {message.Code}");
+            foreach (object value in message.Content as object[] ?? (message.Content != null ? new[] { message.Content } : Array.Empty<object>())) text.Append(' ').Append(Written(value));
+            text.AppendLine();
+        }
+        return text.ToString();
+    }
+
+    /// <summary>A value as Value reads it; other arrays and tables in brackets and braces.</summary>
+    private static string Written(object value) => value switch
+    {
+        null => "null",
+        bool flag => flag ? "true" : "false",
+        byte small => small.ToString(CultureInfo.InvariantCulture) + "b",
+        float real => real.ToString("R", CultureInfo.InvariantCulture) + "f",
+        string word => word.Length > 0 && !word.Contains(' ') && Value(word) is string ? word : $"\"{word}\"",
+        IDictionary table => "{" + string.Join(",", table.Keys.Cast<object>().Select(key => Written(key) + "=" + Written(table[key]))) + "}",
+        IEnumerable items => "[" + string.Join(",", items.Cast<object>().Select(Written)) + "]",
+        IFormattable other => other.ToString(null, CultureInfo.InvariantCulture),
+        _ => value.ToString(),
+    };
 
     public void Frames(int count) => StandInPlayer.Frames(count);
 

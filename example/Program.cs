@@ -6,8 +6,12 @@ using RoomTools.Example;
 using UnityEngine;
 
 Debug.EchoToConsole = false;
-using Host host = Host.Start(logToConsole: true);
-Console.WriteLine("RoomTools example: the plugin is loaded and the local player hosts a room. Type help for the commands.");
+bool guest = args.Length > 0 && args[0] == "guest";
+using Host host = Host.Start(hostRoom: !guest, logToConsole: true);
+if (guest) GameStandIn.JoinRoom("Their room", Host.RemoteHost);
+Console.WriteLine(guest
+    ? $"RoomTools example: the plugin is loaded and the local player is a guest in a room that {Host.RemoteHost} hosts. Type help for the commands."
+    : "RoomTools example: the plugin is loaded and the local player hosts a room. Type help for the commands.");
 string line;
 while ((line = Console.ReadLine()) != null)
 {
@@ -28,7 +32,12 @@ while ((line = Console.ReadLine()) != null)
                 string[] parts = argument.Split(' ', 2);
                 host.Set(int.Parse(parts[0], CultureInfo.InvariantCulture), parts.Length > 1 ? parts[1] : string.Empty);
                 break;
-            case "join": Console.WriteLine(GameStandIn.AddRemotePlayer(argument) is { } player ? $"{player.NickName} joined." : "The room is closed or full."); StandInPlayer.Frame(); break;
+            case "join":
+                bool slow = argument.EndsWith(" slow", StringComparison.OrdinalIgnoreCase);
+                string name = slow ? argument.Substring(0, argument.Length - 5).Trim() : argument;
+                Console.WriteLine(GameStandIn.AddRemotePlayer(name, !slow) is { } player ? $"{player.NickName} joined." : "The room is closed or full.");
+                StandInPlayer.Frame();
+                break;
             case "leave": Console.WriteLine(GameStandIn.RemoveRemotePlayer(argument) ? $"{argument} left." : $"No player {argument}."); StandInPlayer.Frame(); break;
             case "level":
                 bool moved = argument.ToLowerInvariant() switch
@@ -40,9 +49,15 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine(moved ? $"Level: {RunManager.instance.levelCurrent.name}" : $"Could not move to {argument}.");
                 break;
             case "state": Console.Write(GameStandIn.Describe()); break;
+            case "event": host.Event(argument); break;
+            case "sent": Console.Write(host.Sent()); break;
+            case "say":
+                string[] said = argument.Split(' ', 2);
+                host.Say(said[0], said.Length > 1 ? said[1] : string.Empty);
+                break;
             case "quit": return;
             case "help":
-                Console.WriteLine("frames N | key K | key LeftControl+K | hold K | release K | show | click N | set N VALUE | join NAME | leave NAME | level NAME|shop|lobby | state | quit");
+                Console.WriteLine("frames N | key K | key LeftControl+K | hold K | release K | show | click N | set N VALUE | join NAME [slow] | leave NAME | level NAME|shop|lobby | state | event NAME CODE VALUE... | sent | say NAME TEXT | quit");
                 break;
             default: Console.WriteLine($"Unknown command {words[0]}; type help."); break;
         }

@@ -25,7 +25,8 @@ public static partial class GameStandIn
     private static Lobby lobby;
 
     /// <summary>Remote players whose client (played by the stand-in) answers the host: loads the level,
-    /// instantiates its avatar and reports ready. A player added with responsive false never answers.</summary>
+    /// instantiates its avatar and reports ready (the remote host's client, on a guest, as RemoteHostLoads
+    /// says). A player added with responsive false never answers.</summary>
     private static readonly Dictionary<int, bool> RemoteClients = new Dictionary<int, bool>();
 
     /// <summary>The Steam ID each remote player's name was given, so a player who comes back keeps their account.</summary>
@@ -109,16 +110,39 @@ public static partial class GameStandIn
         if (PhotonNetwork.InRoom) throw new InvalidOperationException("The local player is already in a room.");
         new GameObject("Network Connect").AddComponent<NetworkConnect>();
         Room room = PhotonStandIn.JoinRoom(name, GameManager.instance.maxPlayers, hostName, RemoteAccount(hostName).ToString(CultureInfo.InvariantCulture));
-        PhotonStandIn.ReceiveRpc(room.GetPlayer(room.MasterClientId), RunManager.instance.GetComponent<PhotonView>().ViewID,
-            "UpdateLevelRPC", RunManager.instance.levelLobbyMenu.name, 0, false);
+        RemoteClients[room.MasterClientId] = true;
+        RemoteHostLoads(RunManager.instance.levelLobbyMenu);
+        Wait(() => MenuPageLobby.instance);
+        return room;
+    }
+
+    private static bool Guest => PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient;
+
+    /// <summary>
+    /// The remote host's client moves the run to a level, as a guest's client sees it: it names the level, ends
+    /// the level being played (its player's outro is answered with the other remote players'), loads the
+    /// scenes, has this client load the level's prefabs, reports the level generated and spawns the local
+    /// player. What the host places in a run level or the shop (items, enemies) is not played.
+    /// </summary>
+    private static bool RemoteHostLoads(Level level)
+    {
+        Room room = PhotonNetwork.CurrentRoom;
+        Player master = room.GetPlayer(room.MasterClientId);
+        PhotonStandIn.ReceiveRpc(master, RunManager.instance.GetComponent<PhotonView>().ViewID,
+            "UpdateLevelRPC", level.name, RunManager.instance.levelsCompleted, false);
+        Wait(() => GameDirector.instance.PlayerList.All(avatar => !avatar || avatar.outroDone));
         foreach (string scene in new[] { RunManager.ReloadScene, RunManager.LevelScene })
         {
             StandInPlayer.Frame();
             // PUN's room property naming the master's scene.
             room.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["curScn"] = scene });
         }
-        Wait(() => MenuPageLobby.instance);
-        return room;
+        StandInPlayer.Frame();
+        PhotonStandIn.ReceiveRpc(master, LevelGenerator.ViewId, "PrefabsLoadRPC");
+        PhotonStandIn.ReceiveRpc(master, LevelGenerator.ViewId, "GenerateDone");
+        PlayerAvatar local = SemiFunc.PlayerAvatarLocal();
+        if (local) PhotonStandIn.ReceiveRpc(master, local.photonView.ViewID, "SpawnRPC", local.transform.position, local.transform.rotation, false);
+        return WaitForLevel();
     }
 
     /// <summary>
@@ -156,7 +180,7 @@ public static partial class GameStandIn
 
     /// <summary>Moves the run to a level of its catalogue by asset or display name ("Museum", "Level - Shop",
     /// "Truck", "Arena", ...), or to the next run level when name is empty; false when no level has that
-    /// name. Returns once the level is played.</summary>
+    /// name. On a guest the remote host moves it (RemoteHostLoads). Returns once the level is played.</summary>
     public static bool GoToLevel(string name = null)
     {
         RunManager run = RunManager.instance;
@@ -169,6 +193,7 @@ public static partial class GameStandIn
             string.Equals(candidate.name, name, StringComparison.OrdinalIgnoreCase)
             || string.Equals(candidate.NarrativeName, name, StringComparison.OrdinalIgnoreCase));
         if (!level) return false;
+        if (Guest) return RemoteHostLoads(level);
         run.StandInSetDebugLevel(level);
         try
         {
@@ -183,6 +208,7 @@ public static partial class GameStandIn
 
     public static bool GoToShop()
     {
+        if (Guest) return RemoteHostLoads(RunManager.instance.levelShop[0]);
         RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.Shop);
         return WaitForLevel();
     }
@@ -190,6 +216,7 @@ public static partial class GameStandIn
     /// <summary>Back to the lobby menu, where the room waits between runs.</summary>
     public static bool GoToLobby()
     {
+        if (Guest) return RemoteHostLoads(RunManager.instance.levelLobbyMenu);
         RunManager.instance.ChangeLevel(false, false, RunManager.ChangeLevelType.LobbyMenu);
         return WaitForLevel();
     }
