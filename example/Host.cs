@@ -1,7 +1,8 @@
 // The host's part around the plugin, for the example and the tests: what BepInEx's chainloader does
 // (config folder, a console log listener, a manager object with the plugins added, so their Awake
 // runs), what the Unity player does (frames, keys) and the game's part (boot, a room hosted by the
-// local player, remote players joining and leaving, level changes), through the stand-ins.
+// local player or joined as a guest, remote players joining and leaving and what their RoomTools sends,
+// level changes), through the stand-ins.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -113,6 +114,8 @@ public sealed class Host : IDisposable
         for (; sentSeen < outbox.Count; sentSeen++)
         {
             PhotonStandIn.Message message = outbox[sentSeen];
+            // A joiner is also handed the room's cache, other players' messages with the local client's.
+            if (message.Sender != PhotonNetwork.LocalPlayer.ActorNumber) continue;
             text.Append("to ").Append(string.Join(",", message.TargetActors.Select(actor => $"{PhotonNetwork.CurrentRoom?.GetPlayer(actor)?.NickName ?? "actor"} {actor}")));
             text.Append(message.Rpc != null ? $": view {message.ViewID} RPC {message.Rpc}" : $": event {message.Code}");
             foreach (object value in message.Content as object[] ?? (message.Content != null ? new[] { message.Content } : Array.Empty<object>())) text.Append(' ').Append(Written(value));

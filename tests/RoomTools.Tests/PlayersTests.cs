@@ -224,6 +224,30 @@ public class PlayersTests
     }
 
     [Fact]
+    public void TheHostSendsAnAdminTheBanListAndLiftsABanOnTheirRequest()
+    {
+        using Host host = Host.Start();
+        Player alice = GameStandIn.AddRemotePlayer("Alice");
+        GameStandIn.AddRemotePlayer("Bob");
+        ReportsRoomTools(alice);
+        host.Frames(40);
+        Window.Go(host, "Players", "Online");
+        Select(host, "Bob");
+        Confirm("Room ban", "Confirm ban");
+        Select(host, "Alice");
+        Window.Click("Make admin");
+
+        PhotonStandIn.ReceiveEvent(alice, 171, new object[] { Admin, (byte)12 });
+        object[] bans = LastSent(171, alice.ActorNumber);
+        Assert.Equal(new object[] { (byte)13, new[] { "Bob" }, new[] { false } }, new[] { bans[1], bans[3], bans[4] });
+        PhotonStandIn.ReceiveEvent(alice, 171, new object[] { Admin, (byte)14, 5, ((string[])bans[2])[0], false });
+        Assert.Equal(new object[] { Admin, (byte)3, 5, true }, LastSent(171, alice.ActorNumber));
+        GameStandIn.AddRemotePlayer("Bob");
+        host.Frames(5);
+        Assert.NotNull(GameStandIn.FindPlayer("Bob"));
+    }
+
+    [Fact]
     public void AGuestMadeAdminSendsRequestsToTheHostAndIsToldTheAnswer()
     {
         using Host host = Host.Start(hostRoom: false);
