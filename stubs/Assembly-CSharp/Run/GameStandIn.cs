@@ -101,8 +101,8 @@ public static partial class GameStandIn
 
     /// <summary>
     /// Joins, from the main menu, a room that a remote player (hostName, its master client) hosts and waits
-    /// in its lobby menu: the host's client tells the newcomer its level and loads the scenes, which the
-    /// guest's client follows. Returns the room once the lobby menu is up.
+    /// in its lobby menu: the host's client tells the newcomer its level, loads the scenes, which the guest's
+    /// client follows, and has the lobby generated (RemoteHostLoads). Returns the room once the lobby menu is up.
     /// </summary>
     public static Room JoinRoom(string name, string hostName = "Room Host")
     {
