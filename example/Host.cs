@@ -87,15 +87,53 @@ public sealed class Host : IDisposable
 
     public string Show() => Screen.Show();
 
-    public void Click(int number)
+    /// <summary>Clicks element N of the last Show; returns the links the click opened.</summary>
+    public string[] Click(int number)
     {
+        int opened = StandInApplication.OpenedUrls.Count;
         UiScreen.Click(Screen.Element(number));
+        StandInPlayer.Frame();
+        return StandInApplication.OpenedUrls.Skip(opened).ToArray();
+    }
+
+    /// <summary>Drags element N of the last Show by dx, dy pixels.</summary>
+    public void Drag(int number, float dx, float dy)
+    {
+        UiScreen.Drag(Screen.Element(number), new Vector2(dx, dy));
+        StandInPlayer.Frame();
+    }
+
+    /// <summary>Moves the mouse by dx, dy pixels over one frame.</summary>
+    public void Mouse(float dx, float dy)
+    {
+        StandInInput.MousePosition += new Vector3(dx, dy, 0f);
         StandInPlayer.Frame();
     }
 
     public void Set(int number, string value)
     {
         UiScreen.Set(Screen.Element(number), value);
+        StandInPlayer.Frame();
+    }
+
+    /// <summary>Clicks a button (or a save's row) of the game's own menu page by its caption: the mouse goes just
+    /// inside its lower left corner and the left button is pressed.</summary>
+    public void Menu(string caption)
+    {
+        MenuPage page = MenuManager.instance ? MenuManager.instance.CurrentPage : null;
+        Component target = !page ? null : page.GetComponentsInChildren<MenuButton>().FirstOrDefault(button => Same(button.buttonText, caption))
+            ?? (Component)page.GetComponentsInChildren<MenuElementSaveFile>().FirstOrDefault(save => Same(save.saveFileName, caption) || Same(save.saveFileTeamName, caption));
+        if (!target) throw new ArgumentException($"No menu button {caption}; show lists them.");
+        StandInInput.MousePosition = SemiFunc.UIGetRectTransformPositionOnScreen((RectTransform)target.transform) + Vector2.one;
+        Key("Mouse0");
+    }
+
+    private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Types text on the keyboard, in one frame.</summary>
+    public void Type(string text)
+    {
+        StandInInput.Type(text);
         StandInPlayer.Frame();
     }
 

@@ -2,6 +2,7 @@
 // from standard input, one a line (see README), and at the end of input destroys the plugin and exits.
 using System;
 using System.Globalization;
+using System.Linq;
 using RoomTools.Example;
 using UnityEngine;
 
@@ -23,7 +24,19 @@ while ((line = Console.ReadLine()) != null)
             case "hold": host.Hold(argument); break;
             case "release": host.Release(argument); break;
             case "show": Console.Write(host.Show()); break;
-            case "click": host.Click(int.Parse(argument, CultureInfo.InvariantCulture)); break;
+            case "click":
+                foreach (string url in host.Click(int.Parse(argument, CultureInfo.InvariantCulture))) Console.WriteLine($"Opened {url}");
+                break;
+            case "drag":
+                float[] drag = Numbers(argument, 3);
+                host.Drag((int)drag[0], drag[1], drag[2]);
+                break;
+            case "mouse":
+                float[] move = Numbers(argument, 2);
+                host.Mouse(move[0], move[1]);
+                break;
+            case "menu": host.Menu(argument); break;
+            case "type": host.Type(argument); break;
             case "set":
                 string[] parts = argument.Split(' ', 2);
                 host.Set(int.Parse(parts[0], CultureInfo.InvariantCulture), parts.Length > 1 ? parts[1] : string.Empty);
@@ -40,9 +53,24 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine(moved ? $"Level: {RunManager.instance.levelCurrent.name}" : $"Could not move to {argument}.");
                 break;
             case "state": Console.Write(GameStandIn.Describe()); break;
+            case "use": Console.WriteLine(GameStandIn.UseItem(argument) is { } on ? $"{argument} switched {(on ? "on" : "off")}." : $"No item {argument}."); StandInPlayer.Frame(); break;
+            case "hurt":
+                int cut = argument.LastIndexOf(' ');
+                string enemy = cut < 0 ? argument : argument.Substring(0, cut);
+                Console.WriteLine(GameStandIn.HurtEnemy(enemy, int.Parse(argument.Substring(cut + 1), CultureInfo.InvariantCulture)) ? $"{enemy} was hurt." : $"No enemy {enemy} here.");
+                StandInPlayer.Frame();
+                break;
+            case "equip":
+                string[] gear = argument.Split(' ', 2);
+                Console.WriteLine(gear.Length == 2 && GameStandIn.Equip(gear[0], gear[1]) ? $"{gear[0]} equipped {gear[1]}." : $"{gear[0]} cannot equip {(gear.Length == 2 ? gear[1] : "that")}.");
+                StandInPlayer.Frame();
+                break;
+            case "cart": Console.WriteLine(GameStandIn.PutInCart(argument) ? $"{argument} is in the cart." : $"No cart or no {argument} here."); StandInPlayer.Frame(); break;
+            case "tip": Console.WriteLine(GameStandIn.Tip(argument) ? $"{argument} tipped over." : $"No vehicle {argument}."); StandInPlayer.Frame(); break;
             case "quit": return;
             case "help":
-                Console.WriteLine("frames N | key K | key LeftControl+K | hold K | release K | show | click N | set N VALUE | join NAME | leave NAME | level NAME|shop|lobby | state | quit");
+                Console.WriteLine("frames N | key K | key LeftControl+K | hold K | release K | mouse DX DY | show | click N | set N VALUE | drag N DX DY | menu CAPTION | type TEXT"
+                    + " | join NAME | leave NAME | level NAME|shop|lobby | use NAME | hurt NAME AMOUNT | equip NAME ITEM | cart ITEM | tip NAME | state | quit");
                 break;
             default: Console.WriteLine($"Unknown command {words[0]}; type help."); break;
         }
@@ -51,4 +79,11 @@ while ((line = Console.ReadLine()) != null)
     {
         Console.WriteLine(ex.Message);
     }
+}
+
+/// <summary>The command's numbers, exactly count of them.</summary>
+static float[] Numbers(string text, int count)
+{
+    float[] numbers = text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(word => float.Parse(word, CultureInfo.InvariantCulture)).ToArray();
+    return numbers.Length == count ? numbers : throw new ArgumentException($"Give {count} numbers.");
 }

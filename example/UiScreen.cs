@@ -21,6 +21,15 @@ public sealed class UiScreen
     {
         numbered.Clear();
         var text = new StringBuilder();
+        // The game's own menu page, clicked by caption (menu CAPTION).
+        if (MenuManager.instance && MenuManager.instance.CurrentPage is { } page && page)
+        {
+            text.AppendLine($"[game menu: {page.headerText}]");
+            foreach (MenuButton button in page.GetComponentsInChildren<MenuButton>()) text.AppendLine($"  button: {button.buttonText}");
+            foreach (MenuElementSaveFile save in page.GetComponentsInChildren<MenuElementSaveFile>())
+                text.AppendLine($"  save: {save.saveFileName} ({save.saveFileTeamName}, {save.saveFileLevel})");
+            if (page is MenuPageTextInput prompt) text.AppendLine($"  text: \"{prompt.inputText}\"");
+        }
         foreach (UIDocument document in UnityEngine.Object.FindObjectsOfType<UIDocument>())
         {
             if (!document.isActiveAndEnabled || document.rootVisualElement is not { } root) continue;
@@ -47,7 +56,25 @@ public sealed class UiScreen
     private static bool IsInput(VisualElement element) =>
         element is Button or Toggle or SliderInt or Slider or TextField or DropdownField;
 
+    /// <summary>The element's line (null for a plain box), with the place and size of an absolutely placed element.</summary>
     private string Describe(VisualElement element)
+    {
+        string line = Line(element);
+        Background image = element.style.backgroundImage.value;
+        if (line == null && (image.texture || image.renderTexture))
+            line = $"image, opacity {(element.style.opacity.keyword == StyleKeyword.Undefined ? element.style.opacity.value : 1f).ToString("0.##", CultureInfo.InvariantCulture)}";
+        Rect bounds = element.worldBound;
+        // A box that fills its parent (a layer over the screen) tells nothing.
+        if (element.style.position != Position.Absolute || line == null && (element.parent == null || bounds == element.parent.worldBound)) return line;
+        line = (line ?? "box") + $" at {bounds.x:0},{bounds.y:0} size {bounds.width:0}x{bounds.height:0}";
+        // Placed text, or a box of text lines (a world label), is printed in its colour.
+        TextElement text = element as TextElement ?? (element.childCount > 0 && element.Children().All(child => child is TextElement) ? element.Q<TextElement>() : null);
+        return text != null && !string.IsNullOrWhiteSpace(text.text) && text.style.color.keyword == StyleKeyword.Undefined
+            ? line + ", colour #" + ColorUtility.ToHtmlStringRGB(text.style.color.value)
+            : line;
+    }
+
+    private string Line(VisualElement element)
     {
         string Number()
         {
@@ -75,6 +102,9 @@ public sealed class UiScreen
                 return $"{Number()} text: {Caption(field.label, field.textEdition.placeholder ?? field.tooltip)} = \"{field.value}\"";
             case DropdownField dropdown:
                 return $"{Number()} choice: {Caption(dropdown.label, dropdown.tooltip)} = {dropdown.value} [{string.Join(" | ", dropdown.choices ?? new List<string>())}]";
+            // A handle takes the pointer itself: the window's title bar and resize grip, dragged with drag.
+            case { } handle when handle.StandInHandles<PointerDownEvent>():
+                return $"{Number()} handle" + (handle is TextElement grip ? ": " + grip.text : string.Empty);
             case TextElement label when !string.IsNullOrWhiteSpace(label.text):
                 return label.text.Replace("\n", " / ");
             default:
@@ -94,6 +124,17 @@ public sealed class UiScreen
         Vector2 centre = element.worldBound.center;
         using (var down = PointerDownEvent.GetPooled(centre)) { down.target = element; element.SendEvent(down); }
         using (var up = PointerUpEvent.GetPooled(centre)) { up.target = element; element.SendEvent(up); }
+    }
+
+    /// <summary>Presses the pointer on the element, moves it by the offset and lets go, as a mouse drag does.</summary>
+    public static void Drag(VisualElement element, Vector2 offset)
+    {
+        Vector2 from = element.worldBound.center;
+        using (var down = PointerDownEvent.GetPooled(from)) { down.target = element; element.SendEvent(down); }
+        // The element that captured the pointer gets its moves and its release.
+        var target = element.panel?.GetCapturingElement(PointerId.mousePointerId) as VisualElement ?? element;
+        using (var move = PointerMoveEvent.GetPooled(from + offset)) { move.target = target; target.SendEvent(move); }
+        using (var up = PointerUpEvent.GetPooled(from + offset)) { up.target = target; target.SendEvent(up); }
     }
 
     /// <summary>Sets a switch, slider (then lets go), text field (then Enter) or choice (by its text or its number from 1).</summary>

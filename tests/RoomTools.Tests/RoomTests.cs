@@ -160,7 +160,7 @@ public class RoomTests
         Assert.Equal(16f, hud.style.right.value.value);
         screen = host.Show();
         Assert.Contains("Carol joined the room", screen);
-        Assert.Contains("\n  Carol\n", screen);
+        Assert.Contains("\n    Carol\n", screen);
         host.Frames(120);
         Assert.DoesNotContain("joined the room", host.Show());
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's ItemBattery: an item's charge (0 to 100) shown as a number of bars. Tools and
-// drones drain it while switched on, weapons spend whole bars, a charging station fills it back up.
+// drones drain it while switched on (their switch runs them), weapons spend whole bars, a charging station
+// fills it back up.
 using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
@@ -18,11 +19,13 @@ public partial class ItemBattery : MonoBehaviour
     /// <summary>The bars shown now.</summary>
     internal int BarsShown => batteryLifeInt;
     private ItemAttributes itemAttributes;
+    private ItemToggle itemToggle;
     private PhotonView photonView;
 
     private void Awake()
     {
         itemAttributes = GetComponent<ItemAttributes>();
+        itemToggle = GetComponent<ItemToggle>();
         photonView = GetComponent<PhotonView>();
         batteryLifeInt = BatteryBarsGet();
     }
@@ -31,6 +34,8 @@ public partial class ItemBattery : MonoBehaviour
     private void Update()
     {
         BatteryStateUpdate();
+        // A tool or drone (a battery that drains while on) runs while its switch is on.
+        if (itemToggle && itemToggle.toggleImpulse && batteryDrainRate > 0f && SemiFunc.IsMasterClientOrSingleplayer()) BatteryToggle(itemToggle.toggleState);
         if (batteryActive && SemiFunc.IsMasterClientOrSingleplayer()) DrainContinuous(batteryDrainRate * Time.deltaTime);
     }
 

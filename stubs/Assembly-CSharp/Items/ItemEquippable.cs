@@ -25,6 +25,9 @@ public partial class ItemEquippable : MonoBehaviour
 
     public bool IsEquipped() => currentState == ItemState.Equipped;
 
+    /// <summary>The owning avatar's view ID, for the stand-in's description and remote players.</summary>
+    internal int OwnerView => ownerPlayerId;
+
     private void Awake()
     {
         photonView = GetComponent<PhotonView>();

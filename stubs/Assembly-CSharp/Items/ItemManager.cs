@@ -18,7 +18,8 @@ public partial class ItemManager : MonoBehaviour
     }
 
     /// <summary>Lists the purchased items from the run's stats: each item as many times as it was bought,
-    /// power crystals only in the lobby and carts only outside it.</summary>
+    /// power crystals only in the lobby and carts only outside it, and of those one copy each (however many
+    /// were bought).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetPurchasedItems()
     {
@@ -30,7 +31,8 @@ public partial class ItemManager : MonoBehaviour
             if (!stats.itemDictionary.TryGetValue(entry.Key, out Item item) || !item || item.disabled) continue;
             if (item.itemType == SemiFunc.itemType.power_crystal && !SemiFunc.RunIsLobby()) continue;
             if (item.itemType == SemiFunc.itemType.cart && SemiFunc.RunIsLobby()) continue;
-            for (int i = 0; i < entry.Value; i++) purchasedItems.Add(item);
+            int copies = item.itemType == SemiFunc.itemType.power_crystal || item.itemType == SemiFunc.itemType.cart ? Mathf.Min(entry.Value, 1) : entry.Value;
+            for (int i = 0; i < copies; i++) purchasedItems.Add(item);
         }
     }
 }

@@ -122,6 +122,7 @@ internal static class StandInItems
         Valuable("Valuable Vase", ValuableVolume.Type.Small, 0.35f, 1000f, 2000f);
         Valuable("Valuable Clock", ValuableVolume.Type.Medium, 0.6f, 2000f, 4000f);
         Valuable("Valuable Statue", ValuableVolume.Type.Big, 1f, 5000f, 9000f);
+        Valuable("Valuable Sofa", ValuableVolume.Type.Wide, 1.1f, 6000f, 10000f);
         Orb("Small", ValuableVolume.Type.Tiny, 1000f, 2000f);
         Orb("Medium", ValuableVolume.Type.Small, 3000f, 5000f);
         Orb("Big", ValuableVolume.Type.Medium, 8000f, 12000f);

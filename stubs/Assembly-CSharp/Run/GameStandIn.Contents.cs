@@ -1,5 +1,7 @@
-// Not part of the game: the game stand-in's description of a level's contents (enemies, items and valuables with their values, vehicles and carts, extraction points), for GameStandIn.Describe.
+// Not part of the game: the game stand-in's description of a level's contents (enemies, items and valuables with their values, vehicles and carts, extraction points, cosmetic boxes, the local camera and microphone), for GameStandIn.Describe.
+using System.Globalization;
 using System.Linq;
+using Photon.Voice.Unity;
 using System.Text;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -14,8 +16,14 @@ public static partial class GameStandIn
 
     private static string Dollars(float value) => "$" + SemiFunc.DollarGetString(Mathf.RoundToInt(value));
 
+    private static string Place(Vector3 position) =>
+        string.Join(",", new[] { position.x, position.y, position.z }.Select(axis => axis.ToString("0.0", CultureInfo.InvariantCulture)));
+
+    private static string InCart(Component thing) =>
+        thing.TryGetComponent(out PhysGrabObjectImpactDetector detector) && detector.inCart ? ", in a cart" : string.Empty;
+
     /// <summary>The level's contents: enemies, items and valuables with their values, vehicles and carts,
-    /// extraction points.</summary>
+    /// extraction points, cosmetic boxes; then the local camera and microphone.</summary>
     private static void DescribeContents(StringBuilder text)
     {
         text.AppendLine("enemies:");
@@ -29,28 +37,44 @@ public static partial class GameStandIn
         text.AppendLine("items:");
         foreach (ItemAttributes item in InLevel<ItemAttributes>())
         {
-            text.Append("  ").Append(item.item && !string.IsNullOrEmpty(item.item.itemName) ? item.item.itemName : Named(item));
-            text.Append(": ").Append(Dollars(item.Value));
+            text.Append("  ").Append(NameOf(item)).Append(": ").Append(Dollars(item.Value));
             if (item.TryGetComponent(out ItemBattery battery)) text.Append(", battery ").Append(Mathf.RoundToInt(battery.batteryLife)).Append('%');
-            text.AppendLine();
+            if (item.TryGetComponent(out ItemToggle toggle) && toggle.toggleState) text.Append(", on");
+            if (item.TryGetComponent(out ItemEquippable gear) && gear.IsEquipped())
+                text.Append(", equipped by ").Append(SemiFunc.PlayerAvatarGetFromPhotonID(gear.OwnerView) is PlayerAvatar owner && owner ? owner.playerName : "a player who left");
+            text.AppendLine(InCart(item));
         }
         text.AppendLine("valuables:");
         foreach (ValuableObject valuable in InLevel<ValuableObject>())
             text.Append("  ").Append(Named(valuable)).Append(": ").Append(Dollars(valuable.dollarValueCurrent))
-                .Append(" of ").Append(Dollars(valuable.dollarValueOriginal)).AppendLine();
+                .Append(" of ").Append(Dollars(valuable.dollarValueOriginal)).Append(valuable.discovered ? ", discovered" : string.Empty).AppendLine(InCart(valuable));
         text.AppendLine("vehicles:");
         foreach (ItemVehicle vehicle in InLevel<ItemVehicle>())
         {
             PlayerAvatar driver = vehicle.seats?.FirstOrDefault(seat => seat != null && seat.seatedPlayer)?.seatedPlayer;
             text.Append("  ").Append(Named(vehicle)).Append(": health ").Append(Mathf.RoundToInt(vehicle.health));
             if (driver) text.Append(", driven by ").Append(driver.playerName);
-            text.AppendLine();
+            if (vehicle.valuableBox) text.Append(", cargo ").Append(Dollars(vehicle.valuableBox.CurrentValue));
+            float tilt = Vector3.Angle(vehicle.transform.up, Vector3.up);
+            if (tilt >= 1f) text.Append(", tilted ").Append(Mathf.RoundToInt(tilt)).Append('°');
+            text.Append(", at ").AppendLine(Place(vehicle.transform.position));
         }
         foreach (PhysGrabCart cart in InLevel<PhysGrabCart>())
-            text.Append("  ").Append(Named(cart)).AppendLine(": cart");
+            text.Append("  ").Append(Named(cart)).Append(": cart, at ").AppendLine(Place(cart.transform.position));
         text.AppendLine("extraction points:");
         foreach (ExtractionPoint point in InLevel<ExtractionPoint>())
             text.Append("  ").Append(Named(point)).Append(point.isShop ? " (shop)" : string.Empty).Append(": ").Append(point.StandInState)
                 .Append(", haul ").Append(Dollars(point.StandInHaul)).Append(" of ").Append(Dollars(point.haulGoal)).AppendLine();
+        text.AppendLine("cosmetic boxes:");
+        foreach (NotValuableObject box in InLevel<NotValuableObject>())
+            text.Append("  ").Append(Named(box)).Append(": health ").Append(Mathf.RoundToInt(box.health)).Append('/').Append(box.healthMax).Append(", at ").AppendLine(Place(box.transform.position));
+        if (CameraAim.Instance && CameraPosition.instance)
+        {
+            Vector3 aim = CameraAim.Instance.transform.eulerAngles;
+            text.Append("camera: at ").Append(Place(CameraPosition.instance.transform.position)).Append(", turned ").Append(Mathf.RoundToInt(aim.y))
+                .Append("°, pitch ").Append(Mathf.RoundToInt(aim.x > 180f ? aim.x - 360f : aim.x)).AppendLine("°");
+        }
+        foreach (WebRtcAudioDsp microphone in Object.FindObjectsOfType<WebRtcAudioDsp>())
+            text.Append("microphone: ").AppendLine(microphone.Bypass ? "processing bypassed" : "processing on");
     }
 }

@@ -17,14 +17,18 @@ public partial class Level : ScriptableObject
     /// <summary>The valuables that can spawn in this level, by size.</summary>
     public List<LevelValuables> ValuablePresets = new List<LevelValuables>();
 
+    /// <summary>Not part of the game: the stand-in builds a death pit beside this level's first room.</summary>
+    internal bool StandInPit;
+
     /// <summary>Not part of the game: a level asset as the stand-in's run catalogue creates it.</summary>
-    internal static Level StandInCreate(string name, string narrativeName, int modules, bool enemies)
+    internal static Level StandInCreate(string name, string narrativeName, int modules, bool enemies, bool pit = false)
     {
         var level = CreateInstance<Level>();
         level.name = name;
         level.NarrativeName = narrativeName;
         level.ModuleAmount = modules;
         level.HasEnemies = enemies;
+        level.StandInPit = pit;
         var presets = CreateInstance<LevelValuables>();
         presets.name = "Valuables - " + narrativeName;
         level.ValuablePresets.Add(presets);

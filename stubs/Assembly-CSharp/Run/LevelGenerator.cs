@@ -1,4 +1,4 @@
-// Stand-in for the game's LevelGenerator: builds the current level in the level scene (the truck with its spawn points and screen, the rooms with their room volumes and level points, the map), spawns every player's avatar, has the items and enemies placed (PopulateLevel / PopulateShop), gathers each client's ready reports, announces the end of generation (GenerateDone) and spawns the players at the truck.
+// Stand-in for the game's LevelGenerator: builds the current level in the level scene (the truck with its spawn points and screen, the rooms with their room volumes and level points, a death pit in a level that has one, the map), spawns every player's avatar, has the items and enemies placed (PopulateLevel / PopulateShop), gathers each client's ready reports, announces the end of generation (GenerateDone) and spawns the players at the truck.
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -237,9 +237,23 @@ public partial class LevelGenerator : MonoBehaviour
             LevelPoint.StandInCreate(room.transform, new Vector3(ModuleSize / 4f, 0f, ModuleSize / 4f), volume);
             Modules.Add(module);
         }
+        if (Level && Level.StandInPit && Modules.Count > 0) Pit(Modules[0].transform);
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         for (int i = 0; i < Modules.Count; i++)
             Modules[i].ModuleConnectionSet(i + 1 < Modules.Count, true, false, false, i == 0);
+    }
+
+    /// <summary>A death pit along the gap past the room's right edge, its top 4 below the floor.</summary>
+    private static void Pit(Transform room)
+    {
+        var pit = new GameObject("Pit");
+        pit.transform.SetParent(room, false);
+        pit.transform.localPosition = new Vector3(ModuleSize / 2f + 4f, -7f, 0f);
+        BoxCollider zone = pit.AddComponent<BoxCollider>();
+        zone.isTrigger = true;
+        zone.size = new Vector3(8f, 6f, ModuleSize);
+        pit.AddComponent<HurtCollider>().deathPit = true;
+        pit.AddComponent<DeathPitForce>();
     }
 
     private static void Floor(Transform parent, Vector3 size)

@@ -1,4 +1,4 @@
-// Stand-in for the game's MenuElementSaveFile: one save slot's row on the saves page (its name, team and level); clicking it selects the slot.
+// Stand-in for the game's MenuElementSaveFile: one save slot's row on the saves page (its name, team and level); clicking it (the left mouse button over it, or directly) selects the slot.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,6 +9,11 @@ public partial class MenuElementSaveFile : MonoBehaviour
     public string saveFileLevel;
     public List<string> saveFileBackups = new List<string>();
     public MenuPageSaves parentPage;
+
+    private void Update()
+    {
+        if (parentPage && Input.GetMouseButtonDown(0) && SemiFunc.UIMouseHover(parentPage, (RectTransform)transform, name)) OnClick();
+    }
 
     /// <summary>Selects this slot on its page.</summary>
     public void OnClick()

@@ -1,4 +1,4 @@
-// Stand-in for the game's text input pop-up page: asks for a line of text; confirming closes it and hands the text on, cancelling just closes it; menu text input is active while it is open.
+// Stand-in for the game's text input pop-up page: asks for a line of text, which the keyboard's typing adds to; confirming closes it and hands the text on, cancelling just closes it; menu text input is active while it is open.
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -14,6 +14,11 @@ public partial class MenuPageTextInput : MenuPage
         base.Awake();
         Button("Cancel", "Cancel", new Vector2(380f, 160f), Cancel);
         Button("Confirm", "Confirm", new Vector2(600f, 160f), Confirm);
+    }
+
+    private void LateUpdate()
+    {
+        if (MenuManager.instance && MenuManager.instance.CurrentPage == this) inputText += Input.inputString;
     }
 
     private void OnEnable()

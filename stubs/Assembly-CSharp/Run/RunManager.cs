@@ -68,7 +68,7 @@ public partial class RunManager : MonoBehaviour
         levelShop.Add(Level.StandInCreate("Level - Shop Outlet", "Outlet", 1, false));
         levels.Add(Level.StandInCreate("Level - Warehouse", "Warehouse", 3, true));
         levels.Add(Level.StandInCreate("Level - Museum", "Museum", 4, true));
-        levels.Add(Level.StandInCreate("Level - Harbor", "Harbor", 3, true));
+        levels.Add(Level.StandInCreate("Level - Harbor", "Harbor", 3, true, pit: true));
         levelCurrent = levelMainMenu;
         SceneManager.activeSceneChanged += OnActiveSceneChanged;
     }

@@ -37,6 +37,8 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
         public static bool anyKey => Held.Count > 0;
         public static bool anyKeyDown => Down.Count > 0;
+        /// <summary>The characters typed in this frame.</summary>
+        public static string inputString { get; internal set; } = string.Empty;
         /// <summary>In pixels from the bottom left of the screen.</summary>
         public static Vector3 mousePosition => StandInInput.MousePosition;
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
@@ -47,13 +49,15 @@ namespace UnityEngine
     /// <summary>
     /// Not part of the engine: the stand-in's keyboard and mouse, for the example and the tests.
     /// Press holds a key (or KeyCode.Mouse0 + n, a mouse button) for the next frame only; Hold keeps
-    /// it down until Release. MousePosition is where Input.mousePosition puts the pointer.
+    /// it down until Release. MousePosition is where Input.mousePosition puts the pointer. Typed text is
+    /// Input.inputString for the next frame.
     /// </summary>
     public static class StandInInput
     {
         private static readonly List<(KeyCode Key, bool Hold)> PendingDown = new List<(KeyCode, bool)>();
         private static readonly List<KeyCode> PendingUp = new List<KeyCode>();
         private static readonly HashSet<KeyCode> PressedOnce = new HashSet<KeyCode>();
+        private static string pendingText = string.Empty;
 
         static StandInInput()
         {
@@ -73,11 +77,15 @@ namespace UnityEngine
 
         public static void Release(KeyCode key) => PendingUp.Add(key);
 
+        /// <summary>The text is typed in the next frame.</summary>
+        public static void Type(string text) => pendingText += text;
+
         public static void ReleaseAll()
         {
             PendingDown.Clear();
             PendingUp.Clear();
             PressedOnce.Clear();
+            pendingText = Input.inputString = string.Empty;
             Input.Held.Clear();
             Input.Down.Clear();
             Input.Up.Clear();
@@ -99,10 +107,13 @@ namespace UnityEngine
                 if (!hold) PressedOnce.Add(key);
             }
             PendingDown.Clear();
+            Input.inputString = pendingText;
+            pendingText = string.Empty;
         }
 
         private static void Clear()
         {
+            Input.inputString = string.Empty;
             Input.Down.Clear();
             Input.Up.Clear();
         }

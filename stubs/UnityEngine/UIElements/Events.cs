@@ -259,6 +259,11 @@ namespace UnityEngine.UIElements
 
         public abstract void SendEvent(EventBase e);
 
+        /// <summary>Not part of the engine: true when the element takes events of this type itself (a callback at
+        /// its target or bubbling up), for the example's screen.</summary>
+        public bool StandInHandles<TEventType>() where TEventType : EventBase<TEventType>, new() =>
+            registrations != null && registrations.Exists(r => r.EventType == typeof(TEventType) && r.Phase == TrickleDown.NoTrickleDown);
+
         /// <summary>Runs this element's callbacks for the event in one phase, in registration order.</summary>
         internal void InvokeCallbacks(EventBase evt, TrickleDown phase)
         {
