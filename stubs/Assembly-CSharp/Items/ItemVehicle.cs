@@ -1,6 +1,6 @@
 // Stand-in for the game's drivable vehicle: a player who grabs it takes the driver's seat (interact leaves
-// it); the driver's forward and back keys drive it while its wheels touch the ground and its battery
-// has charge (driving drains it). Hard crashes wear it down until it is fully destroyed. It carries a
+// it); the driver's forward and back keys drive it and the left and right keys steer it while its wheels
+// touch the ground and its battery has charge (driving drains it). Hard crashes wear it down until it is fully destroyed. It carries a
 // valuable cargo box.
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -22,6 +22,8 @@ public partial class ItemVehicle : MonoBehaviour
     public Transform wheelFront;
     public Transform wheelBack;
     public float acceleration = 12f;
+    /// <summary>Degrees a second the vehicle turns while steered and driven.</summary>
+    public float turnSpeed = 90f;
     public float batteryDrainRate = 2f;
     public float health = 100f;
     private PhysGrabObject physGrabObject;
@@ -30,6 +32,8 @@ public partial class ItemVehicle : MonoBehaviour
     private bool isFullyDestroyed;
     private float inputY;
     private float sentInputY;
+    private float inputX;
+    private float sentInputX;
     private bool isFrontGrounded;
     private bool isBackGrounded;
     private Vector3 previousVelocity;
@@ -68,11 +72,12 @@ public partial class ItemVehicle : MonoBehaviour
         }
         if (seat != 0) return;
         float input = SemiFunc.InputHold(InputKey.Forward) ? 1f : SemiFunc.InputHold(InputKey.Back) ? -1f : 0f;
-        if (SemiFunc.IsMasterClientOrSingleplayer()) inputY = input;
-        else if (input != sentInputY && photonView && photonView.ViewID != 0)
+        float steer = SemiFunc.InputHold(InputKey.Right) ? 1f : SemiFunc.InputHold(InputKey.Left) ? -1f : 0f;
+        if (SemiFunc.IsMasterClientOrSingleplayer()) (inputY, inputX) = (input, steer);
+        else if ((input != sentInputY || steer != sentInputX) && photonView && photonView.ViewID != 0)
         {
-            sentInputY = input;
-            photonView.RPC(nameof(InputRPC), RpcTarget.MasterClient, input);
+            (sentInputY, sentInputX) = (input, steer);
+            photonView.RPC(nameof(InputRPC), RpcTarget.MasterClient, input, steer);
         }
     }
 
@@ -86,7 +91,7 @@ public partial class ItemVehicle : MonoBehaviour
     }
 
     [PunRPC]
-    public void InputRPC(float y, PhotonMessageInfo _info = default) => inputY = Mathf.Clamp(y, -1f, 1f);
+    public void InputRPC(float y, float x, PhotonMessageInfo _info = default) => (inputY, inputX) = (Mathf.Clamp(y, -1f, 1f), Mathf.Clamp(x, -1f, 1f));
 
     private void SeatSet(int seat, int playerViewId)
     {
@@ -112,9 +117,10 @@ public partial class ItemVehicle : MonoBehaviour
         if (!rb || !SemiFunc.IsMasterClientOrSingleplayer()) return;
         PerformGroundCheck();
         UpdateDestructionState();
-        if (!seats[0].seatedPlayer) inputY = 0f;
+        if (!seats[0].seatedPlayer) inputY = inputX = 0f;
         if (!isFullyDestroyed && inputY != 0f && (isFrontGrounded || isBackGrounded) && itemBattery && itemBattery.batteryLife > 0f)
         {
+            if (inputX != 0f) rb.rotation = Quaternion.AngleAxis(inputX * inputY * turnSpeed * Time.fixedDeltaTime, Vector3.up) * rb.rotation;
             rb.AddForce(transform.forward * (inputY * acceleration), ForceMode.Acceleration);
             itemBattery.DrainContinuous(batteryDrainRate * Time.fixedDeltaTime);
         }

@@ -60,12 +60,15 @@ public static partial class GameStandIn
         return true;
     }
 
-    /// <summary>The named vehicle is knocked onto its side; false when there is none.</summary>
+    /// <summary>The named vehicle is knocked over (tilted 60 degrees), resting on the ground; false when there is none.</summary>
     public static bool Tip(string name)
     {
         ItemVehicle vehicle = Find<ItemVehicle>(name);
-        if (!vehicle) return false;
-        vehicle.transform.rotation = Quaternion.AngleAxis(90f, vehicle.transform.forward) * vehicle.transform.rotation;
+        Collider body = vehicle ? vehicle.GetComponent<Collider>() : null;
+        if (!body) return false;
+        float bottom = body.bounds.min.y;
+        vehicle.transform.rotation = Quaternion.AngleAxis(60f, vehicle.transform.forward) * vehicle.transform.rotation;
+        vehicle.transform.position += Vector3.up * (bottom - body.bounds.min.y);
         return true;
     }
 }

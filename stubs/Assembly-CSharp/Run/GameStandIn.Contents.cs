@@ -1,4 +1,4 @@
-// Not part of the game: the game stand-in's description of a level's contents (enemies, items and valuables with their values, vehicles and carts, extraction points, cosmetic boxes, the local camera and microphone), for GameStandIn.Describe.
+// Not part of the game: the game stand-in's description of a level's contents (enemies, items and valuables with their values, vehicles and carts, extraction points, the charging station, cosmetic boxes, the local camera and microphone), for GameStandIn.Describe.
 using System.Globalization;
 using System.Linq;
 using Photon.Voice.Unity;
@@ -23,7 +23,7 @@ public static partial class GameStandIn
         thing.TryGetComponent(out PhysGrabObjectImpactDetector detector) && detector.inCart ? ", in a cart" : string.Empty;
 
     /// <summary>The level's contents: enemies, items and valuables with their values, vehicles and carts,
-    /// extraction points, cosmetic boxes; then the local camera and microphone.</summary>
+    /// extraction points, the charging station, cosmetic boxes; then the local camera and microphone.</summary>
     private static void DescribeContents(StringBuilder text)
     {
         text.AppendLine("enemies:");
@@ -42,12 +42,13 @@ public static partial class GameStandIn
             if (item.TryGetComponent(out ItemToggle toggle) && toggle.toggleState) text.Append(", on");
             if (item.TryGetComponent(out ItemEquippable gear) && gear.IsEquipped())
                 text.Append(", equipped by ").Append(SemiFunc.PlayerAvatarGetFromPhotonID(gear.OwnerView) is PlayerAvatar owner && owner ? owner.playerName : "a player who left");
-            text.AppendLine(InCart(item));
+            text.Append(InCart(item)).Append(", at ").AppendLine(Place(item.transform.position));
         }
         text.AppendLine("valuables:");
         foreach (ValuableObject valuable in InLevel<ValuableObject>())
             text.Append("  ").Append(Named(valuable)).Append(": ").Append(Dollars(valuable.dollarValueCurrent))
-                .Append(" of ").Append(Dollars(valuable.dollarValueOriginal)).Append(valuable.discovered ? ", discovered" : string.Empty).AppendLine(InCart(valuable));
+                .Append(" of ").Append(Dollars(valuable.dollarValueOriginal)).Append(valuable.discovered ? ", discovered" : string.Empty)
+                .Append(InCart(valuable)).Append(", at ").AppendLine(Place(valuable.transform.position));
         text.AppendLine("vehicles:");
         foreach (ItemVehicle vehicle in InLevel<ItemVehicle>())
         {
@@ -65,6 +66,8 @@ public static partial class GameStandIn
         foreach (ExtractionPoint point in InLevel<ExtractionPoint>())
             text.Append("  ").Append(Named(point)).Append(point.isShop ? " (shop)" : string.Empty).Append(": ").Append(point.StandInState)
                 .Append(", haul ").Append(Dollars(point.StandInHaul)).Append(" of ").Append(Dollars(point.haulGoal)).AppendLine();
+        foreach (ChargingStation station in InLevel<ChargingStation>())
+            text.Append("charging station: charge ").Append(Mathf.RoundToInt(station.Charge * 100f)).Append("%, at ").AppendLine(Place(station.transform.position));
         text.AppendLine("cosmetic boxes:");
         foreach (NotValuableObject box in InLevel<NotValuableObject>())
             text.Append("  ").Append(Named(box)).Append(": health ").Append(Mathf.RoundToInt(box.health)).Append('/').Append(box.healthMax).Append(", at ").AppendLine(Place(box.transform.position));

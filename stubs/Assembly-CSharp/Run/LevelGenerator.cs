@@ -237,21 +237,20 @@ public partial class LevelGenerator : MonoBehaviour
             LevelPoint.StandInCreate(room.transform, new Vector3(ModuleSize / 4f, 0f, ModuleSize / 4f), volume);
             Modules.Add(module);
         }
-        if (Level && Level.StandInPit && Modules.Count > 0) Pit(Modules[0].transform);
+        if (Level && Level.StandInPit) Pit(modules);
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         for (int i = 0; i < Modules.Count; i++)
             Modules[i].ModuleConnectionSet(i + 1 < Modules.Count, true, false, false, i == 0);
     }
 
-    /// <summary>A death pit along the gap past the room's right edge, its top 4 below the floor.</summary>
-    private static void Pit(Transform room)
+    /// <summary>A death pit along the gap past the rooms' right edge, 32 wide, its top 4 below the floor.</summary>
+    private static void Pit(int rooms)
     {
         var pit = new GameObject("Pit");
-        pit.transform.SetParent(room, false);
-        pit.transform.localPosition = new Vector3(ModuleSize / 2f + 4f, -7f, 0f);
+        pit.transform.position = new Vector3(ModuleSize / 2f + 16f, -7f, 4f + ModuleSize * rooms / 2f);
         BoxCollider zone = pit.AddComponent<BoxCollider>();
         zone.isTrigger = true;
-        zone.size = new Vector3(8f, 6f, ModuleSize);
+        zone.size = new Vector3(32f, 6f, ModuleSize * rooms);
         pit.AddComponent<HurtCollider>().deathPit = true;
         pit.AddComponent<DeathPitForce>();
     }

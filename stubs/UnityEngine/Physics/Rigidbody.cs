@@ -3,7 +3,8 @@
 // - a kinematic body only moves to its MovePosition target;
 // - any other body gets the forces and torques queued since the last step (inertia taken as the
 //   mass on every axis) and gravity, has its frozen axes zeroed, then moves by its velocity and
-//   turns by its angular velocity;
+//   turns by its angular velocity, unless the turn would put it into a solid collider it was clear of
+//   (then it stops turning);
 // - the move is swept against the solid colliders of everything else: the body stops at the first
 //   one, loses the velocity into that surface and slides on with the rest of its move (three times
 //   at most), and both sides get OnCollisionEnter/Stay/Exit;
@@ -169,7 +170,22 @@ namespace UnityEngine
             targetPosition = null;
             Move(linearVelocity * step, contacts);
             float turn = angularVelocity.magnitude * step * Mathf.Rad2Deg;
-            if (turn > 0f) rotation = Quaternion.AngleAxis(turn, angularVelocity) * rotation;
+            if (turn <= 0f) return;
+            Quaternion before = rotation;
+            HashSet<Collider> clear = Inside();
+            rotation = Quaternion.AngleAxis(turn, angularVelocity) * rotation;
+            if (Inside().IsSubsetOf(clear)) return;
+            rotation = before;
+            angularVelocity = Vector3.zero;
+        }
+
+        /// <summary>The solid colliders of everything else that this body's colliders are inside now.</summary>
+        private HashSet<Collider> Inside()
+        {
+            List<(Collider Collider, Shape Shape)> own = detectCollisions ? Shapes() : new List<(Collider, Shape)>();
+            return new HashSet<Collider>(Physics.Candidates(Physics.AllLayers, QueryTriggerInteraction.Ignore)
+                .Where(other => other.Collider.attachedRigidbody != this && own.Any(self => ShapeMath.Overlaps(self.Shape, other.Shape)))
+                .Select(other => other.Collider));
         }
 
         private Vector3 Freeze(Vector3 value, int firstFlag)
