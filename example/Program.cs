@@ -80,12 +80,17 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine(gear.Length == 2 && GameStandIn.Equip(gear[0], gear[1]) ? $"{gear[0]} equipped {gear[1]}." : $"{gear[0]} cannot equip {(gear.Length == 2 ? gear[1] : "that")}.");
                 StandInPlayer.Frame();
                 break;
+            case "seat":
+                string[] seat = argument.Split(' ', 2);
+                Console.WriteLine(seat.Length == 2 && GameStandIn.Seat(seat[0], seat[1]) ? $"{seat[0]} drives {seat[1]}." : $"{seat[0]} cannot drive {(seat.Length == 2 ? seat[1] : "that")}.");
+                StandInPlayer.Frame();
+                break;
             case "cart": Console.WriteLine(GameStandIn.PutInCart(argument) ? $"{argument} is in the cart." : $"No cart or no {argument} here."); StandInPlayer.Frame(); break;
             case "tip": Console.WriteLine(GameStandIn.Tip(argument) ? $"{argument} tipped over." : $"No vehicle {argument}."); StandInPlayer.Frame(); break;
             case "quit": return;
             case "help":
                 Console.WriteLine("frames N | key K | key LeftControl+K | hold K | release K | mouse DX DY | show | click N | set N VALUE | drag N DX DY | menu CAPTION | type TEXT"
-                    + " | join NAME [slow] | leave NAME | level NAME|shop|lobby | use NAME | hurt NAME AMOUNT | equip NAME ITEM | cart ITEM | tip NAME | state"
+                    + " | join NAME [slow] | leave NAME | level NAME|shop|lobby | use NAME | hurt NAME AMOUNT | equip NAME ITEM | seat NAME VEHICLE | cart ITEM | tip NAME | state"
                     + " | event NAME CODE VALUE... | sent | say NAME TEXT | quit");
                 break;
             default: Console.WriteLine($"Unknown command {words[0]}; type help."); break;

@@ -1,4 +1,4 @@
-// Not part of the game: what the game and its players do to the level on the example's and the tests' word: the local player switches an item, a weapon or a trap hurts an enemy, a remote player's client equips an item, an object is put in the cart, a vehicle is knocked over.
+// Not part of the game: what the game and its players do to the level on the example's and the tests' word: the local player switches an item, a weapon or a trap hurts an enemy, a remote player's client equips an item or takes a vehicle's seat, an object is put in the cart, a vehicle is knocked over.
 using System;
 using System.Linq;
 using Photon.Pun;
@@ -41,13 +41,29 @@ public static partial class GameStandIn
     /// player has no avatar here or the item is not free to take.</summary>
     public static bool Equip(string playerName, string itemName)
     {
-        Player player = FindPlayer(playerName);
-        PlayerAvatar avatar = player == null || player.IsLocal ? null : AvatarOf(player.ActorNumber);
+        PlayerAvatar avatar = RemoteAvatar(playerName, out Player player);
         ItemEquippable item = Find<ItemEquippable>(itemName, found => !found.IsEquipped());
         if (!avatar || !item) return false;
         int spot = InLevel<ItemEquippable>().Count(other => other.IsEquipped() && other.OwnerView == avatar.photonView.ViewID);
         PhotonStandIn.ReceiveRpc(player, item.photonView.ViewID, "RPC_UpdateItemState", (int)ItemEquippable.ItemState.Equipped, spot, avatar.photonView.ViewID);
         return true;
+    }
+
+    /// <summary>A remote player's client takes the named vehicle's driver's seat, as its grab does; false when the
+    /// player has no avatar here or there is no such vehicle.</summary>
+    public static bool Seat(string playerName, string vehicleName)
+    {
+        PlayerAvatar avatar = RemoteAvatar(playerName, out Player player);
+        ItemVehicle vehicle = Find<ItemVehicle>(vehicleName);
+        if (!avatar || !vehicle) return false;
+        PhotonStandIn.ReceiveRpc(player, vehicle.GetComponent<PhotonView>().ViewID, "SeatSetRPC", 0, avatar.photonView.ViewID);
+        return true;
+    }
+
+    private static PlayerAvatar RemoteAvatar(string name, out Player player)
+    {
+        player = FindPlayer(name);
+        return player == null || player.IsLocal ? null : AvatarOf(player.ActorNumber);
     }
 
     /// <summary>The named object (one not in a cart yet) is put in the level's hand cart; false without either.</summary>
