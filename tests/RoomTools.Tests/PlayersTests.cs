@@ -284,14 +284,12 @@ public class PlayersTests
         host.Frames(40);
         Window.Go(host, "Players", "Online");
         Select(host, "Alice");
-        Window.Click("Heal");
-        Assert.Equal((int)RoomAdmins.Action.Heal, LastSent(171, bob.ActorNumber)[4]);
-        PhotonStandIn.ReceiveEvent(bob, 171, new object[] { Admin, (byte)3, LastSent(171, bob.ActorNumber)[2], true });
-        foreach (var (button, action) in new[] { ("Heal team", RoomAdmins.Action.TeamHeal), ("Revive team", RoomAdmins.Action.TeamRevive) })
+        foreach (var (button, action) in new[] { ("Heal", RoomAdmins.Action.Heal), ("Heal team", RoomAdmins.Action.TeamHeal), ("Revive team", RoomAdmins.Action.TeamRevive) })
         {
             Window.Click(button);
-            Assert.Equal((int)action, LastSent(171, bob.ActorNumber)[4]);
-            PhotonStandIn.ReceiveEvent(bob, 171, new object[] { Admin, (byte)3, LastSent(171, bob.ActorNumber)[2], true });
+            object[] request = LastSent(171, bob.ActorNumber);
+            Assert.Equal((int)action, request[4]);
+            PhotonStandIn.ReceiveEvent(bob, 171, new object[] { Admin, (byte)3, request[2], true });
         }
         Confirm("Send team to truck", "Confirm team return");
         Assert.Equal((int)RoomAdmins.Action.TeamToTruck, LastSent(171, bob.ActorNumber)[4]);
