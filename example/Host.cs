@@ -91,14 +91,20 @@ public sealed class Host : IDisposable
     private static Player Remote(string name) =>
         GameStandIn.FindPlayer(name) is { IsLocal: false } player ? player : throw new ArgumentException($"No remote player {name}.");
 
-    /// <summary>One value: true/false, 2b a byte, 7 an int, 1.5f a float, [3,4] an int array, "two words" or
-    /// any other word a string.</summary>
+    /// <summary>One value: true/false, 2b a byte, 7 an int, 1.5f a float, [3,4] an int array, [true,false] a bool
+    /// array, ["a","b"] (or any other list) a string array, "two words" or any other word a string.</summary>
     public static object Value(string word)
     {
         if (word is "true" or "false") return word == "true";
         if (word.Length > 1 && word.StartsWith('"') && word.EndsWith('"')) return word[1..^1];
         if (word.StartsWith('[') && word.EndsWith(']'))
-            return word[1..^1].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(item => int.Parse(item, CultureInfo.InvariantCulture)).ToArray();
+        {
+            string[] items = word[1..^1].Split(',', StringSplitOptions.RemoveEmptyEntries);
+            object[] values = items.Select(Value).ToArray();
+            if (values.All(value => value is int)) return values.Cast<int>().ToArray();
+            if (values.All(value => value is bool)) return values.Cast<bool>().ToArray();
+            return items.Select(item => Value(item) as string ?? item).ToArray();
+        }
         if (word.EndsWith('b') && byte.TryParse(word[..^1], NumberStyles.None, CultureInfo.InvariantCulture, out byte small)) return small;
         if (word.EndsWith('f') && float.TryParse(word[..^1], NumberStyles.Float, CultureInfo.InvariantCulture, out float real)) return real;
         return int.TryParse(word, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int number) ? number : word;

@@ -274,6 +274,28 @@ public class PlayersTests
     }
 
     [Fact]
+    public void AnAdminGuestListsTheHostsBansAndAsksToLiftOne()
+    {
+        using Host host = Host.Start(hostRoom: false);
+        Room room = GameStandIn.JoinRoom("Their room", Host.RemoteHost);
+        Player master = room.GetPlayer(room.MasterClientId);
+        host.Event($"{Host.RemoteHost} 171 {Admin} 1b [{PhotonNetwork.LocalPlayer.ActorNumber}]");
+        host.Frames(40);
+        Window.Go(host, "Players", "Bans & Access");
+        host.Frames(60);
+        Assert.Equal(new object[] { Admin, (byte)12 }, LastSent(171, master.ActorNumber));
+
+        host.Event($"{Host.RemoteHost} 171 {Admin} 13b [\"76561190000000098\",\"76561190000000099\"] [\"Eve\",\"Zed\"] [false,true]");
+        host.Frames(60);
+        Assert.True(Shows("Room ban · 76561190000000098"));
+        Assert.True(Shows("Permanent ban · 76561190000000099"));
+        UiScreen.Set(Window.Page.Q<TextField>(), "zed");
+        Confirm("Unban", "Confirm unban");
+        object[] request = LastSent(171, master.ActorNumber);
+        Assert.Equal(new object[] { Admin, (byte)14, request[2], "76561190000000099", true }, request);
+    }
+
+    [Fact]
     public void AnAdminGuestsTeamAndHealButtonsSendTheirRequestsToTheHost()
     {
         using Host host = StartLevel(out _, out Player bob);
