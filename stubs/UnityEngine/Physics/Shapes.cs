@@ -1,7 +1,8 @@
 // Not part of the engine: the physics stand-in's shape math. Every collider and query shape is a
 // box (centre, rotation, half extents) or a segment grown by a radius (a point, a sphere or a
 // capsule). Gap(x, y) is a convex measure that is <= 0 exactly when the two solids touch, so an
-// overlap is one call, and a cast searches the first distance along its direction where it reaches 0.
+// overlap is one call, and a cast searches the first distance along its direction where it reaches 0 (or,
+// where it never does, comes within Touching of it).
 using System;
 
 namespace UnityEngine
@@ -173,6 +174,10 @@ namespace UnityEngine
             return gap;
         }
 
+        /// <summary>How near a cast may pass a solid and still touch it: a point inside a box keeps a gap of about
+        /// 1e-6 from the rounding in ClosestOnBox.</summary>
+        private const float Touching = 1e-5f;
+
         /// <summary>
         /// Moves shape along direction (a unit vector) up to maxDistance and finds the first distance at
         /// which it touches target. initial is set, with distance 0, when they touch before moving.
@@ -202,13 +207,15 @@ namespace UnityEngine
                 return true;
             }
             float nearest = Minimize(GapAt, low, high, out float smallest);
-            if (smallest > 0f) return false;
-            // The gap is convex, so it falls from positive at low to <= 0 at nearest exactly once.
+            if (smallest > Touching) return false;
+            // A path that only comes within Touching (a ray inside a box) touches where it first comes that near.
+            float touch = smallest > 0f ? Touching : 0f;
+            // The gap is convex, so it falls from positive at low to <= touch at nearest exactly once.
             float outside = low, inside = nearest;
             for (int i = 0; i < 40; i++)
             {
                 float middle = (outside + inside) * 0.5f;
-                if (GapAt(middle) <= 0f) inside = middle;
+                if (GapAt(middle) <= touch) inside = middle;
                 else outside = middle;
             }
             distance = inside;
