@@ -103,7 +103,7 @@ public sealed class Host : IDisposable
             object[] values = items.Select(Value).ToArray();
             if (values.All(value => value is int)) return values.Cast<int>().ToArray();
             if (values.All(value => value is bool)) return values.Cast<bool>().ToArray();
-            return items.Select(item => Value(item) as string ?? item).ToArray();
+            return values.Zip(items, (value, item) => value as string ?? item).ToArray();
         }
         if (word.EndsWith('b') && byte.TryParse(word[..^1], NumberStyles.None, CultureInfo.InvariantCulture, out byte small)) return small;
         if (word.EndsWith('f') && float.TryParse(word[..^1], NumberStyles.Float, CultureInfo.InvariantCulture, out float real)) return real;
