@@ -224,12 +224,14 @@ internal sealed class RoomPage : VisualElement
         // be enabled.
         capacity.RegisterValueChangedCallback(_ => RefreshCapacityButton());
 
-        // Guests never write the setting. RefreshJoiningRules later redraws this switch from the
-        // synced value read through RoomStateSync.
+        // Guests without admin rights never write the setting; an admin guest's write is sent to
+        // the host as a request. RefreshJoiningRules redraws this switch from the synced value
+        // read through RoomStateSync.
         roomNamePrefix = ToggleFields.AddCompactSwitch(settings.Body, text["midRunShowRoomNamePrefix"], lateJoining.PrefixPublicRoomName.Value, enabled =>
         {
-            if (!RoomStateSync.IsGuest)
+            if (!RoomStateSync.IsGuest || RoomAdmins.CanAdminRequest)
                 lateJoining.PrefixPublicRoomName.Value = enabled;
+            RefreshJoiningRules(RoomControls.CurrentRoom);
         });
         // Only refreshes the joining rules, because gear dropping does not affect the overview or
         // capacity.
