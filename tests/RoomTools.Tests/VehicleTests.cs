@@ -57,6 +57,10 @@ public class VehicleTests
         host.Key("E");
         Assert.Equal(1.5f, CameraPosition.instance.playerOffset.y, 3);
 
+        // Dropped onto its roof, the kart is rolled back onto its wheels, and so it is when tipped.
+        kart.transform.SetPositionAndRotation(kart.transform.position + Vector3.up * 1.5f, Quaternion.Euler(0f, 0f, 180f));
+        host.Frames(200);
+        Assert.True(Vector3.Angle(kart.transform.up, Vector3.up) < 10f);
         kart.transform.rotation = Quaternion.Euler(0f, 0f, 60f);
         host.Frames(120);
         Assert.True(Vector3.Angle(kart.transform.up, Vector3.up) < 10f);

@@ -165,10 +165,14 @@ internal sealed class VehicleRules
         var up = body.rotation * Vector3.up;
         var axis = Vector3.Cross(up, Vector3.up);
         // The cross product is near zero when the vehicle is within about 3 degrees of level or
-        // almost fully upside down, so neither case gets torque.
+        // almost fully upside down; level gets no torque, upside down rolls about its forward axis.
         if (axis.sqrMagnitude < 0.0025f)
         {
-            return;
+            if (up.y > 0f)
+            {
+                return;
+            }
+            axis = body.rotation * Vector3.forward;
         }
         // Strength ramps linearly to full at 45 degrees: a 30 degree tilt gives 18 * 30/45 = 12
         // units of angular acceleration.
