@@ -85,10 +85,10 @@ internal static class LateJoinIntro
             }
 
             var avatar = SemiFunc.PlayerAvatarLocal();
-            // Forces completion only in the Main state while the UI has not completed on its own
+            // Forces completion only in the Start state while the UI has not completed on its own
             // and the local player's avatar has finished; the is false test fails when the field
             // was not found, so SetValue is never reached with a null field.
-            if (director.currentState == GameDirector.gameState.Main &&
+            if (director.currentState == GameDirector.gameState.Start &&
                 AnimationCompleted?.GetValue(__instance) is false &&
                 avatar && avatar.photonView &&
                 avatar.photonView.Owner == PhotonNetwork.LocalPlayer &&
