@@ -577,6 +577,7 @@ namespace RoomTools.Game
             // used for knockdown.
             tumble.TumbleOverride(false);
             tumble.TumbleOverrideTime(0);
+            tumble.TumbleStunTime(0);
             tumble.TumbleRequest(false, false);
             return true;
         }

@@ -879,8 +879,8 @@ internal static class PlayerRoster
         }
 
         // Requests the tumble and then forces it with a large override and stun time, so the
-        // player does not get up again on their own. TryStandUp turns the override off and
-        // requests standing.
+        // player does not get up again on their own. TryStandUp turns the override and stun off
+        // and requests standing.
         tumble.TumbleRequest(true, false);
         tumble.TumbleOverride(true);
         tumble.TumbleOverrideTime(3600);
@@ -917,6 +917,7 @@ internal static class PlayerRoster
 
         tumble.TumbleOverride(false);
         tumble.TumbleOverrideTime(0);
+        tumble.TumbleStunTime(0);
         tumble.TumbleRequest(false, false);
         return true;
     }
