@@ -311,8 +311,9 @@ internal sealed class RoomAdmins : IDisposable {
     /// grant.
     /// </summary>
     private bool IsGrantedPlayer(Player player) =>
-        !player.IsInactive && !player.IsMasterClient && PlayerBans.Account(player) is { } id &&
-        grants.ContainsKey(id) && PlayerBans.Instance?.IsBanned(player) != true;
+        !player.IsInactive && !player.IsMasterClient &&
+        (PlayerBans.Account(player) is { } id && grants.ContainsKey(id) || inheritedRoles.Contains(player.ActorNumber)) &&
+        PlayerBans.Instance?.IsBanned(player) != true;
 
     /// <summary>
     /// Resolves only while hosting, and only when the actor's account still matches the summary, so

@@ -357,11 +357,12 @@ namespace RoomTools.Game
         }
 
         /// <summary>
-        /// The master client is never granted here, and a player counts as banned only when
-        /// PlayerBans.Instance exists and reports so.
+        /// A saved grant or a role inherited from the previous host counts. The master client is
+        /// never granted here, and a player counts as banned only when PlayerBans.Instance exists
+        /// and reports so.
         /// </summary>
         private bool IsGrantedPlayer(Player player) => !player.IsInactive && !player.IsMasterClient &&
-            PlayerBans.Account(player) is { } account && grants.ContainsKey(account) &&
+            (PlayerBans.Account(player) is { } account && grants.ContainsKey(account) || inheritedRoles.Contains(player.ActorNumber)) &&
             PlayerBans.Instance?.IsBanned(player) != true;
 
         /// <summary>

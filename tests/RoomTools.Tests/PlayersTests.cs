@@ -274,6 +274,21 @@ public class PlayersTests
     }
 
     [Fact]
+    public void TheLastHostsAdminsKeepTheirRightsWhenThisClientBecomesHost()
+    {
+        using Host host = Host.Start(hostRoom: false);
+        Room room = GameStandIn.JoinRoom("Their room");
+        Player master = room.GetPlayer(room.MasterClientId);
+        Player bob = GameStandIn.AddRemotePlayer("Bob");
+        PhotonStandIn.ReceiveEvent(master, 171, new object[] { Admin, (byte)1, new[] { bob.ActorNumber } });
+        host.Frames(40);
+        room.SetMasterClient(PhotonNetwork.LocalPlayer);
+        host.Frames(40);
+        PhotonStandIn.ReceiveEvent(bob, 171, new object[] { Admin, (byte)5, "Revival", "HealthPercent", 80 });
+        Assert.Equal(80, host.Plugin.Config.Bind("Revival", "HealthPercent", 50).Value);
+    }
+
+    [Fact]
     public void AnAdminGuestListsTheHostsBansAndAsksToLiftOne()
     {
         using Host host = Host.Start(hostRoom: false);
