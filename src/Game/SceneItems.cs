@@ -128,7 +128,7 @@ internal static class SceneItems
         if (obj.TryGetComponent<ItemVehicle>(out var vehicle))
             return vehicle.valuableBox ? Mathf.RoundToInt(vehicle.valuableBox.CurrentValue) : null;
         if (!obj.TryGetComponent<PhysGrabCart>(out var cart)) return null;
-        var values = ObjectsIn(cart).Select(ReadValue).Where(value => value.HasValue).ToList();
+        var values = ObjectsIn(cart).Distinct().Select(ReadValue).Where(value => value.HasValue).ToList();
         return values.Count > 0 ? values.Sum(value => value!.Value) : null;
     }
 
