@@ -585,7 +585,7 @@ internal sealed class TeamUpgrades
 
     /// <summary>
     /// The required level is the temporary level capped at Maximum if one exists. Otherwise, when
-    /// shared, it is the host's level; when not shared, it is the stored value, or, with no entry,
+    /// shared, it is the team level, or the host's level when none is fixed; when not shared, it is the stored value, or, with no entry,
     /// the team level or 0. The result is clamped to the limit: not shared, limit 5, stored 8 gives
     /// 5.
     /// </summary>
@@ -597,7 +597,7 @@ internal sealed class TeamUpgrades
         var hadValue = levels.TryGetValue(id, out var current);
         var required = temporary.TryGetValue((id, index), out var fixedLevel)
             ? Math.Min(fixedLevel.Level, attribute.Maximum)
-            : ClampLevel(Shared ? HostLevel(index) : hadValue ? current : rule.TeamLevel ?? current, rule.Limit);
+            : ClampLevel(Shared ? rule.TeamLevel ?? HostLevel(index) : hadValue ? current : rule.TeamLevel ?? current, rule.Limit);
         // Returns early when nothing changes, unless broadcasting with a team level set, or with a
         // limit set and an entry already stored, in which case the unchanged value is still sent.
         if (required == current && (!broadcast || rule.TeamLevel is null && (!hadValue || rule.Limit <= 0))) return;

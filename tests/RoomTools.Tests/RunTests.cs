@@ -99,6 +99,15 @@ public class RunTests
         Window.Click("Apply");
         Window.Click("Clear all");
         Assert.Equal(3, StatsManager.instance.playerUpgradeHealth[guest.UserId]);
+
+        // The host's own temporary level is not the team's: a later joiner still gets 3.
+        Window.Set(Dropdowns()[0], "Host");
+        Window.Set(Sliders().Last(), "7");
+        Window.Click("Apply");
+        Photon.Realtime.Player later = GameStandIn.AddRemotePlayer("Later");
+        GameStandIn.Wait(() => PlayerLine("Later") != null);
+        host.Frames(60);
+        Assert.Equal((3, 7), (StatsManager.instance.playerUpgradeHealth[later.UserId], StatsManager.instance.playerUpgradeHealth[hostId]));
     }
 
     [Fact]
