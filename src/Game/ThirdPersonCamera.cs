@@ -80,7 +80,6 @@ internal sealed class ThirdPersonCamera {
 		instance = this;
 	}
 	internal void Reset() {
-		active = false;
 		// The override timer is zeroed only while the override is still this camera's, so another
 		// system's override is left alone.
 		if (Owns(ownedCamera)) overrideTimer(ownedCamera!) = 0f;
@@ -99,14 +98,14 @@ internal sealed class ThirdPersonCamera {
 		var avatar = controller ? controller.playerAvatarScript : null;
 		var aim = CameraAim.Instance;
 		var playerTransform = camera ? camera.playerTransform : null;
-		// Requires a living local avatar in the main game state, with the map overlay closed, the
-		// Left input not held and no vehicle in use.
+		// Requires a living local avatar in the main game state, with the map closed or only shown
+		// as the overlay, the Map input not held and no vehicle in use.
 		return instance is not null && camera && camera.isActiveAndEnabled && aim && playerTransform &&
 			SceneItems.CanRead && GameDirector.instance && GameDirector.instance.currentState == GameDirector.gameState.Main &&
 			avatar && avatar == PlayerAvatar.instance && PlayerRoster.GetLife(avatar) == PlayerLife.Alive &&
 			avatar.localCamera && avatar.playerAvatarVisuals && rightArm(avatar.playerAvatarVisuals) &&
-			AudioManager.instance && LevelGenerator.Instance && (!Map.Instance || !Map.Instance.Active || !MapOverlayState.Active) &&
-			!SemiFunc.InputHold(InputKey.Left) && !ItemVehicle.GetVehicleForPlayer(avatar);
+			AudioManager.instance && LevelGenerator.Instance && (!Map.Instance || !Map.Instance.Active || MapOverlayState.Active) &&
+			!SemiFunc.InputHold(InputKey.Map) && !ItemVehicle.GetVehicleForPlayer(avatar);
 	}
 	private void UpdateCamera(CameraPosition camera) {
 		if (camera != CameraPosition.instance) return;
