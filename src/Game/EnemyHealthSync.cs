@@ -71,11 +71,11 @@ namespace RoomTools.Game
         /// </summary>
         private void Receive(EventData data)
         {
-            if (data.Code != EventCode || data.CustomData is not object[] data0
-                || data0.Length is not (3 or 4)
-                || data0[0] is not string protocol || protocol != Protocol
-                || data0[1] is not int id || id == 0
-                || data0[2] is not int viewId) return;
+            if (data.Code != EventCode || data.CustomData is not object[] payload
+                || payload.Length is not (3 or 4)
+                || payload[0] is not string protocol || protocol != Protocol
+                || payload[1] is not int id || id == 0
+                || payload[2] is not int viewId) return;
             TrackLevel();
             // Drops messages tagged with another level's view id, or sent by an unknown, inactive
             // or local player.
@@ -86,7 +86,7 @@ namespace RoomTools.Game
             if (room == RoomControls.HostRoom)
             {
                 // The host answers only requests, and at most one per sender every 0.5 seconds.
-                if (data0.Length != 3 || nextReply.GetValueOrDefault(data.Sender) > now)
+                if (payload.Length != 3 || nextReply.GetValueOrDefault(data.Sender) > now)
                     return;
                 nextReply[data.Sender] = now + UpdateInterval;
                 // One snapshot is shared by all requesters and rebuilt at most every 0.5 seconds.
@@ -100,8 +100,8 @@ namespace RoomTools.Game
             }
             // Accepts only a reply from the current host that matches the outstanding request id,
             // holding whole triples for at most 256 enemies (768 ints).
-            if (data.Sender != host || id != request || data0.Length != 4
-                || data0[3] is not int[] values || values.Length % 3 != 0
+            if (data.Sender != host || id != request || payload.Length != 4
+                || payload[3] is not int[] values || values.Length % 3 != 0
                 || values.Length > MaximumEnemies * 3)
                 return;
             // Each reply replaces the cache. A triple [1001, 40, 100] stores 1001 → (40, 100),

@@ -1148,7 +1148,7 @@ internal static class PlayerRoster
                        HeadSeen?.GetValue(head) is true;
         return new PlayerSummary(
             actor,
-            avatar ? ((UnityEngine.Object)avatar).GetInstanceID() : 0,
+            avatar ? avatar.GetInstanceID() : 0,
             name, isHost, life, revivable, headSeen, destroyedHead,
             ping, health, accountId, ReadDistance(avatar));
     }

@@ -110,7 +110,7 @@ internal static class ShopFloorStock
                             (spawn.transform.position - position)
                                 .sqrMagnitude < 2.25f) ||
                         shelves.Any(slot => (slot.transform.position - position)
-                            .sqrMagnitude < 1.4f * 1.4f))
+                            .sqrMagnitude < SlotSpacing * SlotSpacing))
                     {
                         continue;
                     }

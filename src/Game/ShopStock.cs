@@ -100,5 +100,5 @@ internal static class ShopStock
     /// times 5 gives 2,147,483,647.
     /// </summary>
     private static int Scale(int count, int multiplier) => count <= 0 ? count :
-        (int)Math.Min((long)int.MaxValue, (long)count * multiplier);
+        (int)Math.Min(int.MaxValue, (long)count * multiplier);
 }

@@ -13,7 +13,7 @@ namespace RoomTools.Mods
         {
             // A null Config yields an empty sequence, so callers can loop over the result without
             // checking for null.
-            return mod.Config ?? (IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>)System.Linq.Enumerable.Empty<KeyValuePair<ConfigDefinition, ConfigEntryBase>>();
+            return mod.Config ?? System.Linq.Enumerable.Empty<KeyValuePair<ConfigDefinition, ConfigEntryBase>>();
         }
 
         internal static bool IsSupported(ConfigEntryBase entry)

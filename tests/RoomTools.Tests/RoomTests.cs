@@ -15,7 +15,7 @@ using Xunit;
 
 namespace RoomTools.Tests;
 
-/// <summary>Issue 7: the room page's tabs, public room saves, the loading roster and late joining, from the plugin's start.</summary>
+/// <summary>The room page's tabs, public room saves, the loading roster and late joining, from the plugin's start.</summary>
 public class RoomTests
 {
     private const string RoomState = "alnoren.roomtools.roomState.1";

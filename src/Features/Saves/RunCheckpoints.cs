@@ -52,7 +52,7 @@ internal sealed class RunCheckpoints
         LevelGenerator level = LevelGenerator.Instance;
         StatsManager stats = StatsManager.instance;
         // The cast makes the comparison use Unity's object equality operator.
-        if (!(Available && level && level.Generated && (UnityEngine.Object)level != checkpointCheckedFor
+        if (!(Available && level && level.Generated && level != checkpointCheckedFor
               && RoundControls.CanEdit && PlayerRoster.IsActiveRound() && stats && PlayerRoster.HasLivingPlayer()))
         {
             return;

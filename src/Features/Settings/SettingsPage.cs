@@ -52,10 +52,9 @@ internal sealed class SettingsPage : VisualElement
 
         VisualElement Row(SectionCard group, string caption)
         {
-            var card = (SectionCard)group;
             // The last argument is true only for the first row of a card, since Body has no
             // children yet at that point.
-            var row = UiStyle.MakeControlRow(card.Body, text[caption], card.Body.childCount == 0);
+            var row = UiStyle.MakeControlRow(group.Body, text[caption], group.Body.childCount == 0);
             // The row's first child is its caption label; letting it wrap and shrink from a 120
             // basis keeps long translations from pushing the control off the row.
             var label = (Label)row[0];
