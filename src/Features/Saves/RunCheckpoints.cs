@@ -51,7 +51,7 @@ internal sealed class RunCheckpoints
     {
         LevelGenerator level = LevelGenerator.Instance;
         StatsManager stats = StatsManager.instance;
-        // The cast makes the comparison use Unity's object equality operator.
+        // The comparison uses Unity's object equality operator, which LevelGenerator inherits.
         if (!(Available && level && level.Generated && level != checkpointCheckedFor
               && RoundControls.CanEdit && PlayerRoster.IsActiveRound() && stats && PlayerRoster.HasLivingPlayer()))
         {
