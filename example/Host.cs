@@ -48,6 +48,8 @@ public sealed class Host : IDisposable
         GameStandIn.Reset();
         // A new game process starts with no AppDomain data, where the plugin keeps its room activity.
         AppDomain.CurrentDomain.SetData("alnoren.roomtools.activity", null);
+        // Nor the plugin's static record of the frame its window last closed, which the fresh clock could meet again.
+        RoomTools.Game.NativeMenu.LastCloseFrame = -1;
         BepInEx.Bootstrap.Chainloader.PluginInfos.Clear();
         if (logToConsole && !BepInEx.Logging.Logger.Listeners.OfType<ConsoleLogListener>().Any())
             BepInEx.Logging.Logger.Listeners.Add(new ConsoleLogListener());
